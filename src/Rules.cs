@@ -4,6 +4,21 @@ using UnityEngine;
 
 namespace DragonWars
 {
+    /// The skills. Each value doubles as the byte offset of its level in a party member's
+    /// script record (32..58): the skills that can be used at a spot come first (32..45),
+    /// then the weapons and the four schools of magic, each group in the order of the
+    /// version 1 save list (OldSkillId) with the later skills after their kin.
+    public enum Skill
+    {
+        Bandage = 32, Lockpick, Climb, Hiding, Tracker, Swim, Bureaucracy, Pickpocket,
+        CaveLore, ForestLore, MountainLore, TownLore, ArcaneLore, Merchant,
+        Fistfighting, Swords, Maces, Axes, Flails, TwoHanders, Bows, Crossbows, Thrown,
+        LowMagic, HighMagic, SunMagic, DruidMagic
+    }
+
+    /// What a spell raises or lowers.
+    public enum Stat { Av, Dv, Ac, Str, Dex }
+
     /// <summary>Rules that need no screen: the chance of a hit, the price of a skill and
     /// the experience each level needs.</summary>
     public static class Rules
