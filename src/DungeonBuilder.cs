@@ -9,7 +9,9 @@ namespace DragonWars
     public class DungeonBuilder
     {
         public const float Cell = 2f;
-        public const float Height = 2.5f;
+        public const float Height = 2.5f, WallH = Height;
+        /// The minimap's margin: 9 cells on each side of the map.
+        public const int StairSteps = 18;
 
         public enum Look { Dungeon, Town, Wilds, Bridge, Ruins }
 

@@ -45,7 +45,7 @@ namespace DragonWars
         const float LungeTime = 0.35f, FlashTime = 0.3f;
 
         /// <summary>Body centre the victory flight glides to.</summary>
-        public Vector3 Home { get { return home; } }
+        public Vector3 Home { get { return home; } set { home = value; } }
 
         Vector3 walkOffset;
         /// <summary>

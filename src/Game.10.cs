@@ -7,6 +7,17 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        GUIStyle bold;
+        Item detailItem;
+        SpellDef detailSpell;
+        Item dropAsk;
+        Item giveItem;
+        Texture2D shadeTex;
+        int sheetHero;
+        string sheetNote;
+        float sheetNoteAt;
+        int sheetSpellPage;
+
         private void DrawSheet()
         {
             GUI.DrawTexture(new Rect(-2000, -10, 5300, 740), shadeTex);
@@ -354,7 +365,7 @@ namespace DragonWars
             // ticked on another map.
             councilLeaves.Clear();
             if (map == null || map.id != 105 || dungeon == null) return;
-            foreach (var d in CouncilDoors) CouncilDoorOne(d.x, d.y, d.wall);
+            foreach (var d in CouncilDoors) CouncilDoorOne(d.x, d.y, d.side);
         }
 
         // One door: a stone frame with a gold keystone, and two plank leaves

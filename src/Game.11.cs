@@ -6,6 +6,29 @@ namespace DragonWars
 {
 public partial class Game : MonoBehaviour
 {
+    const float BaseFov = 60f;
+    float filmBars;
+    Vector3 filmBase;
+    float filmBlack;
+    string filmCap;
+    bool filmCapHold;
+    float filmCapT0;
+    float filmCapTilt;
+    bool filmCutNow;
+    bool filmInHall;
+    bool filmNext;
+    GameObject filmRoot;
+    int filmSavedDir;
+    Vector3 filmSavedTarget;
+    float filmSavedYaw;
+    bool filmSkipAll;
+    bool filmStaged;
+    float filmWhite;
+    string filmWho;
+    int spellPower;
+    Light torch;
+    float uiBlockedUntil;
+
     void FerryBuild()
     {
         // The ferry is built only on map 70 and only when a dungeon exists to hang it from.
@@ -205,7 +228,7 @@ public partial class Game : MonoBehaviour
             yield return null;
         }
     }
-    void FilmCam(Vector3 pos, Vector3 look, float fov, bool cut = false) { filmPos = pos; filmLook = look; filmFov = fov; if (cut) filmCutNow = true; }
+    void FilmCam(Vector3 pos, Vector3 look, float fov, bool straight = false) { filmPos = pos; filmLook = look; filmFov = fov; if (straight) filmCutNow = true; }
     IEnumerator FilmWait(float s)
     {
         // Ends early on skip-all or when the film ends.
@@ -251,6 +274,7 @@ public partial class Game : MonoBehaviour
         }
         filmCap = filmWho = null; filmCapHold = false; filmNext = false;
     }
+    void FilmNote() { FilmNote(null); }
     void FilmNote(string text, string who = null) { filmWho = who; filmCap = text; filmCapT0 = Time.unscaledTime; filmCapHold = false; }
     /// <summary>
     /// Typewriter reveal at 60 characters per second.

@@ -7,6 +7,30 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool arenaOn;
+        GameObject filmBoxesRoot;
+        bool filmOn;
+        bool filmPrimed;
+        bool filmReel;
+        float partyCheckAt;
+        float partyCol01;
+        float partyColSpots;
+        float partyHalf;
+        List<GameObject> partyList;
+        bool partyNarrow;
+        float partyWideSince;
+        bool pitOn;
+        string reelCard;
+        float reelCardT0;
+        Texture2D reelFrozen;
+        float reelFrozenT0;
+        bool reelKeep;
+        bool reelQuit;
+        string reelSaveJson;
+        bool reelShow;
+        string reelZone;
+        string warpReel;
+
         private List<GameObject> FilmParty(Vector3 centre, float yaw, float spacing = 1.15f)
         {
             int n = FilmHeroKeys.Length;
@@ -144,7 +168,7 @@ namespace DragonWars
             return false;
         }
 
-        private void FilmWalk(List<GameObject> who, List<Vector3> from, Vector3 by, float k, bool moving)
+        private void FilmWalk(List<GameObject> who, List<Vector3> from, Vector3 by, float k, bool moving = true)
         {
             // Formation only applies to the list FilmParty built, with a line and column slot for
             // every hero; any other group just moves by the walk.
@@ -276,7 +300,7 @@ namespace DragonWars
             return ps;
         }
 
-        private GameObject FilmHalo(Vector3 pos, Vector2 size, Color c, Vector3 euler)
+        private GameObject FilmHalo(Vector3 pos, Vector2 size, Color c, Vector3 euler = default)
         {
             GameObject g = HallQuad(FR, pos, euler, size, PitSprite(PitGlowTex(), c, 3060));
             g.name = "Halo";

@@ -6,6 +6,9 @@ using System.Collections.Generic;
 
 namespace DragonWars {
 public partial class Game : MonoBehaviour {
+    string filmHero;
+    float filmShake;
+
     // rough lit stone for the human-scale world (wide tiling detail, not the PolyArt pixel grain)
     static Material FilmRock (Color c, int seed, float tile) {
         Material m = new Material(Shader.Find("Standard")) { mainTexture = PitRockTex(seed), color = c, mainTextureScale = new Vector2(tile, tile) };
@@ -59,7 +62,7 @@ public partial class Game : MonoBehaviour {
         return root;
     }
     IEnumerator FilmNisir () {
-        FilmBegin("nisir", overWorld: true, fog: 2, halos: false);
+        FilmBegin("nisir", true, 2, false);
         Color night = new Color(0.13f, 0.15f, 0.21f);
         RenderSettings.fogColor = night; RenderSettings.fogDensity = 0.0055f;
         RenderSettings.ambientLight = new Color(0.27f, 0.30f, 0.40f);

@@ -13,7 +13,7 @@ namespace DragonWars
         /// beam of light, and bring it down to the party.</summary>
         private IEnumerator FilmSwordIsle()
         {
-            FilmBegin("sword", true, map: 0, lit: false);
+            FilmBegin("sword", true, 0, false);
             var night = new Color(0.07f, 0.045f, 0.05f);
             RenderSettings.ambientLight = new Color(0.17f, 0.13f, 0.15f);
             RenderSettings.fogColor = night;

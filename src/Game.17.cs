@@ -7,6 +7,17 @@ namespace DragonWars
 {
     public partial class Game
     {
+        GameObject templeCloth;
+        GameObject templeDark;
+        Transform templeDoorL;
+        Transform templeDoorR;
+        bool templeFightAsked;
+        Light templeGold;
+        Material templeShaftMat;
+        Light templeSun;
+        Material templeSunMat;
+        bool templeWon;
+
         /// <summary>The Temple of the Sun: the square and the porch outside,
         /// the doors, and the hall within with its altar, its black cloth and
         /// the gold sun on the back wall.</summary>

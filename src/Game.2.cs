@@ -6,6 +6,20 @@ namespace DragonWars
 {
     public partial class Game
     {
+        const string Intro = "THE FOUR\n\nFour travellers step off a ship into Dilmun, where Namtar's puppet king has banned magic and his patrols watch every road. The harbor officials strip them of everything and turn them loose in Purgatory, the slum that no one escapes.\n\nWalk its streets, find friends and something to swing, get out, and learn what Namtar fears.";
+        int[,] ambushDist;
+        Light ambushLight;
+        float ambushStep;
+        bool ambushWarned;
+        bool arenaCine;
+        List<ArrangeSnapshot> arrangeUndo;
+        float fade;
+        bool firstRunOpen;
+        Texture2D hpBack;
+        Vector2 logScroll;
+        Texture2D panel;
+        bool slotsOpen;
+
         private void OnGUI()
         {
             if (file == null || map == null)
@@ -716,6 +730,16 @@ namespace DragonWars
             }
             SheetSay(report + ".");
         }
+
+        // Armour goes to the front line first: the higher FrontRank sorts before, ties keep party order.
+        private int HeroSkillSortedBefore(int a, int b)
+        {
+            int c = FrontRank(party[b]).CompareTo(FrontRank(party[a]));
+            return c != 0 ? c : a.CompareTo(b);
+        }
+
+        // The hero who keeps an item that nobody else takes: the one who had it.
+        private static int Anchor(int i) { return i; }
 
         // front-line rank: heroes without Dragonpower first, then strength and health
         private static float FrontRank(Hero h)

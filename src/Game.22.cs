@@ -7,6 +7,8 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        Vector3 filmLook;
+
         IEnumerator FilmSunken()
         {
             FilmBegin("sunken", true, 0, false);

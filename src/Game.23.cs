@@ -68,7 +68,7 @@ namespace DragonWars
         /// </summary>
         IEnumerator FilmGrove()
         {
-            FilmBegin("grove", dusk: true, 1, false);
+            FilmBegin("grove", true, 1, false);
             Material bark, leaf;
             FilmGroveSet(out bark, out leaf);
             // Four old trees stand where the camera is looking.

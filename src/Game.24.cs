@@ -9,6 +9,10 @@ namespace DragonWars
     /// <summary>Arrival / opening scenes.</summary>
     public partial class Game : MonoBehaviour
     {
+        const float BannerLife = 3.2f;
+        const float GemQueenH = 13f;
+        Vector3 filmPos;
+
         IEnumerator FilmArrival(int id)
         {
             FilmBegin("arrive" + id, true, 1);

@@ -6,6 +6,22 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        AnimationClip gcFire;
+        AnimationClip gcHover;
+        AnimationClip gcIdle;
+        AnimationClip gcLand;
+        AnimationClip gcTakeOff;
+        AnimationClip gcWalk;
+        Transform gemHead;
+        Vector3 gemHeadOff;
+        Light gemLightning;
+        ParticleSystem gemMouthFire;
+        Light gemNamtarLight;
+        GameObject gemQueen;
+        FoeModel gemQueenFm;
+        Light gemQueenLight;
+        float gemSceneT0;
+
         // Plays a queen clip unless it is already running.
         private void GemAnim(AnimationClip c, bool looping, float sustainFrom = -1f, float sustainTo = 1f)
         {

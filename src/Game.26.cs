@@ -4,6 +4,35 @@ namespace DragonWars
 {
     public partial class Game
     {
+        float cineShake;
+        AnimationClip gcAngry;
+        AnimationClip gcFly;
+        GameObject gemBeam;
+        GameObject gemBeamOuter;
+        float gemBeatT0;
+        float gemBurn;
+        float gemCloseT0;
+        bool gemEpilogue;
+        bool gemFinish;
+        float gemGroundLift;
+        Vector3 gemLandStart;
+        Vector3 gemLegStart;
+        int gemMeasure;
+        bool gemMounted;
+        GameObject gemNamtar;
+        ParticleSystem gemNamtarFire;
+        FoeModel gemNamtarFm;
+        float gemNextBurst;
+        float gemNextFlash;
+        GameObject gemPortal;
+        float gemQueenPitch;
+        Vector3 gemQueenPos;
+        float gemQueenYaw;
+        float gemRetortT0;
+        float gemRoutT0;
+        int gemShot;
+        int gemStep;
+
         // ===== Valley cutscene =====
         void GemTick()
         {

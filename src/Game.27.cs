@@ -6,6 +6,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        Transform hallDoorL;
+        Transform hallDoorR;
+
         static Texture2D HallCarpetTex()
         {
             var t = new Texture2D(64, 128, TextureFormat.RGBA32, true);
@@ -158,11 +161,11 @@ namespace DragonWars
             return t;
         }
 
-        static Material HallMat(Texture2D tex, Color col, float tu, float tv, float gloss)
+        static Material HallMat(Texture2D tex, Color col, float tu = 1f, float tv = 1f, float smooth = 0f)
         {
             var m = new Material(Shader.Find("Standard")) { color = col };
             if (tex != null) { m.mainTexture = tex; m.mainTextureScale = new Vector2(tu, tv); }
-            m.SetFloat("_Glossiness", gloss);
+            m.SetFloat("_Glossiness", smooth);
             m.SetFloat("_Metallic", 0f);
             return m;
         }

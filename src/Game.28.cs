@@ -10,6 +10,22 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        int arenaSavedDir;
+        Vector3 arenaSavedTarget;
+        float arenaSavedYaw;
+        bool cineEnding;
+        float cineJitter;
+        string cineName;
+        bool cineRotInit;
+        float cineStart;
+        string cineText;
+        bool hallHold;
+        int hallKind;
+        bool helpOpen;
+        int respawnDir;
+        HashSet<int> splashEvents;
+        GUIStyle title;
+
         private void HallPortrait(string castName, string display, float eye)
         {
             GameObject m;

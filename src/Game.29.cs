@@ -11,6 +11,20 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const string IrkallaStageId = "irkalla";
+        bool encounterPending;
+        Place faceFor;
+        Place hot;
+        int hotDist;
+        bool irkallaScript;
+        bool irkallaWalking;
+        bool journalOpen;
+        Transfer pendingTransfer;
+        float pruneTimer;
+        Place resumeTarget;
+        int resumeTries;
+        Place walkTarget;
+
         /// <summary>Dijkstra from (sx,sy): step cost = 10, plus 250 for entering a marked tile that is not the goal. Also returns the direction used to reach each tile (-1 at the start).</summary>
         void Distances(int sx, int sy, int goalX, int goalY, out int[] dist, out int[] from)
         {
@@ -176,7 +190,7 @@ namespace DragonWars
         /// <summary>The top-center action bar names F's place, or the walk's destination while walking</summary>
         void DrawInteractHint()
         {
-            if (FinaleLock || state != State.Explore || sheetOpen || placesOpen || pendingTransfer != null || rosterHub || rosterMode != RosterMode.Hero) return;
+            if (FinaleLock || state != State.Explore || sheetOpen || placesOpen || pendingTransfer != null || rosterHub || rosterMode != RosterMode.None) return;
             bool walking = walkDirs.Count > 0 && walkTarget != null;
             if (!walking && hot == null) return;
             string text = walking ? "Walking to: " + walkTarget.label + "     (any move key stops)"
@@ -198,7 +212,7 @@ namespace DragonWars
         /// <summary>Clickable spots over the places in view, with a small verb pill on hover</summary>
         void DrawInteractSpots()
         {
-            if (FinaleLock || state != State.Explore || sheetOpen || placesOpen || pendingTransfer != null || cam == null || places.Count == 0 || rosterHub || rosterMode != RosterMode.Hero) return;
+            if (FinaleLock || state != State.Explore || sheetOpen || placesOpen || pendingTransfer != null || cam == null || places.Count == 0 || rosterHub || rosterMode != RosterMode.None) return;
             float scale = Screen.height / 720f, ox = (Screen.width - 1280f * scale) * 0.5f;
             Place ptr = null; Rect pr = default;
             foreach (var p in places)

@@ -7,6 +7,19 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const int QueenHoardGold = 1000;
+        Material arenaObsidian;
+        GameObject arenaQueen;
+        FoeModel arenaQueenFm;
+        float arenaQueenT;
+        float boonNext;
+        Light pitGlow;
+        Material pitStoneMat;
+        bool queenWon;
+        int respawnX;
+        int respawnY;
+        bool transferBusy;
+
         // ---- P15: guidance + free play --------------------------------------------
         void DrawFirstRun()
         {
@@ -182,7 +195,7 @@ namespace DragonWars
             // The gold change has to reach the VM's copy as well.
             SyncToVm();
             Say("The Dragon Brood Queen yields. Her brood's hoard is yours: " + QueenHoardGold + " gold.");
-            Float("+" + QueenHoardGold + " gold: the brood's hoard", new Vector2(640, 200), new Color(1f, 0.85f, 0.35f), big: true);
+            Float("+" + QueenHoardGold + " gold: the brood's hoard", new Vector2(640, 200), new Color(1f, 0.85f, 0.35f), still: true);
             Sfx.Play("found");
         }
 

@@ -1,13 +1,16 @@
 using UnityEngine;
-using Data;
-using Data.Quests;
 using DragonWars.Vm;
-using Scenery;
 
 namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        string[] defaultNames;
+        bool nergalBitten;
+        bool nergalBusy;
+        Light nergalFlash;
+        GameObject nergalVol;
+
         void DrawQuitConfirm()
         {
             var panel = new Rect(400f, 220f, 480f, 240f);

@@ -7,6 +7,17 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        float nergalCheer;
+        bool nergalCheerOn;
+        GameObject nergalDragon;
+        Vector3 nergalDragonBase;
+        bool nergalFightOn;
+        FoeModel nergalFm;
+        Vector3 nergalMouth;
+        bool nergalSawCombat;
+        bool nergalSkip;
+        Speaker nergalSpeaker;
+
         private void NergalPeople(Transform root)
         {
             float floor = 0.9f;

@@ -8,6 +8,12 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        static Texture2D pitBeamTex;
+        static Texture2D pitGlowTex;
+        Material pitRockMat;
+        static Dictionary<string, float> pitTune;
+        int steps;
+
         // On the road (map 70) a line of omen is spoken every few dozen steps,
         // from the shadow set once that beat has been seen, never the same twice running.
         void OmenTick()
@@ -327,7 +333,7 @@ namespace DragonWars
             return new Material(sh){ mainTexture = tex, color = tint, renderQueue = queue };
         }
         ParticleSystem PitEmitter(Transform parent, Vector3 pos, float radius, float rate, Vector2 size, Vector2 life,
-                                  float rise, Gradient fade, float gravity, bool smoke)
+                                  float rise, Gradient fade, float gravity, bool smoke = false)
         {
             var go = new GameObject(smoke ? "Smoke" : "Flames");
             go.transform.SetParent(parent,false); go.transform.localPosition=pos;

@@ -6,6 +6,11 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        int pitCleared;
+        Transform pitLavaA;
+        Transform pitLavaB;
+        Material pitLavaMat;
+
         private Material pitFloorMat;
 
         // The descent, built at start only: three tiers down to a rim of

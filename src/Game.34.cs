@@ -6,6 +6,28 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool pitAutoThrow;
+        float pitBlack;
+        GameObject pitBody;
+        bool pitBodyFree;
+        Light pitBodyLight;
+        AudioSource pitChant;
+        static Texture2D pitCloudTex;
+        bool pitCursorLocked;
+        bool pitInLedge;
+        PitPhase pitPhase;
+        float pitPitch;
+        Vector3 pitPos;
+        int pitRemoved;
+        float pitShake;
+        GameObject pitSkyRoot;
+        float pitStart;
+        float pitStorm01;
+        string pitTalkName;
+        float pitTalkUntil;
+        int pitUnstuck;
+        float pitYaw;
+
         // Pull every person tucked under a scenery prop in toward the centre, step by step, until
         // they are clear; those that can't be cleared are removed. Reports how many were moved
         // and how many removed.
@@ -372,6 +394,12 @@ namespace DragonWars
         // A jagged bolt, mostly in front of the player: usually a cloud-to-ground strike down to
         // the terrain, else a cloud-to-cloud arc high above. Pale blue-white in a light storm,
         // shifting toward pink as it builds; forked when heavy, with a brief flickering light.
+        /// A bolt from top to bot in the given colour and width, gone at t1 (from t0, unscaled time).
+        void PitBolt(Vector3 top, Vector3 bot, float t0, float t1, Color c, float width)
+        {
+            Destroy(PitBoltLine(BoltPath(top, bot, 8f), width, c, 3210).gameObject, t1 - t0);
+        }
+
         IEnumerator PitBolt(float lv)
         {
             float ya = pitYaw * Mathf.Deg2Rad;

@@ -6,6 +6,16 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const int FerryLandX = 22;
+        GameObject pitAudioHost;
+        float pitBars;
+        FoeModel pitBodyFm;
+        List<Material> pitBodyMats;
+        bool pitNearRim;
+        GameObject pitRoot;
+        string pitTalkText;
+        bool pitThrown;
+
         private void PitAnimate(float dt)
         {
             // Unscaled time keeps lava spin and flicker at full speed during slow motion.
@@ -74,7 +84,7 @@ namespace DragonWars
             // Hints and dialogue are hidden while a beat is open.
             if (!beatOpenFlag)
             {
-                if (pitPhase == PitPhase.Descent && !pitThrown && age < 40f)
+                if (pitPhase == PitPhase.Walk && !pitThrown && age < 40f)
                     GUI.Label(new Rect(140, 664, 1000, 28), "W / S  walk     A / D  turn     Q / E  sidestep     Shift  run        Climb the stair to the ledge above the Pit", pitc);
                 if (pitPhase == PitPhase.Ledge && !pitThrown)
                 {
@@ -134,7 +144,7 @@ namespace DragonWars
             pitAudioHost = null;
             pitChant = null;
         }
-        private AudioSource PitAudio(string clip, float vol, float pitch, bool loop, bool echo)
+        private AudioSource PitAudio(string clip, float vol, float pitch, bool loop, bool echo = false)
         {
             var ac = Resources.Load<AudioClip>("DragonWars/finale/" + clip);
             // Returns null when the clip is missing or no audio host exists (before PitAudioStart

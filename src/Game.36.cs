@@ -8,6 +8,11 @@ namespace DragonWars
 {
 public partial class Game : MonoBehaviour
 {
+    Dictionary<int, MapData> pristineMaps;
+    ProbeHost probe;
+    DragonWars.Vm.DwVm probeVm;
+    bool townMap;
+
     // The finale: the storm breaks, the fire dies down and the gathered crowd celebrates.
     IEnumerator PitBreak()
     {

@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace DragonWars {
     public partial class Game : MonoBehaviour {
+        Vector3 queenMouth;
+        bool queenRevisit;
+
         void QueenBuild() {
             // Everything the lair tracks is emptied first, so a rebuild carries no entries from an
             // earlier build.

@@ -8,6 +8,19 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        float fadeOut;
+        GameObject hallRoot;
+        GameObject queenBody;
+        float queenBreath;
+        bool queenFightAsked;
+        bool queenFightOn;
+        FoeModel queenFm;
+        bool queenOwnFight;
+        bool queenSawCombat;
+        ParticleSystem queenSmoke;
+        Speaker queenSpeaker;
+        bool queenWonHandled;
+
         // The Dragon Brood Queen's dialogue portrait, rendered from the scene itself when no
         // drawn one is found
         void QueenPortrait()

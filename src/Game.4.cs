@@ -6,6 +6,11 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        float arenaBars;
+        Transform cineBody;
+        static Texture2D cineVigTex;
+        int riseCount;
+
         // Restore the 3D scene — the party is returned to exactly where it stood.
         void LeaveArena()
         {

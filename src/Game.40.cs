@@ -6,6 +6,10 @@ namespace DragonWars
 {
     public partial class Game
     {
+        bool namtarSlain;
+        QuestDlg questDlg;
+        System.Action questFightNext;
+
         /// <summary>
         /// True when at least one living hero has LowMagic above 0.
         /// </summary>

@@ -8,6 +8,14 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const float LandingZ0 = 28.6f;
+        const float LandingZ1 = 40.6f;
+        const string RemainsName = "Remains";
+        bool creditsOpen;
+        int reelAskShot;
+        bool selfTestRun;
+        bool videoRun;
+
         // the ridge stair: one step every 1.2 units from z = 7, each 0.2 lower
         private static float RidgeStairTop(float z)
         {
@@ -206,13 +214,13 @@ namespace DragonWars
             StartCoroutine(FinaleRitual());
             float t0 = Time.unscaledTime;
             // wait until the Pit is open and no card is pending
-            while (Time.unscaledTime - t0 < 90f && (!pitOn || beatOpenFlag || cardQueue.Count > 0 || pitPhase != PitPhase.Walking)) yield return null;
+            while (Time.unscaledTime - t0 < 90f && (!pitOn || beatOpenFlag || cardQueue.Count > 0 || pitPhase != PitPhase.Walk)) yield return null;
             if (!pitOn) { Debug.Log("[Reel] the Pit did not open"); yield break; }
             yield return new WaitForSecondsRealtime(3f);
             // the walk to the brink
             Vector3 rp = new Vector3(0, 0, -72.2f); pitInLedge = false; pitYaw = 0f; pitPitch = 3f;
             float walked = 0f;
-            while (rp.z < -9.3f && walked < 60f && pitOn && pitPhase == PitPhase.Walking)
+            while (rp.z < -9.3f && walked < 60f && pitOn && pitPhase == PitPhase.Walk)
             { float s = 42f / 10f * Time.unscaledDeltaTime;
               walked += Time.unscaledDeltaTime;
               // the walk across the deck (clamped, as the game clamps)

@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace DragonWars {
 	public partial class Game : MonoBehaviour {
+		const int StairSteps = 18;
+		int ridgeBeat;
+
 		private void RidgeBuild() {
 			// Cleared first so a rebuild does not keep entries from an earlier one.
 			pitFlames.Clear(); pitFlameRate.Clear(); pitBraziers.Clear();

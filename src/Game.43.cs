@@ -9,6 +9,19 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const int NewPool = 50;
+        static string SaveDirOverride;
+        GUIStyle button;
+        bool createConfirm;
+        bool? hasSaves;
+        int newHealth;
+        Vector2 newScroll;
+        float ridgeDuelNext;
+        bool rosterHub;
+        RosterMode rosterMode;
+        Hero rosterPick;
+        bool tavernMenuSeen;
+
         IEnumerator RidgeArrival()
         {
             // Arrival order sets each walker's start depth and start delay through its index. Buck

@@ -6,6 +6,13 @@ using DragonWars.Vm;
 
 namespace DragonWars {
     public partial class Game : MonoBehaviour {
+        const int StatusOff = 76;
+        DragonWars.Vm.DwData dwData;
+        bool keepLocalFlags;
+        Dictionary<int, string> paragraphs;
+        bool reelNoSave;
+        bool slotsSave;
+
         // ===== save =========================================================
         private SaveData Capture() {
             var sd = new SaveData { version = 2, stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), build = Application.version, map = map.id, gx = gx, gy = gy, dir = dir, steps = steps, gold = gold };

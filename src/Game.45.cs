@@ -6,6 +6,26 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool arenaEntering;
+        bool arenaEntranceDone;
+        bool arenaRiseSkip;
+        bool chestToStore;
+        bool hallThreatDone;
+        float ksPendSince;
+        int paraOpen;
+        SpellDef pendingSpell;
+        int pendingSpellCost;
+        Hero pendingSpellHero;
+        int scriptArmedBefore;
+        internal int scriptFightGroup;
+        bool scriptFinishing;
+        Place scriptPlace;
+        int scriptStepDir;
+        System.Threading.Thread scriptThread;
+        ScriptHost sh;
+        bool shopSaid;
+        Dictionary<string, KeyValuePair<long, List<string>>> shopSnap;
+
         /// Starting spells for a new companion's magic skills.
         private static void GiveSkillSpells(Hero h)
         {
@@ -16,6 +36,9 @@ namespace DragonWars
         }
 
         // ---------------- the VM bridge ----------------
+        /// The party as it stands, where it stands; nothing to do without the scripts.
+        private void SyncToVm() { if (ScriptsOn) SyncToVm(gx, gy, dir); }
+
         private void SyncToVm(int x, int y, int facing)
         {
             // VM rows count from the bottom of the map. On a map 16 high, y = 3 is row 12.
@@ -591,7 +614,7 @@ namespace DragonWars
         private void ScriptKeys()
         {
             if (hallCine) return; // the ridge cinematic shows no window, so no keys in it
-            if (rosterMode != MenuMode.None) return; // a roster menu is up and reads the keys
+            if (rosterMode != RosterMode.None) return; // a roster menu is up and reads the keys
             if (sh.Pending != ksLastPend) { ksLastPend = sh.Pending; ksPendSince = Time.unscaledTime; }
             // A freshly shown box swallows presses for a moment so a held key doesn't answer it unread.
             if (sh.Pending == 1 || scriptFinishing)

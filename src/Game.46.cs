@@ -8,6 +8,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool cheerPending;
+        float scriptScroll;
+
         Speaker WhoIsSpeaking()
         {
             if (sh.Plain) return null;

@@ -9,6 +9,19 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        Beat beat;
+        bool beatOpenFlag;
+        bool beatReplay;
+        float beatStart;
+        GUIStyle beatText;
+        GUIStyle beatTitle;
+        string beatsTourWord;
+        bool clanBuiltAwake;
+        int cloakSteps;
+        float lightBonus;
+        int lightSteps;
+        bool ritualDone;
+
         private void SyncMapsFromVm()
         {
             // Without the emulator there is nothing to copy, and the fixes are not applied either.
@@ -538,7 +551,7 @@ namespace DragonWars
             }
             return points;
         }
-        private IEnumerator FlashBolt(Vector3 top, Vector3 bot, float width, float jag, float life, float peak, bool forks)
+        private IEnumerator FlashBolt(Vector3 top, Vector3 bot, float width, float jag, float life, float peak, bool big)
         {
             Color tint = new Color(0.82f, 0.9f, 1f, 1f);
             List<Vector3> path = BoltPath(top, bot, jag);
@@ -546,7 +559,7 @@ namespace DragonWars
             objs.Add(PitBoltLine(path, width, tint, 3210).gameObject);
             // A wider, faint copy of the same path gives the bolt its halo.
             objs.Add(PitBoltLine(path, width * 4.5f, new Color(tint.r, tint.g, tint.b, 0.22f), 3200).gameObject);
-            if (forks)
+            if (big)
             {
                 for (int k = 0; k < 4; k++)
                 {

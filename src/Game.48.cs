@@ -12,6 +12,12 @@ namespace DragonWars
     // ---- the whole game -----------------------------------------------
     public partial class Game : MonoBehaviour
     {
+        bool ritualBusy;
+        float ritualDim;
+        float ritualFlash;
+        float ritualShake;
+        Transform tavernDoor;
+
         // The ritual sequence: SwordRitual pulls the trigger, DrawRitual paints the fade/flash over all UI.
         IEnumerator SwordRitual(int heroIndex, int slot)
         {

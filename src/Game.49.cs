@@ -12,6 +12,12 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        MapFile file;
+        int flashCount;
+        string talkOutcome;
+        float tavernIdle;
+        bool tavernScriptAsked;
+
         private void Pose(int x, int y, int d)
         {
             // The camera and target are set together, so the pose is instant with no step or turn
@@ -434,6 +440,9 @@ namespace DragonWars
             tavernIdle += Time.unscaledDeltaTime;
             if (tavernIdle > (tavernScriptAsked ? 0.6f : 3f)) LeaveArena();
         }
+
+        /// AutoPlay's screenshot: AutoDir + name + ".png".
+        private IEnumerator Shot(string name) { return ShotTo(AutoDir + name + ".png"); }
 
         private IEnumerator ShotTo(string path)
         {

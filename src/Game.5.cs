@@ -8,6 +8,15 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool cellEscort;
+        bool cellSceneBusy;
+        float cineDark;
+        Vector3 cineLookAt;
+        float cineStrobe;
+        float cineVignette;
+        AudioSource pitFurnace;
+        bool prisonSceneDone;
+
         // the dungeon's opening: the rise in the dark, then the boss is on you
         System.Collections.IEnumerator NamtarRise()
         {

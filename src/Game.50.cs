@@ -13,6 +13,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        static bool CouncilDoorForceShut;
+        int assetShot;
+
         // one photograph per thing the game knows how to draw as furniture
         IEnumerator AssetStop(string label, int mapId, int x, int y, string[] names,
                               float dist, float height, string logPath)

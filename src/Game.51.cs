@@ -11,6 +11,8 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+    bool hallCine;
+
     IEnumerator ByzTunnel(string logPath, bool surrender)
         {
             state = State.Explore;

@@ -11,6 +11,10 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool chartOpen;
+        int gx;
+        int gy;
+
         // ----------------------------------------------------------------
         // The bridge route from a tour save, answering every question yes or every one no.
 
@@ -493,8 +497,8 @@ namespace DragonWars
             }
             // The sheet with an item being handed over.
             party[0].items.Clear();
-            party[0].items.Add(Items.Random_(0f));
-            party[0].items.Add(Items.Random_(0f));
+            party[0].items.Add(Items.Random(0f));
+            party[0].items.Add(Items.Random(0f));
             // The same item is the weapon and the one being handed over, so the give shot shows an
             // equipped item.
             party[0].weapon = party[0].items[0];

@@ -8,6 +8,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool hallOn;
+        State state;
+
         System.Collections.IEnumerator NergalCourtTour(string logPath)
         {
             state = State.Explore;

@@ -7,6 +7,9 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        static string TourDir { get { return System.IO.Path.Combine(Application.persistentDataPath, "tour") + "/"; } }
+        bool tourHideHud;
+
         IEnumerator ApproachView(string logPath)
         {
             state = State.Explore;

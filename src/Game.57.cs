@@ -7,6 +7,16 @@ using DragonWars.Vm;
 
 namespace DragonWars {
     public partial class Game : MonoBehaviour {
+        static string WarpFile { get { return Path.Combine(Application.persistentDataPath, "warp.txt"); } }
+        string pacedLog;
+        float pacedT0;
+        int pendingFacing;
+        TransferFile travel;
+        DragonWars.Vm.DwVm vm;
+        bool warpClearNergal;
+        bool warpClearQueen;
+        bool warpGem;
+
         // disarms a known trap on this cell, or on the open cell ahead, in the map and in the vm's copy
         bool DisarmTrapHere() {
             int here = gy * map.width + gx;

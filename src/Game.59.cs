@@ -7,6 +7,13 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const int DragonWarriorHealth = 90;
+        const int DragonWarriorLife = 99;
+        const int FinalBattleMapId = 97;
+        const int FinalMapId = 88;
+        const int GoldOff = 85;
+        const int NewMin = 10;
+
         // facing: 0 N, 1 E, 2 S, 3 W
         static readonly int[] Dx = { 0, 1, 0, -1 };
         /// <summary>
@@ -207,13 +214,6 @@ namespace DragonWars
             "Dilmun's dust will drink your names. RISE, MY CHILDREN!"
         };
 
-        /// <summary>
-        /// Static, so it is shared by every Game and lasts for the whole session; nothing in this
-        /// file removes entries. Dictionary is not synchronized, so it is read and written from one
-        /// thread only.
-        /// </summary>
-        static readonly Dictionary<string, float[]> stampCache = new Dictionary<string, float[]>();
-
         static readonly Color ChartInk = new Color(0.2f, 0.11f, 0.05f);
 
         // The story in order, for the chronicle.
@@ -413,7 +413,7 @@ namespace DragonWars
         /// and every other static field above this line, but any static field declared below it is
         /// still null or zero when this runs.
         /// </summary>
-        static readonly List<Vector2Int> FinalRoute = BuildFinalRoute();
+        static readonly Vector2Int[] FinalRoute = BuildFinalRoute();
 
         /// <summary>
         /// A line may start with a marker character ('#', '~' or '^'); other lines are plain. Empty

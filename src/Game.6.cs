@@ -9,6 +9,17 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const int ItemOff = 92;
+        const int ItemSize = 23;
+        const int MemberSize = 368;
+        int[] chartDist;
+        Vector2Int chartFrom;
+        float chartNoteUntil;
+        float chronNext;
+        Vector2 chronScroll;
+        GUIStyle inkStyle;
+        Texture2D white;
+
         // --- the chart ---------------------------------------------------
 
         void ChartMark(Vector2 c, int kind, bool reach)

@@ -21,21 +21,24 @@ namespace DragonWars
             if (!it.isWeapon) if (!it.isArmor) if (!it.IsScroll) return it.IsDragonstone ? 3 : 4; else return 2; else return 1; else return 0;
         }
 
-        private static void rp(Vector3 at, float w, Color col, Texture2D tex, int q, ref fn a, ref fo b)
+        private static void PitGlowQuad(Vector3 at, float w, Color col, Texture2D tex, int q, List<GameObject> bridges, List<Material> bridgeMats, List<float> bridgeA, float yawB, float len)
         {
             GameObject s = GameObject.CreatePrimitive(PrimitiveType.Quad);
             // The collider is removed so the quad cannot block physics or raycasts.
             Object.Destroy(s.GetComponent<Collider>());
             s.transform.position = at;
             // The 90 degree pitch lays the quad flat, and its length runs along the quad's local
-            // Y, which is set from b.len.
-            s.transform.rotation = Quaternion.Euler(90f, b.yawB, 0f);
-            s.transform.localScale = new Vector3(w, b.len, 1f);
+            // Y, which is set from len.
+            s.transform.rotation = Quaternion.Euler(90f, yawB, 0f);
+            s.transform.localScale = new Vector3(w, len, 1f);
             Material m = PitSprite(tex, col, q);
             // The object, its material and its starting alpha are appended together so that all
             // three lists stay index-aligned.
-            s.GetComponent<Renderer>().sharedMaterial = m; a.bridges.Add(s); a.bridgeMats.Add(m); a.bridgeA.Add(col.a);
+            s.GetComponent<Renderer>().sharedMaterial = m; bridges.Add(s); bridgeMats.Add(m); bridgeA.Add(col.a);
         }
+
+        struct hc { public int W, H, g; public bool same, flip; }
+        struct dk { public string logPath; } struct dl { public string logPath; } struct dm { public string logPath; } struct dn { public string logPath; }
 
         private static int sn(int x, int y, ref hc a)
         {
@@ -54,7 +57,7 @@ namespace DragonWars
         private static void uj(string s, ref dl a) { File.AppendAllText(a.logPath, s + System.Environment.NewLine); }
         private static void uk(string s, ref dm a) { File.AppendAllText(a.logPath, s + System.Environment.NewLine); }
         private static void ul(string s, ref dn a) { File.AppendAllText(a.logPath, s + System.Environment.NewLine); }
-        internal static Item um(string n, bool armor, int ac, bool scroll)
+        internal static Item Face(string n, bool armor, int ac, bool scroll)
         {
             // The scroll field holds the item's own name for scrolls and an empty string
             // otherwise.
@@ -460,8 +463,6 @@ namespace DragonWars
             public Action[] acts;
         }
 
-        [Serializable] private class ParaRow { public int n; public string text; }
-        [Serializable] private class ParaFile { public ParaRow[] paragraphs; }
 
         /// <summary>
         /// Shake below 0.0005 is ignored. The jitter is added to the current pose each frame, with

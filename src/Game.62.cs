@@ -9,12 +9,19 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        bool arenaSkip;
+        Vector3 cineHoverBase;
+        bool cineHovering;
+        bool cineHush;
+        bool cineLookOverride;
+        float cineRoll;
+
         /// <summary>
         /// Runs the whole arena intro as a coroutine. Every act after the first is guarded by
         /// arenaSkip, so a skip drops straight to the closing block. That block always restores the
         /// scene and starts the fight.
         /// </summary>
-        IEnumerator NamtarArena()
+        IEnumerator NamtarEntrance()
         {
             // Resets every cinematic field up front so values left by an earlier run cannot leak
             // into this one.

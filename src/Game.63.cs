@@ -32,10 +32,8 @@ namespace DragonWars
         enum Pending { None, Attack, Mighty, SpellFoe, SpellAlly, ItemAlly }
         enum PitPhase { Walk, Ledge, Cinematic, After }
         enum RosterMode { None, Dismiss, Create }
-        enum Voice { Man, Dragon, Beast, Serpent, Swarm, Undead, Brute, Tree }
 
         struct CellChange { public int map, x, y; public byte b0, b1, b2; }
-        struct Floater { public string text; public Vector2 pos; public float age; public Color color; public bool still; public float life; }
         struct ParaLink { public Rect rect; public int n; }
         struct PitNpc { public string name; public Scenery.Role role; }
 

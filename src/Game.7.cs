@@ -7,6 +7,23 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        const float FoeDepth = 2.9f;
+        System.Action afterVictory;
+        bool armyFirstWalked;
+        bool autoFight;
+        Camera cam;
+        float combatBack;
+        Item combatItem;
+        float combatPitch;
+        SpellDef[] foeSpellbook;
+        List<MonsterType> forcedFoes;
+        bool hallRushPending;
+        Pending pending;
+        int queenTurnsSinceDouble;
+        float shakeT;
+        bool stageLeft;
+        bool stageRight;
+
         // ----- stage geometry -----
 
         private struct Floater { public string text; public Vector2 pos; public Color color; public float age; public bool still; public float life; }
@@ -305,7 +322,7 @@ namespace DragonWars
 
         private void Scavenge()
         {
-            GiveItem(Items.Random_(0.12f));
+            GiveItem(Items.Random(0.12f));
         }
 
         private static float WeaponScore(Item w, Hero h)
@@ -597,7 +614,7 @@ namespace DragonWars
         {
             // The spellbook is built on first use and cached for every later cast.
             if (foeSpellbook == null)
-                foeSpellbook = Array.FindAll(Spells.All, n => n.kind == SpellKind.Attack
+                foeSpellbook = Array.FindAll(Spells.All, n => n.kind == SpellKind.FoeOne
                     || n.kind == SpellKind.FoeAll);
             SpellDef sp = foeSpellbook[UnityEngine.Random.Range(0, foeSpellbook.Length)];
             int lvl = f.type.casterLevel;
@@ -611,7 +628,7 @@ namespace DragonWars
             // spell strikes one of them
             List<Hero> hit = new List<Hero>();
             foreach (Hero h in party) if (h.Conscious) hit.Add(h);
-            if (sp.kind == SpellKind.Attack)
+            if (sp.kind == SpellKind.FoeOne)
             {
                 // This is never empty, because a foe only casts after finding a conscious hero.
                 Hero bolt = hit[UnityEngine.Random.Range(0, hit.Count)];
@@ -655,6 +672,22 @@ namespace DragonWars
             Float(bk > 0 ? bk + " more from the back!" : "They press the charge!",
                 new Vector2(640, 215), new Color(1f, 0.5f, 0.35f), true, 2.4f);
             Sfx.Play("mroar", 0.9f, 0.6f);
+        }
+
+        /// Lines the wave up: the first front foes abreast, the rest a rank behind them.
+        private void BuildRanks(int front)
+        {
+            Transform t = cam.transform;
+            Vector3 ahead = new Vector3(t.forward.x, 0f, t.forward.z).normalized;
+            for (int i = 0; i < actors.Count; i++)
+            {
+                if (actors[i] == null) continue;
+                bool lead = i < front;
+                int n = lead ? front : actors.Count - front, k = lead ? i : i - front;
+                float across = (k - (n - 1) * 0.5f) * 2.2f;
+                Vector3 spot = new Vector3(targetPos.x, 0f, targetPos.z) + ahead * (stageDepth + (lead ? 0f : 2.2f)) + t.right * across;
+                actors[i].Home = new Vector3(spot.x, actors[i].Home.y, spot.z);
+            }
         }
 
         private void HeroHurt(Hero t, int index, int net)

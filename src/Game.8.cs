@@ -6,6 +6,18 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        int allyMax;
+        int allyTurns;
+        List<List<MonsterType>> armyWaves;
+        bool busy;
+        Item castingItem;
+        Texture2D hpFill;
+        Texture2D mpFill;
+        SpellDef spell;
+        bool spellItemCharged;
+        Texture2D stunFill;
+        GUIStyle tiny;
+
         private void SpellHit(Hero h, SpellDef sp, int p, Monster f)
         {
             // Random.value lies in 0..1, so the spell misses whenever the roll exceeds the hit

@@ -7,6 +7,12 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        GUIStyle floatStyle;
+        bool itemMenu;
+        Texture2D redTex;
+        bool spellMenu;
+        int spellPage;
+
         private void DrawCombat()
         {
             int living = 0;

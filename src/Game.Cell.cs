@@ -4,6 +4,12 @@ using UnityEngine;
 
 namespace DragonWars {
 	public partial class Game : MonoBehaviour {
+		Light[] cellCorridorLights;
+		Transform cellDoor;
+		int cellMode;
+		Vector3 cineCamLook;
+		Vector3 cineCamPos;
+
 		// Myrilla's cell under Byzanople: barred door, guards with torches in
 		// the corridor, a barred window of moonlight.
 

@@ -6,6 +6,17 @@ using Random = UnityEngine.Random;
 
 namespace DragonWars {
   public partial class Game : MonoBehaviour {
+    bool confirmQuit;
+    int journalPage;
+    float manualNoteUntil;
+    bool optionsOpen;
+    int optionsTab;
+    int paraPicked;
+    bool paused;
+    GUIStyle small;
+    Vector2 storyScroll;
+    GUIStyle togStyle;
+
 
     void DrawJournal() {
       if (!journalOpen || state != State.Explore) return;

@@ -11,6 +11,21 @@ namespace DragonWars
 
 public partial class Game
 {
+    const int FerryX = 21;
+    const string GemEpilogueText = "Namtar's husk rises after her, drawn up into the portal, and is gone. The mountain is quiet at last.";
+    GameObject carriedBody;
+    float creditsStart;
+    bool finaleAuto;
+    bool finaleBusy;
+    GameObject finalePortal;
+    Light finalePortalLight;
+    GameObject finaleTrail;
+    int gemBeat;
+    bool gemCapClosable;
+    float gemCapT0;
+    bool gemStarted;
+    static MapData mapForFix;
+
     // ----- The Final Journey ----------------------------------------------
 
     bool HasRemains()

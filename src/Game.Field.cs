@@ -5,6 +5,11 @@ namespace DragonWars
 {
     public partial class Game
     {
+        bool[,] explored;
+        MapData map;
+        Texture2D miniTex;
+        bool secretDoors;
+
         /// <summary>
         /// Index wraps modulo the map count, so -1 loads the last map and maps.Length loads the
         /// first. A negative startX lets FindStart pick the cell and facing.

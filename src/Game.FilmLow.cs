@@ -12,7 +12,7 @@ namespace DragonWars
         {
             // kind picks the school: 0 Low Magic, 1 Sun, 2 High Magic, 3 Druid. Any other value
             // throws when it indexes this four-entry array.
-            FilmBegin(new[] { "lowroad", "sunroad", "highroad", "druidroad" }[kind], true, kind == 1 || kind == 3, false);
+            FilmBegin(new[] { "lowroad", "sunroad", "highroad", "druidroad" }[kind], true, kind == 1 || kind == 3 ? 1 : 0, false);
             var glow = kind == 0 ? new Color(1f, 0.78f, 0.4f)
                      : kind == 1 ? new Color(1f, 0.9f, 0.5f)
                      : kind == 3 ? new Color(0.5f, 1f, 0.45f)

@@ -6,6 +6,10 @@ namespace DragonWars
 {
     public partial class Game
     {
+        static string TourFlag { get { return TourDir + "tour.txt"; } }
+        bool placesOpen;
+        bool sheetOpen;
+
         IEnumerator ShipAllTour(string logPath)
         {
             // Each dock is packed as (map id, x, y). Only maps with id 70 and up are scanned.

@@ -5,6 +5,15 @@ namespace DragonWars
 {
     public partial class Game
     {
+        GUIStyle bar;
+        GUIStyle body;
+        State lastFolkState;
+        int lastStepDir;
+        bool moveKeyGuard;
+        bool queenPulling;
+        int stepsSinceFight;
+        float yaw;
+
         void Update()
         {
             if (cam != null) Scenery.PartyPos = cam.transform.position;
@@ -91,7 +100,7 @@ namespace DragonWars
                     if (filmOn) break;                     // no dungeon controls during a film reel
                     if (pitOn)  { PitTick(); break; }      // the Pit's own controls
                     if (creditsOpen) { CreditsInput(); break; } // the roll eats every key but its own
-                    if (rosterHub || rosterMode != RosterMode.Normal) break;   // roster + tactics take the screen
+                    if (rosterHub || rosterMode != RosterMode.None) break;   // roster + tactics take the screen
                     FinalTick();
                     FirstRunTick();
                     if (FirstRunInput()) break;

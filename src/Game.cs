@@ -8,6 +8,12 @@ namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
+        static string AutoDir { get { return Path.Combine(Application.persistentDataPath, "auto") + "/"; } }
+        int dir;
+        int gold;
+        Vector3 targetPos;
+        float targetYaw;
+
         IEnumerator AutoPlay()
         {
             Directory.CreateDirectory(AutoDir);
@@ -113,7 +119,7 @@ namespace DragonWars
             // The weapon is the first item in the list, which is the one just added only when the
             // list was empty.
             gold = 123; party[0].xp = 7; party[1].name = "Renamed";
-            party[2].items.Add(Items.Random_(0f)); party[2].weapon = party[2].items[0];
+            party[2].items.Add(Items.Random(0f)); party[2].weapon = party[2].items[0];
             // The before and after strings share one format so the log lines can be compared field
             // by field.
             string before = map.id + "," + gx + "," + gy + "," + dir + ",gold" + gold + ",xp" + party[0].xp + "," + party[1].name + "," +

@@ -5,6 +5,15 @@ namespace DragonWars
 {
     public partial class Game
     {
+        const string DruidBye = "druidbye";
+        static string FastTestFlag { get { return System.IO.Path.Combine(Application.persistentDataPath, "fasttest.txt"); } }
+        int[,] crackDist;
+        Light crackLight;
+        float crackStep;
+        bool crackWarned;
+        GameObject dungeon;
+        static Transfer ferryTransfer;
+
         // ---- crack in the cavern wall ---------------------------------------
         // On the cavern map a crack in the rock looks out on a burning plain and
         // an army's camp. While the quest flag is set, the firelight brightens,

@@ -29,7 +29,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.4f);
             party[0].items.Clear();
             // Hero 0 is left with exactly one item for the use below.
-            party[0].items.Add(Items.Random_(0f));
+            party[0].items.Add(Items.Random(0f));
             File.AppendAllText(logPath, "use-here: can " + CanUseHere + " at " + gx + "," + gy + " ev " + map.Byte2(gx, gy) + Environment.NewLine);
             UseItemHere(0, 0);
             yield return new WaitForSecondsRealtime(1f);

@@ -7,6 +7,8 @@ namespace DragonWars {
     /// north wall type in bits 4-5 and the west wall type in bits 0-1.
     /// </summary>
     [Serializable] public class MapData {
+        /// Edge types as the builders read them: 0 open, 1 wall, 2 door.
+        public const int Wall = 1, Door = 2;
         public int id, width, height, flags;
         /// <summary>
         /// Three entries per unit in row order. Unit (x, y) starts at (y * width + x) * 3, e.g.

@@ -159,7 +159,7 @@ namespace DragonWars
 
         static void Rodent(Transform parent, Vector3 p, int hs)
         {
-            var fur = Lit(new Color(0.20f, 0.17f, 0.14f)), ch = Lit(new Color(0.42f, 0.30f, 0.28f));
+            var fur = Lit(new Color(0.20f, 0.17f, 0.14f)); var ch = Lit(new Color(0.42f, 0.30f, 0.28f));
             var r = new GameObject("Rat").transform; r.SetParent(parent, false); r.position = p;
             Prim(PrimitiveType.Sphere, r, new Vector3(0, 0.05f, 0), new Vector3(0.10f, 0.08f, 0.22f), fur, "Body");
             Prim(PrimitiveType.Sphere, r, new Vector3(0, 0.055f, 0.13f), new Vector3(0.065f, 0.055f, 0.09f), fur, "Head");

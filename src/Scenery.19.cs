@@ -9,7 +9,7 @@ namespace DragonWars
     public static partial class Scenery
     {
         // ---- Folk: stock figures that behave -------------------------------------------
-        public enum Role { Peasant, Merchant, Guard, Priest, Thief, Spirit }
+        public enum Role { Peasant, Merchant, Guard, Priest, Thief, Spirit, Wander, Chat, Greet, Musician, Sit, Villager, Noble, Commoner }
 
         /// <summary>A stock figure that lives in the scenery. It idles or walks, flees, ducks and cheers,
         /// and when the player is near it turns to look at them.</summary>

@@ -16,6 +16,8 @@ namespace DragonWars
         /// waits.
         /// </summary>
         public const int None = 0, Key = 1, YesNoReq = 2, MenuReq = 3, Line = 4, Fight = 5;
+        /// The requests by name; a reel's fight request is skipped like a fight.
+        public enum P { None = 0, YesNo = YesNoReq, KeyMenu = MenuReq, Reel = Fight }
         public volatile int Pending;
         bool paraPrefix;
         public DwMenuSpec MenuSpec;

@@ -30,6 +30,12 @@ namespace DragonWars
         /// cost varies show the note alone.
         /// </summary>
         public string CostText { get { return VaryCost ? note : note + " (" + power + ")"; } }
+        /// <summary>The price as the book shows it: the fixed cost, or 1+ for a spell whose cost varies.</summary>
+        public string Cost { get { return VaryCost ? "1+" : power.ToString(); } }
+        /// <summary>Cast at one chosen foe.</summary>
+        public bool NeedsFoe { get { return kind == SpellKind.FoeOne || kind == SpellKind.WeakenOne || kind == SpellKind.StunOne || kind == SpellKind.DisarmOne; } }
+        /// <summary>Cast on one chosen member of the party.</summary>
+        public bool NeedsAlly { get { return kind == SpellKind.HealOne || kind == SpellKind.AvOne || kind == SpellKind.DvOne || kind == SpellKind.AcOne || kind == SpellKind.StatOne; } }
     }
 
     /// <summary>What casting a spell does.</summary>

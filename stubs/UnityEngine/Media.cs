@@ -35,7 +35,7 @@ namespace UnityEngine
     /// Holds its clip and settings; "playing" lasts as long as the clip would, on the game's clock.
     public class AudioSource : Behaviour
     {
-        float started = -1f;
+        float startedAt = -1f;
         bool paused;
         float pausedAt;
         public AudioClip clip { get; set; }
@@ -54,24 +54,24 @@ namespace UnityEngine
         {
             get
             {
-                if (started < 0f || clip == null || clip.length <= 0f) return 0f;
-                float t = ((paused ? pausedAt : Time.unscaledTime) - started) * Math.Abs(pitch);
+                if (startedAt < 0f || clip == null || clip.length <= 0f) return 0f;
+                float t = ((paused ? pausedAt : Time.unscaledTime) - startedAt) * Math.Abs(pitch);
                 return loop ? t % clip.length : Math.Min(t, clip.length);
             }
-            set { started = Time.unscaledTime - value / Math.Max(0.01f, Math.Abs(pitch)); }
+            set { startedAt = Time.unscaledTime - value / Math.Max(0.01f, Math.Abs(pitch)); }
         }
         public bool isPlaying
         {
             get
             {
-                if (started < 0f || paused || clip == null) return false;
-                return loop || (Time.unscaledTime - started) * Math.Abs(pitch) < clip.length;
+                if (startedAt < 0f || paused || clip == null) return false;
+                return loop || (Time.unscaledTime - startedAt) * Math.Abs(pitch) < clip.length;
             }
         }
-        public void Play() { started = Time.unscaledTime; paused = false; }
-        public void Stop() { started = -1f; paused = false; }
+        public void Play() { startedAt = Time.unscaledTime; paused = false; }
+        public void Stop() { startedAt = -1f; paused = false; }
         public void Pause() { if (!paused) { paused = true; pausedAt = Time.unscaledTime; } }
-        public void UnPause() { if (paused) { started += Time.unscaledTime - pausedAt; paused = false; } }
+        public void UnPause() { if (paused) { startedAt += Time.unscaledTime - pausedAt; paused = false; } }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }

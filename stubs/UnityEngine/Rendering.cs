@@ -260,6 +260,7 @@ namespace UnityEngine
     public static class StaticBatchingUtility
     {
         public static void Combine(GameObject[] gos, GameObject staticBatchRoot) { }
+        public static void Combine(GameObject staticBatchRoot) { }
     }
 
     public struct CombineInstance
