@@ -385,6 +385,56 @@ namespace DragonWars {
     /// </summary>
     void OnDestroy() { Time.timeScale = 1; }                             // quitting mid-pause must not leave time stopped
 
+    // The start: the eye and the torch it carries, the GUI's plain textures, the data, the first
+    // map behind the title, then whichever run the command line asks for.
+    void Start() {
+      var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+      cam = eye.AddComponent<Camera>();
+      cam.nearClipPlane = 0.05f; cam.farClipPlane = 80f;
+      eye.AddComponent<AudioListener>();
+      torch = eye.AddComponent<Light>();
+      torch.type = LightType.Point; torch.color = new Color(1f, 0.8f, 0.55f);
+      white = ProceduralArt.Solid(Color.white);
+      panel = ProceduralArt.Solid(new Color(0.06f, 0.05f, 0.08f, 0.92f));
+      shadeTex = ProceduralArt.Solid(new Color(0f, 0f, 0f, 0.6f));
+      hpBack = ProceduralArt.Solid(new Color(0.1f, 0.08f, 0.08f, 0.85f));
+      hpFill = ProceduralArt.Solid(new Color(0.75f, 0.15f, 0.12f));
+      mpFill = ProceduralArt.Solid(new Color(0.25f, 0.4f, 0.9f));
+      redTex = ProceduralArt.Solid(new Color(0.5f, 0f, 0f, 0.45f));
+      string[] args = Environment.GetCommandLineArgs();
+      selfTestRun = Array.IndexOf(args, "-selftest") >= 0;
+      file = MapFile.Load();
+      MapFixes.Apply(file);
+      LoadTravel();
+      InitScripts();
+      LoadNames();
+      if (file == null || file.maps == null || file.maps.Length == 0) { Debug.LogError("No maps: Resources/DragonWars/maps is missing."); return; }
+      LoadMap(mapIndex, -1, -1);
+      VideoStart();
+      if (Array.IndexOf(args, "-autoplay") >= 0) StartCoroutine(AutoPlay());
+      else if (selfTestRun) StartTour();
+    }
+
+    // The self-test tour the first word of the TourFlag file names: the tour whose name, less a
+    // trailing "Tour", is that word ("shipback" runs ShipBackTour), logging to TourDir + word + ".log".
+    void StartTour() {
+      string word = File.Exists(TourFlag) ? File.ReadAllText(TourFlag).Trim().Split(' ', '\n', '\r', '\t')[0].ToLowerInvariant() : "";
+      foreach (var m in typeof(Game).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)) {
+        var ps = m.GetParameters();
+        string name = m.Name.ToLowerInvariant();
+        if (name.EndsWith("tour")) name = name.Substring(0, name.Length - 4);
+        if (word.Length == 0 || name != word || m.ReturnType != typeof(System.Collections.IEnumerator) || ps.Length == 0 || ps[0].ParameterType != typeof(string)) continue;
+        Directory.CreateDirectory(TourDir);
+        var argv = new object[ps.Length];
+        argv[0] = TourDir + word + ".log";
+        for (int i = 1; i < ps.Length; i++) argv[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
+        Debug.Log("[Tour] " + m.Name + " -> " + argv[0]);
+        StartCoroutine((System.Collections.IEnumerator)m.Invoke(this, argv));
+        return;
+      }
+      Debug.LogWarning("[Tour] no tour named \"" + word + "\" (" + TourFlag + ")");
+    }
+
     void DrawPause() {
       GUI.DrawTexture(new Rect(-2000, -10, 5300, 740), shadeTex);
       if (confirmQuit) { DrawQuitConfirm(); return; }
