@@ -197,7 +197,8 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(s)) return;
             labels.Add(new KeyValuePair<Rect, string>(r, s));
-            if (drawing != null) drawing.Add(s);
+            // A text drawn again at once (a shadow or an outline under it) reads once.
+            if (drawing != null && (drawing.Count == 0 || drawing[drawing.Count - 1] != s)) drawing.Add(s);
         }
 
         static bool Clicked(Rect r, string text)

@@ -132,6 +132,7 @@ namespace UnityEngine
             components.Add(c);
             // The engine adds what a renderer needs beside it.
             if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
+            if (c is TextMesh && GetComponent<MeshRenderer>() == null) AddComponent<MeshRenderer>();
             Headless.Added(c);
             return c;
         }
