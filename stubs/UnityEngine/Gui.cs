@@ -204,7 +204,8 @@ namespace UnityEngine
         static bool Clicked(Rect r, string text)
         {
             if (click == null || !enabled) return false;
-            bool hit = text == click;
+            // A button's text, or its first line where it has several, is what the click names.
+            bool hit = text == click || (text != null && text.Split('\n')[0] == click);
             // A button with no text of its own is hit by clicking a text drawn inside it.
             if (!hit && string.IsNullOrEmpty(text)) hit = labels.Any(l => l.Value == click && r.Contains(l.Key.center));
             if (hit) click = null;
