@@ -44,7 +44,7 @@ static class Program
         string verb = sp < 0 ? line : line.Substring(0, sp), rest = sp < 0 ? "" : line.Substring(sp + 1);
         switch (verb)
         {
-            case "click": GUI.click = rest; Headless.Frame(); break;
+            case "click": GUI.Click(rest); Headless.Frame(); break;
             case "type": GUI.typed = rest; Headless.Frame(); break;
             case "wait":
                 if (float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) Run(s);

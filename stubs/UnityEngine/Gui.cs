@@ -169,6 +169,15 @@ namespace UnityEngine
         static List<string> drawing;
         static readonly List<KeyValuePair<Rect, string>> labels = new List<KeyValuePair<Rect, string>>();
         internal static string click, typed;
+        static int clickNth, clickSkip;
+
+        /// The next frame's click: "TEXT", or "TEXT #N" for the N-th control showing TEXT.
+        internal static void Click(string text)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(text, @"^(.*) #(\d+)$");
+            click = m.Success ? m.Groups[1].Value : text;
+            clickNth = m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0;
+        }
         static string nextName, focusName;
         static int controlId;
 
@@ -180,6 +189,7 @@ namespace UnityEngine
                 Event.current = new Event { type = pass, keyCode = pass == EventType.KeyDown ? Input.frameKey : KeyCode.None };
                 drawing = pass == EventType.Repaint ? new List<string>() : null;
                 labels.Clear();
+                clickSkip = clickNth;
                 controlId = 0;
                 color = Color.white; enabled = true; matrix = Matrix4x4.identity;
                 foreach (var b in guis)
@@ -208,6 +218,7 @@ namespace UnityEngine
             bool hit = text == click || (text != null && text.Split('\n')[0] == click);
             // A button with no text of its own is hit by clicking a text drawn inside it.
             if (!hit && string.IsNullOrEmpty(text)) hit = labels.Any(l => l.Value == click && r.Contains(l.Key.center));
+            if (hit && clickSkip > 0) { clickSkip--; return false; }
             if (hit) click = null;
             return hit;
         }
