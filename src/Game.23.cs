@@ -140,7 +140,7 @@ namespace DragonWars
                 {
                     Sfx.Play("chop", 0.6f, 0.45f);
                     filmShake = 0.03f;
-                    leaves.transform.localPosition = trees[0].transform.localPosition + Vector3.up * 4.5f;
+                    if (trees.Count > 0) leaves.transform.localPosition = trees[0].transform.localPosition + Vector3.up * 4.5f;
                     leaves.Emit(14);
                 }
                 filmPos = Vector3.Lerp(new Vector3(0.6f, 1.5f, -3.6f), new Vector3(0.9f, 1.4f, -5.2f), k);

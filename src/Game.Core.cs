@@ -339,7 +339,7 @@ namespace DragonWars {
       if (!Input.GetKeyDown(KeyCode.Escape)) return;
       // A film is playing: Esc skips the rest of its frames.
       if (filmOn && !paused) { filmSkipAll = true; return; }
-      if (pitOn) return;
+      if (pitOn || creditsOpen) return;   // the roll takes its own Esc
       if (!paused && autoFight) { autoFight = false; Say("Quick fight stopped."); return; }   // first press: stop the quick fight
       if (slotsOpen) { slotsOpen = false; return; }
       if (!paused && state == State.Script) return;   // a story scene: leave it to its dialog
@@ -415,19 +415,21 @@ namespace DragonWars {
       else if (selfTestRun) StartTour();
     }
 
-    // The self-test tour the first word of the TourFlag file names: the tour whose name, less a
-    // trailing "Tour", is that word ("shipback" runs ShipBackTour), logging to TourDir + word + ".log".
+    // The self-test tour the first word of the TourFlag file names: the tour (a coroutine taking
+    // its logPath first) whose name, less a trailing "Tour", is that word ("shipback" runs
+    // ShipBackTour), logging to TourDir + word + ".log".
     void StartTour() {
       string word = File.Exists(TourFlag) ? File.ReadAllText(TourFlag).Trim().Split(' ', '\n', '\r', '\t')[0].ToLowerInvariant() : "";
       foreach (var m in typeof(Game).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)) {
         var ps = m.GetParameters();
         string name = m.Name.ToLowerInvariant();
         if (name.EndsWith("tour")) name = name.Substring(0, name.Length - 4);
-        if (word.Length == 0 || name != word || m.ReturnType != typeof(System.Collections.IEnumerator) || ps.Length == 0 || ps[0].ParameterType != typeof(string)) continue;
+        if (word.Length == 0 || name != word || m.ReturnType != typeof(System.Collections.IEnumerator) || ps.Length == 0 || ps[0].Name != "logPath") continue;
         Directory.CreateDirectory(TourDir);
         var argv = new object[ps.Length];
         argv[0] = TourDir + word + ".log";
-        for (int i = 1; i < ps.Length; i++) argv[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
+        // A string after the log path gets the flag file's text, where tours read their options.
+        for (int i = 1; i < ps.Length; i++) argv[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType == typeof(string) ? File.ReadAllText(TourFlag) : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
         Debug.Log("[Tour] " + m.Name + " -> " + argv[0]);
         StartCoroutine((System.Collections.IEnumerator)m.Invoke(this, argv));
         return;

@@ -391,9 +391,15 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
+        static Camera mainCache;
+        /// The first enabled camera tagged MainCamera, kept until it stops being one.
         public static Camera main
         {
-            get { return FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.CompareTag("MainCamera")); }
+            get
+            {
+                if (mainCache != null && mainCache.isActiveAndEnabled && mainCache.gameObject.CompareTag("MainCamera")) return mainCache;
+                return mainCache = FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.CompareTag("MainCamera"));
+            }
         }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;

@@ -18,7 +18,10 @@ static class Play
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.Environment["PLAYER_DATA"] = data ?? NewData();
+        data = data ?? NewData();
+        psi.Environment["PLAYER_DATA"] = data;
+        // The tours' fixed "E:/..." paths are relative here: they land in the data folder.
+        psi.WorkingDirectory = data;
         using var p = Process.Start(psi);
         var err = p.StandardError.ReadToEndAsync();
         var output = p.StandardOutput.ReadToEndAsync();
