@@ -402,7 +402,8 @@ namespace DragonWars {
       mpFill = ProceduralArt.Solid(new Color(0.25f, 0.4f, 0.9f));
       redTex = ProceduralArt.Solid(new Color(0.5f, 0f, 0f, 0.45f));
       string[] args = Environment.GetCommandLineArgs();
-      selfTestRun = Array.IndexOf(args, "-selftest") >= 0;
+      // A self-driving run: a tour, or AutoPlay.
+      selfTestRun = Array.IndexOf(args, "-selftest") >= 0 || Array.IndexOf(args, "-autoplay") >= 0;
       file = MapFile.Load();
       MapFixes.Apply(file);
       LoadTravel();

@@ -230,11 +230,25 @@ namespace UnityEngine
                     if (Time.time >= inv.at) { b.invokes.Remove(inv); Send(b, inv.method); }
             RunCoroutines(false);
             foreach (var b in Live()) if (b.started) Send(b, "LateUpdate");
+            MixAudio();
             GUI.Frame(Live().Where(b => Message(b.GetType(), "OnGUI") != null).ToList());
             RunCoroutines(true);
             foreach (var d in doomed.ToArray())
                 if (d.Value <= Time.time) { doomed.Remove(d); DestroyNow(d.Key); }
             Input.EndFrame();
+        }
+
+        /// The mixer's filter call, once a frame, on the components beside the listener: the
+        /// frame's share of the output, stereo, silent, as nothing is played here.
+        static void MixAudio()
+        {
+            foreach (var b in Live())
+            {
+                var m = b.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (m == null || b.GetComponent<AudioListener>() == null) continue;
+                try { m.Invoke(b, new object[] { new float[AudioSettings.outputSampleRate / 30 * 2], 2 }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
         }
 
         static void RunCoroutines(bool endOfFrame)
