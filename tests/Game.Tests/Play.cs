@@ -28,8 +28,6 @@ static class Play
         p.StandardInput.Write(input.Replace("\r", ""));
         p.StandardInput.Close();
         if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("the player did not end"); }
-        var dump = Environment.GetEnvironmentVariable("PLAY_DUMP");
-        if (dump != null) File.WriteAllText(Path.Combine(dump, Guid.NewGuid().ToString("N") + ".txt"), input + "\n=====\n" + output.Result + err.Result);
         return output.Result + err.Result;
     }
 
