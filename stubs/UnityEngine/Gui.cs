@@ -87,7 +87,6 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool wordWrap;
-        public bool richText = true;
         public Font font;
         public TextClipping clipping;
         public RectOffset padding = new RectOffset(), margin = new RectOffset();
@@ -99,7 +98,7 @@ namespace UnityEngine
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
             onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; font = other.font; clipping = other.clipping;
+            wordWrap = other.wordWrap; font = other.font; clipping = other.clipping;
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
         }

@@ -112,7 +112,6 @@ namespace UnityEngine
     public class Avatar : Object
     {
         public bool isHuman { get; set; }
-        public bool isValid { get; set; }
     }
 
     public enum HumanBodyBones
@@ -141,23 +140,19 @@ namespace UnityEngine
 
     public struct HumanPose
     {
-        public Vector3 bodyPosition;
-        public Quaternion bodyRotation;
         public float[] muscles;
     }
 
     public class HumanPoseHandler : IDisposable
     {
-        HumanPose pose = new HumanPose { bodyRotation = Quaternion.identity, muscles = new float[HumanTrait.MuscleCount] };
+        HumanPose pose = new HumanPose { muscles = new float[HumanTrait.MuscleCount] };
         public HumanPoseHandler(Avatar avatar, Transform root) { }
         public void GetHumanPose(ref HumanPose humanPose)
         {
-            humanPose.bodyPosition = pose.bodyPosition; humanPose.bodyRotation = pose.bodyRotation;
             humanPose.muscles = (float[])pose.muscles.Clone();
         }
         public void SetHumanPose(ref HumanPose humanPose)
         {
-            pose.bodyPosition = humanPose.bodyPosition; pose.bodyRotation = humanPose.bodyRotation;
             pose.muscles = (float[])humanPose.muscles.Clone();
         }
         public void Dispose() { }
@@ -342,7 +337,6 @@ namespace UnityEngine.Animations
         public void SetSpeed(double value) { }
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) { return new AnimationClipPlayable { valid = true }; }
         public void SetTime(double value) { time = value; }
-        public double GetTime() { return time; }
         public void SetApplyFootIK(bool value) { }
     }
 

@@ -49,13 +49,6 @@ namespace UnityEngine
             if (t != null) { t.position = position; t.rotation = rotation; }
             return (T)c;
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var c = Clone(original, parent, false);
-            var t = c is GameObject g ? g.transform : (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return (T)c;
-        }
 
         static Object Clone(Object original, Transform parent, bool stays)
         {
@@ -332,27 +325,18 @@ namespace UnityEngine
             var d = worldPosition - position;
             if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
         }
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        void Rotate(Vector3 eulers, Space relativeTo)
         {
             var q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = localRotation * q;
             else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) { Rotate(new Vector3(x, y, z), relativeTo); }
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? TransformDirection(axis) : axis);
-            rotation = q * rotation;
-        }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             var q = Quaternion.AngleAxis(angle, axis);
             position = point + q * (position - point);
             rotation = q * rotation;
-        }
-        public void Translate(Vector3 d, Space relativeTo = Space.Self)
-        {
-            position += relativeTo == Space.Self ? TransformDirection(d) : d;
         }
 
         public bool IsChildOf(Transform p)

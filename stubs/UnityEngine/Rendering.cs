@@ -53,7 +53,6 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             pixels[y * width + x] = Clamp(color);
         }
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void SetPixels(Color[] colors)
         {
             if (colors.Length < pixels.Length) throw new ArgumentException("Texture2D.SetPixels: array too small");
@@ -96,8 +95,6 @@ namespace UnityEngine
         // Only 8-bit formats are kept, so a colour is stored as its texture would hold it.
         static Color Clamp(Color c) { return (Color)(Color32)c; }
     }
-
-    public enum RenderTextureFormat { ARGB32, Default }
 
     public class RenderTexture : Texture
     {
@@ -161,7 +158,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
         public void SetOverrideTag(string tag, string val) { }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
     }
 
     public sealed class Mesh : Object
@@ -175,7 +171,6 @@ namespace UnityEngine
         public Color[] colors { get; set; } = new Color[0];
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount { get { return verts.Length; } }
         public bool isReadable { get { return true; } }
         public int blendShapeCount { get { return 0; } }
         public string GetBlendShapeName(int shapeIndex) { throw new ArgumentOutOfRangeException(nameof(shapeIndex)); }
@@ -347,10 +342,7 @@ namespace UnityEngine
     {
         Vector3[] points = new Vector3[0];
         public int positionCount { get { return points.Length; } set { Array.Resize(ref points, value); } }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
@@ -358,7 +350,6 @@ namespace UnityEngine
         public AnimationCurve widthCurve { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
     }
 
     public class TextMesh : Component
@@ -410,7 +401,6 @@ namespace UnityEngine
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public bool allowHDR { get; set; }
         public float aspect { get { return (float)Screen.width / Screen.height; } }
 
         public void Render() { }
@@ -451,7 +441,6 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; }
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
     }
 
