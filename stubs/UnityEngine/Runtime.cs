@@ -93,12 +93,14 @@ namespace UnityEngine
         internal static void Register(GameObject g) { objects.Add(g); }
         internal static IEnumerable<GameObject> AllObjects() { return objects.Where(g => Object.Alive(g)).ToArray(); }
 
-        internal static MethodInfo Message(Type t, string name)
+        /// The component's own method of that name taking these arguments (none by default),
+        /// looked up once per type.
+        internal static MethodInfo Message(Type t, string name, params Type[] args)
         {
             if (!messages.TryGetValue(t, out var d)) messages[t] = d = new Dictionary<string, MethodInfo>();
             if (d.TryGetValue(name, out var m)) return m;
             for (var bt = t; bt != null && m == null && bt != typeof(MonoBehaviour); bt = bt.BaseType)
-                m = bt.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                m = bt.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
             d[name] = m;
             return m;
         }
@@ -232,7 +234,7 @@ namespace UnityEngine
         {
             foreach (var b in Live())
             {
-                var m = b.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var m = Message(b.GetType(), "OnAudioFilterRead", typeof(float[]), typeof(int));
                 if (m == null || b.GetComponent<AudioListener>() == null) continue;
                 try { m.Invoke(b, new object[] { new float[AudioSettings.outputSampleRate / 30 * 2], 2 }); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
