@@ -330,7 +330,7 @@ namespace DragonWars
                 // script holds the screen.
                 float time = 0f, nextLog = 0f; for (int dialogs = 0; time < 5f; ) { time += Time.unscaledDeltaTime;
                     if (time >= nextLog) { nextLog += 0.5f; int hp = 0; foreach (var h in party) hp += h.health;
-                        File.AppendAllText(logPath, "sea watch " + time.ToString("0.0") + "s: state " + state + " pending " + sh.Pending + " running " + ScriptRunning + " finishing " + scriptFinishing + " cell " + gx + " partyHP " + hp + " text [" + sh.Snapshot().Replace("\n", "|") + "]\n"); }
+                        File.AppendAllText(logPath, "sea watch " + time.ToString("0.0") + "s: state " + state + " pending " + (ScriptsOn ? sh.Pending : -1) + " running " + ScriptRunning + " finishing " + scriptFinishing + " cell " + gx + " partyHP " + hp + " text [" + (ScriptsOn ? sh.Snapshot().Replace("\n", "|") : "") + "]\n"); }
                     if (state == State.Script && dialogs < 1 && time > 1f) { dialogs++; yield return Shot("19_sea_prompt"); }
                     yield return null; }
                 File.AppendAllText(logPath, "sea walk end: cell " + gx + "," + gy + " state " + state + "\n"); }

@@ -4,11 +4,11 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// Exploring from the start, as a player runs it (issue 6). On Purgatory (map 71) the party
-/// starts at 6,5 facing north; the gap in the west wall is at 0,7, the cellar door at 9,8.
+/// starts at 11,9 facing west; the gap in the west wall is at 0,7, the cellar door at 9,8.
 public class ExploreTests
 {
     // From the start to the cell inside the gap in the west wall, facing west.
-    const string ToGap = "W\nW\nA\nW\nW\nW\nW\nW\nA\nW\nW\nW\nW\nD\nW\n";
+    const string ToGap = "D\nW\nW\nA\nW\nW\nW\nW\nW\nW\nW\nW\nW\nW\nW\n";
 
     static string Last(string o) { return o.Substring(o.LastIndexOf("--- screen")); }
 
@@ -25,13 +25,14 @@ public class ExploreTests
     [Fact]
     public void WalkingTurningSidesteppingAndTheHiddenDoor()
     {
-        string o = Play.Run(Play.Begin + "UpArrow\nS\nQ\nE\nRightArrow\nLeftArrow\nW\nW\n"
-            + "D\nW\nW\nW\nD\nW\nW\nW\nW\nW\nReturn\nwait 2\nA\nW\nW\nW\nW\n");
+        string o = Play.Run(Play.Begin + "UpArrow\nS\nQ\nE\nRightArrow\nW\n"
+            + "A\nW\nW\nA\nW\nReturn\nwait 2\nA\nW\nW\nW\nW\n");
         Assert.DoesNotContain("error:", o);
-        Assert.Contains("Facing N   cell 6,4   steps 1", o);
-        Assert.Contains("Facing N   cell 6,5   steps 2", o);
+        Assert.Contains("Facing W   cell 10,9   steps 1", o);
+        Assert.Contains("Facing W   cell 11,9   steps 2", o);
         Assert.Contains("A wall blocks the way.", o);
-        Assert.Contains("Facing E   cell 6,5", o);
+        Assert.Contains("Facing W   cell 11,8   steps 3", o);
+        Assert.Contains("Facing N   cell 11,8", o);
         Assert.Contains("A cellar door. Go down?", o);
         Assert.Contains("Map 89", o);
         Assert.Contains("The wall gives way: a hidden door swings aside.", Last(o));
@@ -41,7 +42,7 @@ public class ExploreTests
     [Fact]
     public void CellEventsShowTheMapsTextAndAMonsterInItStartsAFight()
     {
-        string o = Play.Run(Play.Begin + "W\nW\nA\nW\nW\nW\nW\nD\nW\nS\nD\nW\nW\nW\nW\nA\nW\nW\n");
+        string o = Play.Run(Play.Load + "A\nW\nW\nW\nW\nD\nD\nW\nW\nW\nW\nA\nW\n", Play.Saved());
         Assert.Contains("Graffiti on the wall: NO ONE LEAVES PURGATORY.", o);
         Assert.Contains("A rowdy drunk lurches out of an alley, fists swinging!", Last(o));
         Assert.Contains("[Attack]", Last(o));
@@ -56,7 +57,7 @@ public class ExploreTests
         Assert.True(ask > 0);
         Assert.Contains("Facing W   cell 0,7", o.Substring(o.IndexOf("--- screen", ask)));
         Assert.Contains("Beyond the Walls", o);
-        Assert.Contains("Map 70   (10 x 10)", Last(o));
+        Assert.Contains("Map 70   (22 x 31)", Last(o));
         string save = File.ReadAllText(Path.Combine(data, "autosave.json"));
         Assert.Contains("\"map\":70", save);
         // What the minimap shows: the cells seen on the way, kept by map.
@@ -74,7 +75,7 @@ public class ExploreTests
     [Fact]
     public void HopsHelpChartJournalAndPlaces()
     {
-        string o = Play.Run(Play.Begin + "F1\nF1\nP\nP\nJ\nclick Story\nclick Chronicle\nclick Four Roads\nclick Manual paragraphs\nJ\nPageDown\nwait 1\nPageUp\nwait 1\nPageUp\nwait 1\nEscape\nwait 4\nReturn\nReturn\nT\n");
+        string o = Play.Run(Play.Begin + "F1\nF1\nP\nP\nJ\nclick Story\nclick Chronicle\nclick Four Roads\nclick Manual paragraphs\nJ\nPageDown\nwait 3\nPageUp\nwait 3\nPageUp\nwait 3\nEscape\nwait 4\nReturn\nReturn\nT\n");
         Assert.Contains("Controls\nArrows / WASD\nWalk, turn", o);
         Assert.Contains("Places here (nearest first) - click one to walk there\nNothing of note on this map.", o);
         Assert.Contains("Vengeance must be yours.", o);
@@ -90,7 +91,7 @@ public class ExploreTests
     public void TheManualPageReadsTheParagraphsFilesText()
     {
         string data = Play.NewData();
-        Play.Run(Play.Begin + "W\nW\nD\nW\nW\nW\nD\nW\nW\nW\nW\nW\nReturn\nwait 2\n", data);
+        Play.Run(Play.Begin + "W\nW\nD\nW\nReturn\nwait 2\n", data);
         string save = File.ReadAllText(Path.Combine(data, "autosave.json"));
         File.WriteAllText(Path.Combine(data, "save1.json"), Regex.Replace(save, "\"paras\":\\[[^\\]]*\\]", "\"paras\":[2]"));
         string o = Play.Run("wait 3\nL\nclick Slot 1\nwait 2\nJ\nclick Manual paragraphs\n", data);

@@ -18,7 +18,7 @@ public class SaveTests
         Assert.Contains("WARNING: Slot 2 already holds a game. NOT SAVED YET. Click it again to overwrite.", o);
         Assert.Contains("Saved to slot 2.", Last(o));
         Assert.True(File.Exists(At(data, "save1.json")) && File.Exists(At(data, "save2.json.bak")));
-        Assert.Contains("\"gx\":6,\"gy\":4", File.ReadAllText(At(data, "save2.json")));
+        Assert.Contains("\"gx\":10,\"gy\":9", File.ReadAllText(At(data, "save2.json")));
     }
 
     [Fact]
@@ -44,7 +44,7 @@ public class SaveTests
         Assert.Contains("No quick save yet (F6).", o);
         Assert.Contains("Quick saved.", o);
         Assert.Contains("Quick loaded.", Last(o));
-        Assert.Contains("cell 6,4", Last(o));
+        Assert.Contains("cell 10,9", Last(o));
         Assert.True(File.Exists(At(data, "quicksave.json")));
         string busy = Play.Run(Play.Load + "W\nwait 2\nF6\n", Play.Saved());
         Assert.Contains("Not now.", busy);

@@ -37,7 +37,7 @@ public class StoryTests
     [Fact]
     public void AFilmShowsItsCaptionsAdvancesAndSkipsBackToPlay()
     {
-        string o = Play.Run(Play.Begin + "W\nW\nA\nW\nW\nW\nW\nW\nA\nW\nW\nW\nW\nD\nW\nW\nReturn\nwait 3\nSpace\nwait 1\nEscape\nwait 4\n");
+        string o = Play.Run(Play.Begin + "D\nW\nW\nA\nW\nW\nW\nW\nW\nW\nW\nW\nW\nW\nW\nW\nReturn\nwait 3\nSpace\nwait 1\nEscape\nwait 4\n");
         Assert.Contains("log: [Film] begin escape", o);
         Assert.Contains("Every wall has a weak place. Purgatory's is here: stone mortared in a hurry, a long time ago.\nEsc: skip the scene", o);
         Assert.Contains("log: [Film] end escape (skipped)", o);

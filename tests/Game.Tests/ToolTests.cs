@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// The program's own tools (issue 11): AutoPlay, the self-test tours, video recording and the
@@ -9,13 +10,25 @@ public class ToolTests
     static bool IsPng(string path) { var b = File.ReadAllBytes(path); return b.Length > 8 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G'; }
 
     [Fact]
-    public void AutoPlayWritesItsLogAndScreenshots()
+    public void AutoPlayRunsItsWholeCourseAndLogsIt()
     {
         string data = Play.NewData();
-        Play.Run("wait 30\n", data, "-autoplay");
+        Play.Run("wait 240\n", data, "-autoplay");
         string auto = Path.Combine(data, "auto");
-        Assert.StartsWith("autoplay start", File.ReadAllText(Path.Combine(auto, "log.txt")));
-        foreach (var shot in new[] { "01_title", "02_explore", "03_walk", "04_combat", "04b_target", "05_after_attack", "07_options", "08_quit", "06_other_map" })
+        string log = File.ReadAllText(Path.Combine(auto, "log.txt"));
+        Assert.StartsWith("autoplay start", log);
+        Assert.Contains("door prompt: [A stone hut by the shore, and a stair going down under it. Go down]", log);
+        Assert.Contains("entered: map 89 cell 6,4", log);
+        Assert.Contains("exit prompt: [Slip through the gap in the wall, out into Dilmun]", log);
+        var saved = Regex.Match(log, "save True load True\n  before: (.*)\n  after:  (.*)\n");
+        Assert.True(saved.Success);
+        Assert.Equal(saved.Groups[1].Value, saved.Groups[2].Value);
+        Assert.Contains("sea step: state Explore, cell 12,29", log);
+        Assert.Contains("sea walk end: cell 8,27", log);
+        Assert.Contains("quick fight: state ", log);
+        Assert.Matches("autoplay done; map [0-9]+ cell [0-9]+,[0-9]+\n(watch: [^\n]*\n)*$", log);
+        Assert.DoesNotContain("Exception", log);
+        foreach (var shot in new[] { "01_title", "04_combat", "08_quit", "06_other_map", "09_door_prompt", "11_leave_prompt", "18_after_sea_step" })
             Assert.True(IsPng(Path.Combine(auto, shot + ".png")), shot);
     }
 
