@@ -9,7 +9,8 @@ namespace DragonWars
     public class DungeonBuilder
     {
         public const float Cell = 2f;
-        public const float Height = 2.5f, WallH = Height;
+        public const float Height = 2.5f;
+        public const float WallH = Height;
         /// The minimap's margin: 9 cells on each side of the map.
         public const int StairSteps = 18;
 
@@ -164,7 +165,7 @@ namespace DragonWars
         public static Vector3 CellCenter(int cx, int cy)
             => new Vector3(cx * Cell, 0f, -cy * Cell);
 
-        static int Hash(int x, int y, int salt)
+        internal static int Hash(int x, int y, int salt)
         {
             // The products are meant to wrap in unchecked int arithmetic. The same x, y and salt
             // always give the same value, so a map rebuilds identically every time.

@@ -42,7 +42,7 @@ namespace DragonWars
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
                 {
-                    float n = 1f + .05f * Jitter(x / 2, y / 2, seed) + .03f * (float) (rng.NextDouble() - .5);
+                    float n = 1f + .05f * ProceduralArt.Jitter(x / 2, y / 2, seed) + .03f * (float) (rng.NextDouble() - .5);
                     Color c = wall * n;
                     if (y < 8) c = stone * (y == 7 ? .6f : n);              // plinth
                     else if (y >= 90) c = beam * .7f;                       // the shadow under the eaves
@@ -84,15 +84,15 @@ namespace DragonWars
                     // Courses 6 pixels high, bricks 12 long, every other course offset by half.
                     int row = y / 6, bx = (x + row % 2 * 6) / 12;
                     bool joint = y % 6 == 0 || (x + row % 2 * 6) % 12 == 0;
-                    Color c = joint ? mortar : brick * (1f + .12f * Jitter(row, bx, seed) + n);
+                    Color c = joint ? mortar : brick * (1f + .12f * ProceduralArt.Jitter(row, bx, seed) + n);
                     // Plaster where it still holds; it has fallen off in patches.
-                    if (plaster && Jitter(x / 8, y / 8, seed + 1) > -.35f)
-                        c = render * (1f + .08f * Jitter(x / 3, y / 3, seed + 2) + n);
+                    if (plaster && ProceduralArt.Jitter(x / 8, y / 8, seed + 1) > -.35f)
+                        c = render * (1f + .08f * ProceduralArt.Jitter(x / 3, y / 3, seed + 2) + n);
                     // Damp rising from the ground, ragged at its top.
-                    float damp = 24f + 6f * Jitter(x / 4, 0, seed + 3);
+                    float damp = 24f + 6f * ProceduralArt.Jitter(x / 4, 0, seed + 3);
                     if (y < damp) c *= Mathf.Lerp(.55f, 1f, y / damp);
                     if (burnt)   // scorched most near the ground, where the fire stood
-                        c *= Mathf.Lerp(.18f, .55f, y / (float) H) + .10f * Jitter(x / 3, y / 5, seed + 4);
+                        c *= Mathf.Lerp(.18f, .55f, y / (float) H) + .10f * ProceduralArt.Jitter(x / 3, y / 5, seed + 4);
                     if (y >= 90) c = new Color(.10f, .08f, .07f);          // the shadow under the eaves
                     c.a = 1f;
                     px[y * W + x] = c;
@@ -158,14 +158,6 @@ namespace DragonWars
             t.SetPixels(px);
             t.Apply();
             return t;
-        }
-
-        /// A value from -1 to 1 that stays the same for the same cell and seed.
-        static float Jitter(int a, int b, int seed)
-        {
-            int h = a * 73856093 ^ b * 19349663 ^ seed * 83492791;
-            h = (h ^ (h >> 13)) * 1274126177;
-            return ((h & 0xffff) / 32767.5f) - 1f;
         }
     }
 }

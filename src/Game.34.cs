@@ -391,15 +391,15 @@ namespace DragonWars
             return o.GetComponent<LineRenderer>();
         }
 
-        // A jagged bolt, mostly in front of the player: usually a cloud-to-ground strike down to
-        // the terrain, else a cloud-to-cloud arc high above. Pale blue-white in a light storm,
-        // shifting toward pink as it builds; forked when heavy, with a brief flickering light.
         /// A bolt from top to bot in the given colour and width, gone at t1 (from t0, unscaled time).
         void PitBolt(Vector3 top, Vector3 bot, float t0, float t1, Color c, float width)
         {
             Destroy(PitBoltLine(BoltPath(top, bot, 8f), width, c, 3210).gameObject, t1 - t0);
         }
 
+        // A jagged bolt, mostly in front of the player: usually a cloud-to-ground strike down to
+        // the terrain, else a cloud-to-cloud arc high above. Pale blue-white in a light storm,
+        // shifting toward pink as it builds; forked when heavy, with a brief flickering light.
         IEnumerator PitBolt(float lv)
         {
             float ya = pitYaw * Mathf.Deg2Rad;

@@ -38,7 +38,10 @@ namespace DragonWars
         }
 
         struct hc { public int W, H, g; public bool same, flip; }
-        struct dk { public string logPath; } struct dl { public string logPath; } struct dm { public string logPath; } struct dn { public string logPath; }
+        struct dk { public string logPath; }
+        struct dl { public string logPath; }
+        struct dm { public string logPath; }
+        struct dn { public string logPath; }
 
         private static int sn(int x, int y, ref hc a)
         {
@@ -462,7 +465,6 @@ namespace DragonWars
             public string[] labels;
             public Action[] acts;
         }
-
 
         /// <summary>
         /// Shake below 0.0005 is ignored. The jitter is added to the current pose each frame, with

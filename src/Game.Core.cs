@@ -17,7 +17,6 @@ namespace DragonWars {
     Vector2 storyScroll;
     GUIStyle togStyle;
 
-
     void DrawJournal() {
       if (!journalOpen || state != State.Explore) return;
       GUI.color = new Color(0f, 0f, 0f, 0.75f); GUI.DrawTexture(new Rect(0, 0, 1280, 720), white); GUI.color = Color.white;
@@ -409,7 +408,6 @@ namespace DragonWars {
       LoadTravel();
       InitScripts();
       LoadNames();
-      if (file == null || file.maps == null || file.maps.Length == 0) { Debug.LogError("No maps: Resources/DragonWars/maps is missing."); return; }
       LoadMap(mapIndex, -1, -1);
       VideoStart();
       if (Array.IndexOf(args, "-autoplay") >= 0) StartCoroutine(AutoPlay());

@@ -15,8 +15,8 @@ namespace DragonWars
         public static float Volume = PlayerPrefs.GetFloat("musicVol", 0.7f);
         /// <summary>Extra multiplier, lowered under films and story cards.</summary>
         public static float Duck = 1f;
-        /// <summary>Kept in the saved preferences, like the volumes.</summary>
-        public static bool Muted { get { return PlayerPrefs.GetInt("musicMuted", 0) == 1; } set { PlayerPrefs.SetInt("musicMuted", value ? 1 : 0); } }
+        /// <summary>Music off (M), for this run.</summary>
+        public static bool Muted;
         /// <summary>Set while M means something else (Mighty, in a fight fought by hand).</summary>
         public static bool MuteKeyBlocked;
 

@@ -24,7 +24,7 @@ namespace DragonWars
         static Color Shade(Color c, float k) { return new Color(c.r * k, c.g * k, c.b * k, 1f); }
 
         /// A value from -1 to 1 that stays the same for the same cell and seed.
-        static float Jitter(int a, int b, int seed)
+        internal static float Jitter(int a, int b, int seed)
         {
             int h = a * 73856093 ^ b * 19349663 ^ seed * 83492791;
             h = (h ^ (h >> 13)) * 1274126177;

@@ -16,7 +16,7 @@ namespace DragonWars
         static AudioSource[] pool;
         static int next;
 
-        public static bool Muted { get { return PlayerPrefs.GetInt("sfxMuted", 0) == 1; } set { PlayerPrefs.SetInt("sfxMuted", value ? 1 : 0); } }
+        public static bool Muted;
 
         /// <summary>Effects volume, 0-1, read from the saved preferences.</summary>
         public static float Volume = PlayerPrefs.GetFloat("sfxVol", 1f);

@@ -13,9 +13,8 @@ namespace DragonWars
         /// <summary>The director of the sky on screen, or null indoors.</summary>
         public static SkyDirector Active;
 
-        /// <summary>Options: lightning brightens the sky. Off, strikes show nothing. Kept in the
-        /// saved preferences.</summary>
-        public static bool Flashes { get { return PlayerPrefs.GetInt("lightning", 1) == 1; } set { PlayerPrefs.SetInt("lightning", value ? 1 : 0); } }
+        /// <summary>Options: lightning brightens the sky. Off, strikes show nothing.</summary>
+        public static bool Flashes = true;
 
         /// <summary>The colour a flash washes the sky and the light towards.</summary>
         static readonly Color FlashColor = new Color(0.85f, 0.9f, 1f);

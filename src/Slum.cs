@@ -33,7 +33,7 @@ namespace DragonWars
         /// edges are hit half as often (and DungeonBuilder turns a collapsed border into a holed one).
         public static Kind EdgeKind(int hx, int hy, int side, bool border)
         {
-            int h = Hash(hx, hy, side + 120);
+            int h = DungeonBuilder.Hash(hx, hy, side + 120);
             float hit = SiegeMode ? 20f + 60f * Mathf.Clamp01((hy - 5) / 8f) : 40f;
             if (border) hit *= .5f;
             if (h % 100 >= hit) return Kind.Standing;
@@ -46,7 +46,7 @@ namespace DragonWars
         /// Neighbouring pairs of cells along a street share a front, as in the plain town.
         public static int Variant(int hx, int hy, int side, Kind kind)
         {
-            int h = Hash(side == 0 ? hx >> 1 : hx, side == 0 ? hy : hy >> 1, side + 140);
+            int h = DungeonBuilder.Hash(side == 0 ? hx >> 1 : hx, side == 0 ? hy : hy >> 1, side + 140);
             return kind == Kind.Burnt ? 4 + h % 2 : h % 4;
         }
 
@@ -65,9 +65,9 @@ namespace DragonWars
                     int px = x / 16, py = y / 16;
                     float n = (float) (r.NextDouble() - .5) * .10f;
                     bool gap = x % 16 < 2 || y % 16 < 2;
-                    bool gone = Jitter(px, py, 11) > .5f;
-                    float k = gap || gone ? .55f + .12f * Jitter(x / 4, y / 4, 12) + n
-                                          : .86f + .10f * Jitter(px, py, 13) + n;
+                    bool gone = ProceduralArt.Jitter(px, py, 11) > .5f;
+                    float k = gap || gone ? .55f + .12f * ProceduralArt.Jitter(x / 4, y / 4, 12) + n
+                                          : .86f + .10f * ProceduralArt.Jitter(px, py, 13) + n;
                     return new Color(k, k * .97f, k * .92f, 1f);
                 });
             return ground;
@@ -137,7 +137,7 @@ namespace DragonWars
                 {
                     float dx = x - 15.5f, dy = y - 15.5f;
                     float a = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy) / 16f);
-                    return new Color(1f, 1f, 1f, a * a * (.85f + .15f * Jitter(x / 4, y / 4, 7105)));
+                    return new Color(1f, 1f, 1f, a * a * (.85f + .15f * ProceduralArt.Jitter(x / 4, y / 4, 7105)));
                 });
             return smoke;
         }
@@ -227,12 +227,12 @@ namespace DragonWars
                         bool head = y >= h - 13 && y < h - 4 && x >= 4 && x < w - 4;
                         bool block = y >= h / 2 - 6 && y < h - 17 && x >= 8 && x < w - 8;
                         bool print = y >= 6 && y < h / 2 - 9 && y % 4 == 0 && x >= 5 && x < w - 5
-                                     && Jitter(x / 5, y, p) > -.4f;
+                                     && ProceduralArt.Jitter(x / 5, y, p) > -.4f;
                         if (edge) c *= .8f;
                         else if (head || print) c = inks[p];
                         else if (block) c = Color.Lerp(c, inks[(p + 1) & 3], .55f);
                         // Damp has browned the paper in blotches.
-                        if (Jitter(x / 6, y / 6, p + 20) > .6f) c *= .78f;
+                        if (ProceduralArt.Jitter(x / 6, y / 6, p + 20) > .6f) c *= .78f;
                         c.a = 1f;
                         px[(oy + y) * S + ox + x] = c;
                     }
@@ -349,7 +349,7 @@ namespace DragonWars
         static float Blob(int x, int y, int size, int seed, float sharp)
         {
             float r = size * .5f, dx = x - r + .5f, dy = y - r + .5f;
-            float d = Mathf.Sqrt(dx * dx + dy * dy) / r + .2f * Jitter(x / 8, y / 8, seed);
+            float d = Mathf.Sqrt(dx * dx + dy * dy) / r + .2f * ProceduralArt.Jitter(x / 8, y / 8, seed);
             return Mathf.Clamp01((.9f - d) * sharp);
         }
 
@@ -371,22 +371,6 @@ namespace DragonWars
             if (x < 0 || y < 0 || x >= w || y >= h) return;
             c.a = 1f;
             px[y * w + x] = c;
-        }
-
-        /// A value from -1 to 1 that stays the same for the same cell and seed.
-        static float Jitter(int a, int b, int seed)
-        {
-            int h = a * 73856093 ^ b * 19349663 ^ seed * 83492791;
-            h = (h ^ (h >> 13)) * 1274126177;
-            return ((h & 0xffff) / 32767.5f) - 1f;
-        }
-
-        /// The same edge hash as DungeonBuilder's, never negative.
-        static int Hash(int x, int y, int salt)
-        {
-            int h = x * 73856093 ^ y * 19349663 ^ salt * 83492791;
-            h = (h ^ (h >> 13)) * 1274126177;
-            return (h ^ (h >> 16)) & 0x7fffffff;
         }
     }
 }

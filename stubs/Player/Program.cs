@@ -46,6 +46,10 @@ static class Program
         {
             case "click": GUI.Click(rest); Headless.Frame(); break;
             case "type": GUI.typed = rest; Headless.Frame(); break;
+            case "slide":
+                if (GUI.Slide(rest)) Headless.Frame();
+                else Console.Out.WriteLine("player: not a slider number and a value: " + rest);
+                break;
             case "wait":
                 if (float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) Run(s);
                 else Console.Out.WriteLine("player: not a number of seconds: " + rest);

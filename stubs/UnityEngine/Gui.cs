@@ -168,7 +168,8 @@ namespace UnityEngine
         static List<string> drawing;
         static readonly List<KeyValuePair<Rect, string>> labels = new List<KeyValuePair<Rect, string>>();
         internal static string click, typed;
-        static int clickNth, clickSkip;
+        static int clickNth, clickSkip, slideNth, sliders;
+        static float slideTo;
 
         /// The next frame's click: "TEXT", or "TEXT #N" for the N-th control showing TEXT.
         internal static void Click(string text)
@@ -176,6 +177,15 @@ namespace UnityEngine
             var m = System.Text.RegularExpressions.Regex.Match(text, @"^(.*) #(\d+)$");
             click = m.Success ? m.Groups[1].Value : text;
             clickNth = m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0;
+        }
+
+        /// The next frame's slider move: "N VALUE", the N-th slider drawn (from 1) takes VALUE.
+        internal static bool Slide(string text)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(text, @"^(\d+) (\S+)$");
+            if (!m.Success || !float.TryParse(m.Groups[2].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out slideTo)) return false;
+            slideNth = int.Parse(m.Groups[1].Value);
+            return true;
         }
         static string nextName, focusName;
         static int controlId;
@@ -189,7 +199,7 @@ namespace UnityEngine
                 drawing = pass == EventType.Repaint ? new List<string>() : null;
                 labels.Clear();
                 clickSkip = clickNth;
-                controlId = 0;
+                controlId = sliders = 0;
                 color = Color.white; enabled = true; matrix = Matrix4x4.identity;
                 foreach (var b in guis)
                 {
@@ -199,7 +209,7 @@ namespace UnityEngine
                 if (drawing != null) screen = drawing;
             }
             Event.current = new Event();
-            click = null; typed = null;
+            click = null; typed = null; slideNth = 0;
         }
 
         static void Show(string s, Rect r)
@@ -258,7 +268,10 @@ namespace UnityEngine
             return text;
         }
 
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return value; }
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
+        {
+            return ++sliders == slideNth ? Mathf.Clamp(slideTo, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue)) : value;
+        }
 
         public static void SetNextControlName(string name) { nextName = name; }
         public static void FocusControl(string name)
@@ -293,7 +306,12 @@ namespace UnityEngine
     {
         public static int width { get { return 1280; } }
         public static int height { get { return 720; } }
-        public static bool fullScreen { get; set; }
+        // On in every mode but a window; turning it on or off sets the mode.
+        public static bool fullScreen
+        {
+            get { return fullScreenMode != FullScreenMode.Windowed; }
+            set { fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
     }
 

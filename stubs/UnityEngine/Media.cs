@@ -82,7 +82,7 @@ namespace UnityEngine
         public static bool pause { get; set; }
     }
 
-    public enum AudioReverbPreset { Off, Generic, Room, Cave, Arena, Hangar, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe, Underwater, Drugged, Dizzy, Psychotic, User }
+    public enum AudioReverbPreset { Cave }
 
     public class AudioReverbFilter : Behaviour
     {

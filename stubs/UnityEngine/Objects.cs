@@ -103,7 +103,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; Headless.Register(this); transform = AddComponent<Transform>(); }
-        public GameObject(string name, params Type[] comps) : this(name) { foreach (var t in comps) AddComponent(t); }
 
         public void SetActive(bool value)
         {
@@ -218,10 +217,6 @@ namespace UnityEngine
             Collect(transform, includeInactive, list);
             return list.ToArray();
         }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            return GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
-        }
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)
@@ -256,7 +251,6 @@ namespace UnityEngine
         public Transform GetChild(int i) { return children[i]; }
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT) return;
@@ -291,9 +285,9 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-        public Vector3 right { get { return rotation * Vector3.right; } set { rotation = Quaternion.FromToRotation(Vector3.right, value); } }
-        public Vector3 up { get { return rotation * Vector3.up; } set { rotation = Quaternion.FromToRotation(Vector3.up, value); } }
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
+        public Vector3 right { get { return rotation * Vector3.right; } }
+        public Vector3 up { get { return rotation * Vector3.up; } }
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -308,14 +302,12 @@ namespace UnityEngine
             var local = localPosition + localRotation * Vector3.Scale(localScale, p);
             return parentT == null ? local : parentT.TransformPoint(local);
         }
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = parentT == null ? p : parentT.InverseTransformPoint(p);
             var r = Quaternion.Inverse(localRotation) * (q - localPosition);
             return new Vector3(Div(r.x, localScale.x), Div(r.y, localScale.y), Div(r.z, localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
@@ -394,17 +386,10 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; routines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in routines.ToArray()) if (c.Root == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines() { foreach (var c in routines.ToArray()) StopCoroutine(c); }
 
         public void Invoke(string methodName, float time) { invokes.Add(new Headless.Invocation { method = methodName, at = Time.time + time }); }
-        public void CancelInvoke() { invokes.Clear(); }
         public void CancelInvoke(string methodName) { invokes.RemoveAll(i => i.method == methodName); }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class ScriptableObject : Object

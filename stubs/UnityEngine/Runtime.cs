@@ -41,9 +41,8 @@ namespace UnityEngine
         float until;
         int frame;
         internal bool done;
-        internal IEnumerator Root { get; }
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
 
         internal bool Ready(bool endOfFrame)
         {

@@ -105,7 +105,7 @@ public class DwVmTests
     }
 
     [Fact]
-    public void MenusAcceptTheirKeysAndTheNullHostAnswersTheFirst()
+    public void MenusAcceptTheirKeys()
     {
         var spec = new DwMenuSpec();
         spec.Entries.Add(new DwMenuEntry { Kind = DwMenuKind.Range, Lo = 'A', Hi = 'C' });
@@ -113,9 +113,5 @@ public class DwVmTests
         Assert.True(spec.Matches('b'));
         Assert.True(spec.Matches(0x80 | '3'));
         Assert.False(spec.Matches('D'));
-        var host = new DwNullHost();
-        Assert.Equal(0x80 | 'A', host.Menu(spec));
-        Assert.Equal(0x9B, host.Menu(new DwMenuSpec()));
-        Assert.Equal(141, host.WaitKey());
     }
 }

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// Exploring from the start, as a player runs it (issue 6). On Purgatory (map 71) the party
+/// Exploring from the start, as a player runs it. On Purgatory (map 71) the party
 /// starts at 11,9 facing west; the gap in the west wall is at 0,7, the cellar door at 9,8.
 public class ExploreTests
 {

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using DragonWars;
 using Xunit;
 
-/// Fighting from the start (issue 7): the rowdy drunks one step north of slot 1's party. The
+/// Fighting from the start: the rowdy drunks one step north of slot 1's party. The
 /// party acts in Dexterity order: Mira, Aldric, Brother Tam, Zeva.
 public class FightTests
 {

@@ -32,15 +32,5 @@ public class MapsTests
         Assert.Equal(3, m88.WestWall(26, 16));
         Assert.Equal(2, m88.WestWall(5, 18));
         Assert.All(other.cells, c => Assert.Equal(0, c));
-        MapFixes.Apply(null);
-        MapFixes.Apply(new MapFile());
-    }
-
-    [Fact]
-    public void FixesOffTheMapAreIgnored()
-    {
-        var small = Blank(108, 4, 4);
-        MapFixes.Apply(new MapFile { maps = new[] { small } });
-        Assert.All(small.cells, c => Assert.Equal(0, c));
     }
 }

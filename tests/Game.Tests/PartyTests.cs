@@ -2,7 +2,7 @@ using System.IO;
 using DragonWars;
 using Xunit;
 
-/// The party from the start (issue 8): the character sheet and what is done from it. Slot 1's
+/// The party from the start: the character sheet and what is done from it. Slot 1's
 /// party, with Aldric hurt and carrying gear, a potion and a lantern, Zeva a scroll.
 public class PartyTests
 {

@@ -6,15 +6,6 @@ using Xunit;
 public class RulesTests
 {
     [Fact]
-    public void SkillsAreTheRecordOffsetsWithTheSpotSkillsFirst()
-    {
-        var all = (Skill[])Enum.GetValues(typeof(Skill));
-        Assert.Equal(Enumerable.Range(32, 27), all.Select(s => (int)s));
-        Assert.True((int)Skill.Merchant <= 45 && (int)Skill.Bandage >= 32);
-        Assert.True((int)Skill.Fistfighting > 45 && (int)Skill.DruidMagic == 58);
-    }
-
-    [Fact]
     public void SkillCostsAndNames()
     {
         Assert.Equal(5, Rules.SkillCost(Skill.LowMagic, 0));

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-/// Saving, loading, options and quitting from the start (issue 9), across runs where a job spans
+/// Saving, loading, options and quitting from the start, across runs where a job spans
 /// them.
 public class SaveTests
 {
@@ -68,17 +68,20 @@ public class SaveTests
     public void OptionsAreKeptForTheNextRunAndMAndXMute()
     {
         string data = Play.NewData();
-        File.WriteAllText(At(data, "playerprefs.json"), "{\"musicVol\":0.3}");
-        Play.Run(Play.Begin + "M\nX\nEscape\nclick Options\nclick Game\nclick Lightning flashes in storms\nclick Assisted mode (journal guide + hints)\n"
+        string first = Play.Run(Play.Begin + "M\nX\nEscape\nclick Options\nclick Audio\nslide 2 0.3\n", data);
+        Assert.Contains("Music volume   30%", Last(first));
+        Assert.Contains("[x] \nMute music (M)\n[x] \nMute effects + ambience (X)", Last(first));
+        Assert.Contains("\"musicVol\": 0.3", File.ReadAllText(At(data, "playerprefs.json")));
+        Play.Run(Play.Begin + "Escape\nclick Options\nclick Game\nclick Assisted mode (journal guide + hints)\n"
             + "click Permadeath (fallen heroes stay dead)\nclick Party\ntype  the Bold\nclick Back\n", data);
         string o = Play.Run(Play.Begin + "Escape\nclick Options\nclick Audio\n", data);
         Assert.Contains("Music volume   30%", Last(o));
-        Assert.Contains("[x] \nMute music (M)\n[x] \nMute effects + ambience (X)", Last(o));
         Assert.Contains("Aldric the Bold", o);
         Assert.DoesNotContain("Next: ", o);
-        string game = Play.Run(Play.Begin + "Escape\nclick Options\nclick Game\n", data);
-        Assert.Contains("[ ] \nLightning flashes in storms\n[ ] \nAssisted mode (journal guide + hints)", Last(game));
-        Assert.Contains("[x] \nPermadeath (fallen heroes stay dead)", Last(game));
+        string game = Play.Run(Play.Begin + "Escape\nclick Options\nclick Game\nclick Fullscreen\n", data);
+        Assert.Contains("[ ] \nFullscreen\n[x] \nLightning flashes in storms\n[ ] \nAssisted mode (journal guide + hints)", game);
+        Assert.Contains("[x] \nPermadeath (fallen heroes stay dead)", game);
+        Assert.Contains("[x] \nFullscreen", Last(game));
     }
 
     [Fact]

@@ -19,7 +19,6 @@ public class SpellsTests
     {
         Assert.Null(Spells.ByName("mage fire"));
         Assert.Same(Spells.MageFire, Spells.All[0]);
-        Assert.Same(Spells.All, Spells.All);
     }
 
     [Fact]

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// Story cards, films, the finale and the credits from the start (issue 10).
+/// Story cards, films, the finale and the credits from the start.
 public class StoryTests
 {
     static string Last(string o) { return o.Substring(o.LastIndexOf("--- screen")); }

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// The program's own tools (issue 11): AutoPlay, the self-test tours, video recording and the
+/// The program's own tools: AutoPlay, the self-test tours, video recording and the
 /// update check, each run with its flag.
 public class ToolTests
 {
