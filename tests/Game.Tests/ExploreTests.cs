@@ -73,6 +73,17 @@ public class ExploreTests
     }
 
     [Fact]
+    public void MarrowInHisCornerOffersHisQuestAndItsFight()
+    {
+        string o = Play.Run(Play.Load + "W\nwait 2\nEscape\nwait 3\nAlpha1\nwait 2\n", Play.Saved(s => { s.gx = 2; s.gy = 20; s.dir = 2; }));
+        Assert.Contains("log: [Film] end marrowmeet (skipped)", o);
+        Assert.Contains("Marrow, hedge-wizard\n", o);
+        Assert.Contains("[1   Go down to the cellar and clear them out]", o);
+        Assert.Contains("Vermin Swarm", Last(o));
+        Assert.Contains("[Attack]", Last(o));
+    }
+
+    [Fact]
     public void HopsHelpChartJournalAndPlaces()
     {
         string o = Play.Run(Play.Begin + "F1\nF1\nP\nP\nJ\nclick Story\nclick Chronicle\nclick Four Roads\nclick Manual paragraphs\nJ\nPageDown\nwait 3\nPageUp\nwait 3\nPageUp\nwait 3\nEscape\nwait 4\nReturn\nReturn\nT\n");
