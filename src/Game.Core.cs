@@ -418,7 +418,8 @@ namespace DragonWars {
     // its logPath first) whose name, less a trailing "Tour", is that word ("shipback" runs
     // ShipBackTour), logging to TourDir + word + ".log".
     void StartTour() {
-      string[] words = File.Exists(TourFlag) ? File.ReadAllText(TourFlag).Trim().Split(' ', '\n', '\r', '\t') : new[] { "" };
+      string flag = File.Exists(TourFlag) ? File.ReadAllText(TourFlag) : "";
+      string[] words = flag.Trim().Split(' ', '\n', '\r', '\t');
       string word = words[0].ToLowerInvariant();
       foreach (var m in typeof(Game).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)) {
         var ps = m.GetParameters();
@@ -431,7 +432,7 @@ namespace DragonWars {
         // A string after the log path gets the flag file's text, where tours read their options;
         // a list of ids the map ids written after the word (none: every map, for the tours that
         // fill it).
-        for (int i = 1; i < ps.Length; i++) argv[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType == typeof(string) ? File.ReadAllText(TourFlag)
+        for (int i = 1; i < ps.Length; i++) argv[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType == typeof(string) ? flag
           : ps[i].ParameterType == typeof(List<int>) ? new List<int>(Array.ConvertAll(Array.FindAll(words, w => int.TryParse(w, out _)), int.Parse))
           : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
         Debug.Log("[Tour] " + m.Name + " -> " + argv[0]);
