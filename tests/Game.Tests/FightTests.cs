@@ -102,9 +102,10 @@ public class FightTests
     {
         string data = Play.Saved(s => { foreach (var h in s.heroes) h.xp = 95; });
         string o = Play.Run(IntoTheFight + "Q\nwait 30\n", data);
-        var m = Regex.Match(o, "Victory! (\\d+) experience each, (\\d+) gold\\.");
+        // No gold is named when the foes dropped none.
+        var m = Regex.Match(o, "Victory! (\\d+) experience each(, (\\d+) gold)?\\.");
         Assert.True(m.Success);
-        Assert.Contains("Gold " + (20 + int.Parse(m.Groups[2].Value)) + " ", After(o, "--- screen"));
+        Assert.Contains("Gold " + (20 + (m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0)) + " ", After(o, "--- screen"));
         Assert.Contains("Mira reaches level 2! (+2 points: press C)", o);
         Assert.Contains("\"level\":2", File.ReadAllText(Path.Combine(data, "autosave.json")));
     }
