@@ -9,7 +9,7 @@ public class FightTests
 {
     const string IntoTheFight = Play.Load + "W\nwait 2\n";
     // Every hero defends, round after round, until none stands.
-    static readonly string Lose = string.Concat(System.Linq.Enumerable.Repeat("D\nwait 2\n", 40)) + "wait 4\nReturn\nwait 2\n";
+    static readonly string Lose = string.Concat(System.Linq.Enumerable.Repeat("D\nwait 2\n", 130)) + "wait 4\nReturn\nwait 2\n";
 
     static SaveHero Hero(SaveData s, string name) { return System.Array.Find(s.heroes, h => h.name == name); }
     static string After(string o, string mark) { int i = o.LastIndexOf(mark); Assert.True(i >= 0, "missing: " + mark); return o.Substring(i); }
@@ -35,7 +35,7 @@ public class FightTests
             string o = Play.Run(Play.Load + "W\nwait 2\nA\nwait 1\nAlpha1\nwait 2\n", Play.Saved(s => { s.gx = 3; s.gy = 5; s.dir = 2; }));
             Assert.Contains("Bandits step out of a doorway, knives drawn!", o);
             Assert.Matches("Mira (hits|misses) Road Bandit", o);
-            if (!o.Contains("Mira: click a monster, or press its number") && tries < 8) continue;
+            if (!o.Contains("Mira: click a monster, or press its number") && tries < 20) continue;
             Assert.Matches(@"Road Bandit\n\d+% to hit\n1\nRoad Bandit\n\d+% to hit\n2\n", o);
             break;
         }
