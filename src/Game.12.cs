@@ -68,7 +68,7 @@ namespace DragonWars
             partyWideSince = Time.unscaledTime;
             for (int i = 0; i < n; i++)
             {
-                Vector3 off = PartyOff(i, partyCol01);
+                Vector3 off = PartyOff(who.Count, partyCol01);
                 GameObject h = FilmActor(
                     "Hero" + i,
                     FilmHeroKeys[i % FilmHeroKeys.Length],
