@@ -128,7 +128,7 @@ namespace DragonWars
             yield return FilmRun(2.8f, k =>
             {
                 float e = Ease(k);
-                lid.localRotation = Quaternion.Euler(-105f * e, 0f, 0f);   // swings up and back
+                lid.localRotation = Quaternion.Euler(105f * e, 0f, 0f);   // swings up and back
                 chestLight.intensity = 6f * e;
                 // Shake fades linearly to zero over the lid swing.
                 filmShake = 0.012f * (1f - k);
