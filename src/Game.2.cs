@@ -96,7 +96,7 @@ namespace DragonWars
                         GUI.enabled = false;
                     }
                     DrawScript();
-                    GUI.enabled = true;
+                    GUI.enabled = !paused && !slotsOpen;
                     DrawRoster();
                 }
                 if (state == State.Defeat)
