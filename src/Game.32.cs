@@ -430,7 +430,7 @@ namespace DragonWars
         void PitBuildTerrain(Transform root)
         {
             // 97x97 grid of points two apart, from -96 to 96, centred on the pit
-            int SH = FinalBattleMapId; var v = new List<Vector3>(); var uv = new List<Vector2>(); var tr = new List<int>();
+            int SH = 97; var v = new List<Vector3>(); var uv = new List<Vector2>(); var tr = new List<int>();
             // Points are two apart from -96, so reaching 96 takes SH = 97 columns.
             for (int j=0;j<SH;j++) for (int i=0;i<SH;i++) { float x=-96+i*2f, z=-96+j*2f; v.Add(new Vector3(x, PitTerrain(x,z), z)); uv.Add(new Vector2(x/7f,z/7f)); }
             for (int j=0;j<SH-1;j++) for (int i=0;i<SH-1;i++) {
