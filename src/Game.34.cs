@@ -270,11 +270,11 @@ namespace DragonWars
                 // 0.6 becomes 0.76.
                 d = Mathf.Clamp01((d - 0.5f) * 2.6f + 0.5f);
                 // Alpha is 0 at 0.5 and reaches 1 at 0.64, so below-average noise stays clear.
-                float a = Mathf.SmoothStep(0.5f, 0.64f, d);
+                float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.5f, 0.64f, d));
                 // r is 0 at the centre, 1 at the edge midpoints and about 1.41 at the corners. The
                 // fade below clears everything past 1, corners included.
                 float r = Mathf.Sqrt((u - 0.5f) * (u - 0.5f) + (v - 0.5f) * (v - 0.5f)) * 2f;
-                a *= 1f - Mathf.SmoothStep(0.8f, 1f, r);
+                a *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.8f, 1f, r));
                 px[y * N + x] = new Color(1f, 1f, 1f, a);
             }
             pitCloudTex.SetPixels(px);
