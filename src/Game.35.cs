@@ -343,7 +343,7 @@ namespace DragonWars
             PitAudio("THUNDER_Clap_Rumble_02_stereo", .9f, .9f, false, false);
             PitStrike(1f);
             // At the throw the chant is raised and deepened.
-            if (pitChant != null) { pitChant.volume = Mathf.Clamp01(0.7f * Sfx.Volume * Sfx.Master); pitChant.pitch = 0.7f; }
+            if (pitChant != null) { pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.7f * Sfx.Volume * Sfx.Master); pitChant.pitch = 0.7f; }
             for (float u = 0f; u < 1f; u += Time.unscaledDeltaTime / 1.7f)
             {
                 float e = Mathf.SmoothStep(0, 1, u);
