@@ -521,7 +521,7 @@ namespace DragonWars
             // The search covers an 11×11 window clamped to the map, by Manhattan distance. The
             // strict < keeps the first of equal cells in scan order. If no cell in the window
             // qualifies, no quest-giver is placed.
-            int found = -1, fy = -1; int best = DragonWarriorLife;
+            int found = -1, fy = -1; int best = int.MaxValue;
             for (int y = Mathf.Max(0, nearY - 5); y <= Mathf.Min(map.height - 1, nearY + 5); y++)
                 for (int x = Mathf.Max(0, nearX - 5); x <= Mathf.Min(map.width - 1, nearX + 5); x++)
                 {
