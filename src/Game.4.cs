@@ -232,7 +232,7 @@ namespace DragonWars
                 float d = Vector2.Distance(new Vector2(x, y), new Vector2(32, 32)) / 32f;
                 // Alpha is 0 within 0.35 of the half-width from the centre and reaches full only
                 // past 1.15, so edge midpoints are partly tinted and corners are nearly solid.
-                float a = Mathf.SmoothStep(0.35f, 1.15f, d);
+                float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1.15f, d));
                 tex.SetPixel(x, y, new Color(0.22f, 0f, 0.04f, a));
             }
             tex.Apply(); return tex;
