@@ -172,9 +172,9 @@ namespace DragonWars {
             }
             if (vm != null) {
                 int mid = file.maps[idx].id;
-                // The current map's flags are taken fresh from the script state. The one exception
-                // is a v1 save loaded on map 75, which keeps the value carried over above.
-                if (s.localFlags2 != null || mid != 75 || !mapLocalFlags.ContainsKey(75)) mapLocalFlags[mid] = LocalFlagsNow();
+                // When the save holds script state, the current map's flags are taken fresh from it.
+                // The one exception is a v1 save loaded on map 75, which keeps the value carried over above.
+                if (!string.IsNullOrEmpty(s.vm) && (s.localFlags2 != null || mid != 75 || !mapLocalFlags.ContainsKey(75))) mapLocalFlags[mid] = LocalFlagsNow();
                 int v; SetLocalFlags(mapLocalFlags.TryGetValue(mid, out v) ? v : 0);
                 keepLocalFlags = true;
             }
