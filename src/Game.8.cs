@@ -442,7 +442,8 @@ namespace DragonWars
         private void Flee()
         {
             // On the final battle a successful flight leaves the arena and sends the party back to its waking place.
-            if (Random.value < 0.6f && arenaOn && hallOn == false && map != null && map.id == FinalBattleMapId)
+            bool escaped = Random.value < 0.6f;
+            if (escaped && arenaOn && hallOn == false && map != null && map.id == FinalBattleMapId)
             {
                 armyWaves = null;
                 Say("You break away from the Throne of Ash, but the mountain will not let you go: the dark takes you back.");
@@ -457,7 +458,7 @@ namespace DragonWars
                 state = State.Explore;
                 return;
             }
-            if (Random.value < 0.6f)
+            if (escaped)
             {
                 armyWaves = null;
                 Say("You slip away into the dark.");
