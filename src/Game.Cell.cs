@@ -150,14 +150,15 @@ namespace DragonWars {
 				cellCorridorLights = corridorLights.ToArray();
 			}
 			hallSpeakers.Clear();
-			// HallActor must have registered "Myrilla", because the indexer throws if the key is
-			// absent.
-			GameObject mya = hallCast["Myrilla"];
-			// The portrait is made while she stands at 0.9, where CellEstablish leaves her. She is
-			// then put back at the corridor start, 3.6.
-			mya.transform.localPosition = new Vector3(0, 0, 0.9f);
-			HallPortrait("Myrilla", "Princess Myrilla", 1.62f);
-			mya.transform.localPosition = new Vector3(0, 0, 3.6f);
+			// HallActor may not have registered "Myrilla" if her model failed to load.
+			GameObject mya; hallCast.TryGetValue("Myrilla", out mya);
+			if (mya != null) {
+				// The portrait is made while she stands at 0.9, where CellEstablish leaves her. She is
+				// then put back at the corridor start, 3.6.
+				mya.transform.localPosition = new Vector3(0, 0, 0.9f);
+				HallPortrait("Myrilla", "Princess Myrilla", 1.62f);
+				mya.transform.localPosition = new Vector3(0, 0, 3.6f);
+			}
 			// Only the cast is hidden; the corridor lights and door stay.
 			if (cellMode == 1) {
 				// The prison is another place.
