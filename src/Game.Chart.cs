@@ -31,6 +31,7 @@ namespace DragonWars {
 			const int ppc = 8;
 			// Each cell is 8x8 pixels; a 64x64 map gives a 512x512 texture.
 			int W = w * ppc, H = h * ppc;
+			if (chartTex != null) Destroy(chartTex);
 			chartTex = new Texture2D(W, H, TextureFormat.RGBA32, false);
 			chartTex.filterMode = FilterMode.Bilinear;
 			chartTex.wrapMode = TextureWrapMode.Clamp;
@@ -151,9 +152,9 @@ namespace DragonWars {
 					int dy0 = (h - 1 - cy) * Z + Z / 2 - size / 2 + ((seed >> 11) % 7) - 3;
 					for (int sy = 0; sy < size; sy++)
 						for (int sx = 0; sx < size; sx++) {
-							// Mask images are top-down; chart rows are
-							// flipped (sy 0 is the bottom of the cell).
-							float a = m[(size - 1 - sy) * size + sx] * 0.85f;
+							// Mask rows are bottom-up like the chart rows
+							// (sy 0 is the bottom of the cell).
+							float a = m[sy * size + sx] * 0.85f;
 							if (a <= 0) continue;
 							int px2 = dx0 + sx, py2 = dy0 + sy;
 							if (px2 < 0 || py2 < 0 || px2 >= W || py2 >= H) continue;
