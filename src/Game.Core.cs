@@ -39,7 +39,7 @@ namespace DragonWars {
       Rect view = new Rect(r.x + 12, r.y + 54, r.width - 24, r.height - 66);
       // Measuring pass: runs the same layout arithmetic with nothing drawn, so the scroll view's
       // content height matches what the drawing pass below will use.
-      float height = StoryBody(view, false);
+      float height = StoryBody(new Rect(0, 0, view.width - 20, 0), false);
       storyScroll = GUI.BeginScrollView(view, storyScroll,
         new Rect(0, 0, view.width - 20, Mathf.Max(height, view.height)));
       // Drawing pass, inside the scroll view's own coordinates, 20 px narrower to leave room for
