@@ -407,7 +407,7 @@ namespace DragonWars
                 default:
                     Sfx.Play("mdie", 0.9f, 1f);
                     // Creatures of size 1.1 or more add a heavy fall to the plain death cry.
-                    if (m.type.size >= 1.1f) Sfx.Play("deathbig", 0.7f, 1f);
+                    if (m.type != null && m.type.size >= 1.1f) Sfx.Play("deathbig", 0.7f, 1f);
                     break;
             }
         }
