@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace Ixvavo
@@ -17,14 +18,14 @@ namespace Ixvavo
 
         /// <summary>
         /// Expects "name,value", with ',' or ';' as the separator. A string with no separator
-        /// throws at parts[1]. The value is parsed with the current culture.
+        /// throws at parts[1]. The value is parsed with the invariant culture.
         /// </summary>
         public void SetFloat(string parameter = "key,value")
         {
             char[] separators = new char[] { ',', ';' };
             string[] parts = parameter.Split(separators);
             string name = parts[0];
-            float value = (float) Convert.ToDouble(parts[1]);
+            float value = (float) Convert.ToDouble(parts[1], CultureInfo.InvariantCulture);
             Debug.Log(name + " " + value);
             Animator[] list = this.animators;
             int index = 0;
