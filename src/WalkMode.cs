@@ -95,7 +95,7 @@ public class WalkMode {
   var fill = FloorCol[(map.Byte1(x, y) >> 4) & 7];
   for (int y = 0; y < H; y++)
    for (int x = 0; x < W; x++)
-    px[y * W + x] = y < 100 ? new Color32(14, 14, 24, 255) : Color32.Lerp(new Color32(10, 10, 10, 255), fill, (y - 100) / 100f);
+    px[(H - 1 - y) * W + x] = y < 100 ? new Color32(14, 14, 24, 255) : Color32.Lerp(new Color32(10, 10, 10, 255), fill, (y - 100) / 100f);
   float fdx = Dx[dir], fdy = Dy[dir];
   float rdx = -fdy * 0.66f, rdy = fdx * 0.66f; //camera plane, 66 degree FOV
   for (int sx = 0; sx < W; sx++) {
