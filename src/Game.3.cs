@@ -237,7 +237,7 @@ namespace DragonWars
                     // line. A crack is full at d = 0 and gone by d = 0.05, or by 0.035 for the
                     // second, thinner layer, which is weighted 0.6.
                     float d1 = Mathf.Abs(n1 - 0.5f) * 2f, d2 = Mathf.Abs(n2 - 0.5f) * 2f;
-                    float crack = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 0.05f, d1)) + 0.6f * Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 0.035f, d2));
+                    float crack = Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.05f, d1))) + 0.6f * Mathf.Clamp01(1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.035f, d2)));
                     crack = Mathf.Clamp01(crack);
                     // The rock base stays between 0.025 and 0.065, near black.
                     float rock = 0.025f + Mathf.PerlinNoise(u * 40f, v * 40f) * 0.04f;

@@ -289,7 +289,7 @@ namespace DragonWars
             for (int y=0;y<n;y++) for (int x=0;x<n;x++) {
                 float u=x/(float)n*5f, v=y/(float)n*5f;
                 float vein = Mathf.PerlinNoise(u+seed, v)*0.6f + Mathf.PerlinNoise(x/(float)n*13f, y/(float)n*13f+seed)*0.4f;
-                float crust = Mathf.SmoothStep(0.52f,0.7f, Mathf.PerlinNoise(x/(float)n*7f+40f+seed, y/(float)n*7f+11f));
+                float crust = Mathf.SmoothStep(0f,1f, Mathf.InverseLerp(0.52f,0.7f, Mathf.PerlinNoise(x/(float)n*7f+40f+seed, y/(float)n*7f+11f)));
                 // Veins go from orange to yellow as vein goes from 0.4 to about 0.73. Crust
                 // darkens the colour by up to 85%.
                 Color c = Color.Lerp(Color.Lerp(new Color(1f,0.28f,0.03f), new Color(1f,0.85f,0.35f), Mathf.Clamp01((vein-.4f)*3f)), new Color(0.12f,0.03f,0.02f), crust*0.85f);
