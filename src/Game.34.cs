@@ -337,7 +337,7 @@ namespace DragonWars
             // The chant swells and deepens with the storm.
             if (pitChant != null)
             {
-                pitChant.volume = Mathf.Clamp01((0.30f + pitStorm01 * 0.55f) * Sfx.Volume * Sfx.Master);
+                pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01((0.30f + pitStorm01 * 0.55f) * Sfx.Volume * Sfx.Master);
                 pitChant.pitch = Mathf.Lerp(0.8f, 0.6f, pitStorm01);
             }
             if (pitPhase == PitPhase.Ledge)

@@ -142,7 +142,7 @@ namespace DragonWars
                 cineVignette = Mathf.Lerp(0f, 0.6f, t);
                 cineCamPos = new Vector3(0, 0.7f, -3.5f) + new Vector3(0, 0, 0.8f * t);
                 // Wind volume follows the player's sound settings and is clamped to 0..1.
-                if (wind != null) wind.volume = Mathf.Clamp01(Mathf.Lerp(0.05f, 0.25f, t) * Sfx.Volume * Sfx.Master);
+                if (wind != null) wind.volume = Sfx.Muted ? 0f : Mathf.Clamp01(Mathf.Lerp(0.05f, 0.25f, t) * Sfx.Volume * Sfx.Master);
                 if (heart != null) heart.pitch = Mathf.Lerp(0.7f, 0.9f, t);
             });
             // arenaSkip is checked before each stage. A skip jumps straight to the flash and
@@ -375,8 +375,8 @@ namespace DragonWars
             cineMats.Clear(); cineMatOrig.Clear();
             // The chant and furnace are set to fixed levels, not to the values they had before the
             // scene.
-            if (pitChant != null) pitChant.volume = Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
-            if (pitFurnace != null) pitFurnace.volume = Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
+            if (pitChant != null) pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
+            if (pitFurnace != null) pitFurnace.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
             cam.transform.position = targetPos;
             cam.transform.rotation = Quaternion.identity;
             cam.fieldOfView = BaseFov;

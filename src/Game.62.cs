@@ -115,7 +115,7 @@ namespace DragonWars
                     // 8 to 13 radians per second as t goes from 0 to 1.
                     if (vortexLight) vortexLight.intensity = Mathf.SmoothStep(0, 1.6f, t) * (1f + 0.35f * Mathf.Sin(Time.unscaledTime * (8f + 5f * t)));
                     // The chant fades in to 0.32 of the player's effect and master volume.
-                    if (pitChant) pitChant.volume = Mathf.Clamp01(t) * 0.32f * Sfx.Volume * Sfx.Master;
+                    if (pitChant) pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(t) * 0.32f * Sfx.Volume * Sfx.Master;
                     if (t >= nextBolt)
                     {
                         float tt = Time.unscaledTime;
@@ -308,8 +308,8 @@ namespace DragonWars
             pitStorm01 = 0.9f; cineRotInit = false;
             // Volumes are set from the current settings, not from values saved before the
             // cutscene.
-            if (pitChant) pitChant.volume = Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
-            if (pitFurnace) pitFurnace.volume = Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
+            if (pitChant) pitChant.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.32f * Sfx.Volume * Sfx.Master);
+            if (pitFurnace) pitFurnace.volume = Sfx.Muted ? 0f : Mathf.Clamp01(0.5f * Sfx.Volume * Sfx.Master);
             // Snaps the camera back to the gameplay pose and clears timeScale. This has to happen
             // before the fight starts.
             cam.transform.position = targetPos;
