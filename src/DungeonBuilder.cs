@@ -11,8 +11,6 @@ namespace DragonWars
         public const float Cell = 2f;
         public const float Height = 2.5f;
         public const float WallH = Height;
-        /// The minimap's margin: 9 cells on each side of the map.
-        public const int StairSteps = 18;
 
         public enum Look { Dungeon, Town, Wilds, Bridge, Ruins }
 

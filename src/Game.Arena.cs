@@ -66,7 +66,7 @@ namespace DragonWars
             hintMap = map.id;
             // The Dragon Gem hint is shown in both modes. In Assisted mode a cell hint can follow
             // it in the same step.
-            if (map.id == FinalBattleMapId && gx == ItemSize && gy == 26 && PartyHolds("Dragon Gem") && !Fl185(8) && !Fl185(7))
+            if (map.id == FinalBattleMapId && gx == 23 && gy == 26 && PartyHolds("Dragon Gem") && !Fl185(8) && !Fl185(7))
                 Say("Namtar's army fills the plain from edge to edge: no blade will cut a way through that. In your pack the Dragon Gem has grown hot, and it beats like a heart. The Brood Queen swore to answer it in dire need. Use it here.");
             if (Assisted)
                 foreach (var h in CellHints)
@@ -283,7 +283,7 @@ namespace DragonWars
             pitRoot.transform.position = pitOrigin;
             var R = pitRoot.transform;
             pitRockMat = new Material(Shader.Find("Standard")) { mainTexture = PitRockTex(3), color = new Color(0.4f, 0.34f, 0.34f) };
-            pitStoneMat = new Material(Shader.Find("Standard")) { mainTexture = PitRockTex(FerryX), color = new Color(0.22f, 0.19f, 0.2f) };
+            pitStoneMat = new Material(Shader.Find("Standard")) { mainTexture = PitRockTex(21), color = new Color(0.22f, 0.19f, 0.2f) };
             if (pitStoneMat.HasProperty("_Glossiness")) pitStoneMat.SetFloat("_Glossiness", 0.45f);
             pitFloorMat = pitStoneMat;
             var lava = ArenaCracksTex(4);
@@ -344,7 +344,7 @@ namespace DragonWars
             {
                 // Spikes run 24 units tall at the centre down to 15.2 at the ends, tilted 11° per
                 // step, so ±44° at the outer ones.
-                var spike = PitObj("Spike", R, PitCone(1.5f, 0.04f, 0f, 24f - Mathf.Abs(n) * 2.2f, NewMin, true, false, 2f), pitStoneMat);
+                var spike = PitObj("Spike", R, PitCone(1.5f, 0.04f, 0f, 24f - Mathf.Abs(n) * 2.2f, 10, true, false, 2f), pitStoneMat);
                 spike.transform.localPosition = new Vector3(n * 2.1f, 20f - Mathf.Abs(n) * 0.7f, 33.8f);
                 spike.transform.localRotation = Quaternion.Euler(0, 0, -n * 11f);
             }
@@ -373,7 +373,7 @@ namespace DragonWars
             // Braziers at the throne's feet, and round the pit the pillars, each
             // with its flame on top and a light under the flame.
             foreach (var bx in new[] { new Vector3(-9, 3, 26), new Vector3(9, 3, 26) })
-                PitBrazier(R, bx, BannerLife);
+                PitBrazier(R, bx, 3.2f);
             for (int k = 0; k < 12; k++)
             {
                 // There are 12 slots at half-step angles (15°, 45°, …). The two within 38° of +z,
@@ -482,8 +482,8 @@ namespace DragonWars
             {
                 // At 0.16 rad/s one circle takes about 39 s. The height swings between 32 and 40.
                 arenaQueenT += dt * 0.16f;
-                var ap = new Vector3(Mathf.Cos(arenaQueenT) * BaseFov, 36f + Mathf.Sin(arenaQueenT * 2.3f) * 4f,
-                                     Mathf.Sin(arenaQueenT) * BaseFov);
+                var ap = new Vector3(Mathf.Cos(arenaQueenT) * 60f, 36f + Mathf.Sin(arenaQueenT * 2.3f) * 4f,
+                                     Mathf.Sin(arenaQueenT) * 60f);
                 // This is the tangent of the circle, so she faces where she is flying. The -14°
                 // roll banks her into the turn.
                 var at = new Vector3(-Mathf.Sin(arenaQueenT), 0f, Mathf.Cos(arenaQueenT));

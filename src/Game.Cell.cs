@@ -58,7 +58,7 @@ namespace DragonWars {
 				 PitSprite(Texture2D.whiteTexture, new Color(0.2f, 0.3f, 0.6f, 1), 2500));
 			foreach (float x in new float[] {-0.3f, -0.1f, 0.1f, 0.3f})
 				PitBox(root, new Vector3(-1.95f, 2.2f, 0.5f + x), new Vector3(0.05f, 0.75f, 0.04f), iron);
-			HallQuad(root, new Vector3(-0.9f, 1.15f, 0.5f), new Vector3(0, 0, 38), new Vector2(1.1f, BannerLife),
+			HallQuad(root, new Vector3(-0.9f, 1.15f, 0.5f), new Vector3(0, 0, 38), new Vector2(1.1f, 3.2f),
 				PitSprite(HallShaftTex(), new Color(0.65f, 0.78f, 1, 0.32f), 3050));
 			Light moon = new GameObject("Moon").AddComponent<Light>();
 			moon.transform.SetParent(root, false);
@@ -92,7 +92,7 @@ namespace DragonWars {
 			PitBox(root, new Vector3(0, 3.15f, 8.3f), new Vector3(2.8f, 0.3f, 12), bigBrick);
 			foreach (float s in new float[] {-1, 1})
 				PitBox(root, new Vector3(s * 1.5f, 1.5f, 8.3f), new Vector3(0.3f, 3, 12), brick);
-			PitBox(root, new Vector3(0, 1.5f, 14.4f), new Vector3(BannerLife, 3, 0.3f),
+			PitBox(root, new Vector3(0, 1.5f, 14.4f), new Vector3(3.2f, 3, 0.3f),
 				HallMat(null, new Color(0.01f, 0.01f, 0.01f), 1, 1, 0));
 			var corridorLights = new List<Light>();
 			// Wall braziers along the corridor, unlit until the guards come.
@@ -212,7 +212,7 @@ namespace DragonWars {
 			});
 			cineText = "Days pass in the dark...";
 			cineStart = Time.unscaledTime;
-			yield return CineFor(BannerLife, t => {
+			yield return CineFor(3.2f, t => {
 				cineDark = Mathf.Lerp(0.3f, 0.12f, t);
 				cineCamPos = new Vector3(0.4f, Mathf.Lerp(0.75f, 1.35f, Ease(t)), -1.3f);
 				cineCamLook = new Vector3(0, 1.2f, 1.6f);

@@ -440,8 +440,8 @@ namespace DragonWars
                 Vector3 d = cam.transform.position - leaf.pos;
                 d.y = 0;
                 // Only horizontal distance counts (y was zeroed), so a camera above or below still
-                // opens the door within BannerLife.
-                float target = !CouncilDoorForceShut && d.magnitude < BannerLife ? 1f : 0f;
+                // opens the door within 3.2.
+                float target = !CouncilDoorForceShut && d.magnitude < 3.2f ? 1f : 0f;
                 // At 1.5 per second a full swing takes two thirds of a second. It uses unscaled
                 // time, so the door still moves while game time is scaled or paused.
                 leaf.open = Mathf.MoveTowards(leaf.open, target, Time.unscaledDeltaTime * 1.5f);

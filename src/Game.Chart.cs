@@ -140,9 +140,9 @@ namespace DragonWars {
 					seed = (seed ^ (seed >> 13)) & 0x7fffffff;
 					// Types 2 and 5-7 get mountains; every other land type gets forest.
 					bool mountain = ft == 2 || ft >= 5;
-					// About 26% of mountain cells get a stamp, while forest cells use NewMin as
+					// About 26% of mountain cells get a stamp, while forest cells use 10 as
 					// the percentage.
-					if (seed % 100 >= (mountain ? 26 : NewMin)) continue;
+					if (seed % 100 >= (mountain ? 26 : 10)) continue;
 					int size = mountain ? 40 : 24;
 					float[] m = ChartStamp((mountain ? mountKinds : forestKinds)[(seed >> 8) % 4], size);
 					if (m == null || m.Length == 0) continue;

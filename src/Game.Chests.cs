@@ -492,10 +492,10 @@ namespace DragonWars
             bool found = false, empty = true;
             for (int i = start; i + 8 < code.Length && i < start + 400; i++)
             {
-                // Looks for a header of FinalMapId, 11, op, 0 with op 12 or 15. The list starts 8
+                // Looks for a header of 88, 11, op, 0 with op 12 or 15. The list starts 8
                 // bytes later, after a decoded text when op is 12. A first byte of 255 counts as
                 // an empty list. The i + 8 bound keeps the header reads inside the code.
-                if (code[i] != FinalMapId || code[i + 1] != 11 || code[i + 3] != 0) continue;
+                if (code[i] != 88 || code[i + 1] != 11 || code[i + 3] != 0) continue;
                 int op = code[i + 2];
                 if (op != 12 && op != 15) continue;
                 int at = i + 4 + 4;
@@ -690,7 +690,7 @@ namespace DragonWars
         /// stack in the right column, 68 px apart with a 6 px gap.
         /// </summary>
         static Rect CardRect(int i) => i < 4
-            ? new Rect(NewMin + i * 222, 598, 214, 112)
+            ? new Rect(10 + i * 222, 598, 214, 112)
             : new Rect(1004, 232 + (i - 4) * 68, 262, 62);
     }
 }

@@ -78,9 +78,9 @@ namespace DragonWars
         }
         private void SpellStun(Hero h, SpellDef sp, Monster f)
         {
-            // For example, a foe type with 20 hp against a caster 10 intelligence above NewMin
+            // For example, a foe type with 20 hp against a caster with 20 intelligence
             // gives 0.9 - 0.24 + 0.1 = 0.76. The chance is always kept between 0.3 and 0.92.
-            float chance = Mathf.Clamp(0.9f - f.type.hp * 0.012f + (h.intel - NewMin) * 0.01f, 0.3f, 0.92f);
+            float chance = Mathf.Clamp(0.9f - f.type.hp * 0.012f + (h.intel - 10) * 0.01f, 0.3f, 0.92f);
             if (Random.value > chance) { Say(f.type.name + " shrugs off " + sp.name + "."); Float("resists", FoeGui(f, -0.6f), new Color(0.8f, 0.8f, 0.85f), false, 1.3f); return; }
             // Holds do not stack: a weaker stun never shortens a longer one already in place.
             f.skip = Mathf.Max(f.skip, sp.turns);
@@ -123,7 +123,7 @@ namespace DragonWars
             // calling in here; an empty name would fail on [0].
             string nm = char.ToUpper(allyName[0]) + allyName.Substring(1);
             Color col = sp.school == Skill.DruidMagic ? new Color(0.4f, 0.9f, 0.4f) : sp.school == Skill.SunMagic ? new Color(1f, 0.85f, 0.3f) : new Color(1f, 0.5f, 0.2f);
-            Hero ally = Hero.Make(nm, col, 12, NewMin, 4, 4); ally.summoned = true; ally.companion = true; ally.life = 4;
+            Hero ally = Hero.Make(nm, col, 12, 10, 4, 4); ally.summoned = true; ally.companion = true; ally.life = 4;
             // For example, caster skill level 3 gives 45 + 42 = 87 health.
             ally.health = ally.maxHealth = 45 + 14 * caster.SkillLv(sp.school); // scales with the caster's skill
             ally.stun = ally.maxStun = ally.maxHealth;
@@ -518,7 +518,7 @@ namespace DragonWars
                 targetYaw = yaw = dir * 90;
                 cam.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
                 state = State.Explore;
-                Say(map.id == DragonWarriorLife ? "You wake in the shadow of the rock, mended. The ridge is still waiting." : "You wake at the mountain's foot, mended. The fight is still waiting.");
+                Say(map.id == 99 ? "You wake in the shadow of the rock, mended. The ridge is still waiting." : "You wake at the mountain's foot, mended. The fight is still waiting.");
                 return;
             }
             // Integer halving: 25 gold becomes 12.
@@ -560,7 +560,7 @@ namespace DragonWars
             if (r.height < 80f)
             {
                 // A short card: name, health (with the level) and stun bars, and a fight flash.
-                Bar(new Rect(r.x + 12, r.y + 30, r.width - 24, GemQueenH), h.health, h.maxHealth, hpFill, "Health " + h.health + "/" + h.maxHealth + "   Lv " + h.level);
+                Bar(new Rect(r.x + 12, r.y + 30, r.width - 24, 13f), h.health, h.maxHealth, hpFill, "Health " + h.health + "/" + h.maxHealth + "   Lv " + h.level);
                 Bar(new Rect(r.x + 12, r.y + 45, r.width - 24, 11), h.stun, h.maxStun, stunFill, "Stun " + h.stun + "/" + h.maxStun);
                 int pi = System.Array.IndexOf(party, h);
                 if (pi >= 0 && heroFlash[pi] > 0f)
@@ -575,7 +575,7 @@ namespace DragonWars
                 return;
             }
             GUI.Label(new Rect(r.x + 12, r.y + 24, r.width - 16, 20), "AV " + h.WeaponAv + "  DV " + h.Dv + "  AC " + h.Ac + "  Lv " + h.level + (h.charPoints > 0 ? " +" + h.charPoints : ""), small);
-            Bar(new Rect(r.x + 12, r.y + 48, r.width - 24, GemQueenH), h.health, h.maxHealth, hpFill, "Health " + h.health + "/" + h.maxHealth);
+            Bar(new Rect(r.x + 12, r.y + 48, r.width - 24, 13f), h.health, h.maxHealth, hpFill, "Health " + h.health + "/" + h.maxHealth);
             Bar(new Rect(r.x + 12, r.y + 63, r.width - 24, 11), h.stun, h.maxStun, stunFill, "Stun " + h.stun + "/" + h.maxStun);
             Bar(new Rect(r.x + 12, r.y + 76, r.width - 24, 11), h.power, h.maxPower, mpFill, "Power " + h.power + "/" + h.maxPower);
             GUI.Label(new Rect(r.x + 12, r.y + 89, r.width - 16, 18), h.Weapon.Title + (h.WornCount == 1 ? ", " + h.WornText : h.WornCount > 1 ? ", " + h.WornCount + " armour pieces" : ""), tiny);

@@ -249,7 +249,7 @@ namespace DragonWars
                 foreach (float z in new float[] { -6f, 4f, 14f, 24f })
                 {
                     var col = new Vector3(side * 7.5f, 0f, z);
-                    var g = PitCone(0.62f, 0.55f, 0.4f, 8.2f, StairSteps, true, false, 3f);
+                    var g = PitCone(0.62f, 0.55f, 0.4f, 8.2f, 18, true, false, 3f);
                     PitObj("Column", root, g, dressed).transform.localPosition = col;
                     PitBox(root, col + Vector3.up * 0.2f, new Vector3(1.7f, 0.4f, 1.7f), dressed);
                     PitBox(root, col + Vector3.up * 8.4f, new Vector3(1.6f, 0.5f, 1.6f), dressed);
@@ -276,7 +276,7 @@ namespace DragonWars
                     PitBox(root, new Vector3(side * 11.80f, 5.2f, z), new Vector3(0.10f, 4.2f, 0.09f), darkWood);
                     PitBox(root, new Vector3(side * 11.80f, 5.9f, z), new Vector3(0.10f, 0.09f, 1.7f), darkWood);
                     // A broad shaft of moonlight leaning inward over the floor.
-                    var sh = HallQuad(root, new Vector3(side * 9.2f, FoeDepth, z), new Vector3(0f, 0f, -side * 20f), new Vector2(2.4f, 7.5f), shaftMat);
+                    var sh = HallQuad(root, new Vector3(side * 9.2f, 2.9f, z), new Vector3(0f, 0f, -side * 20f), new Vector2(2.4f, 7.5f), shaftMat);
                     sh.transform.localScale = new Vector3(2.4f, 7.5f, 1f);
                 }
 
@@ -298,7 +298,7 @@ namespace DragonWars
 
             // Table: candles, and a map rolled open over it.
             PitBox(root, new Vector3(0f, 0.92f, 15f), new Vector3(6.6f, 0.18f, 2.5f), wood);
-            foreach (float x in new float[] { -2.9f, FoeDepth })
+            foreach (float x in new float[] { -2.9f, 2.9f })
                 foreach (float z in new float[] { 14f, 16f })
                     PitBox(root, new Vector3(x, 0.45f, z), new Vector3(0.3f, 0.9f, 0.3f), darkWood);
             var mapTex = HallMapTex();
@@ -382,7 +382,7 @@ namespace DragonWars
             var pl = new GameObject("Passage fill").AddComponent<Light>();
             pl.transform.SetParent(root, false);
             pl.transform.localPosition = new Vector3(0f, 4.5f, -19f);
-            pl.type = UnityEngine.LightType.Point; pl.range = GemQueenH; pl.intensity = 0.9f; pl.color = new Color(1f, 0.8f, 0.55f);
+            pl.type = UnityEngine.LightType.Point; pl.range = 13f; pl.intensity = 0.9f; pl.color = new Color(1f, 0.8f, 0.55f);
             pitBraziers.Add(pl);
             // Banners either side.
             foreach (float side in new float[] { -1f, 1f })
@@ -410,7 +410,7 @@ namespace DragonWars
                 leaf.transform.localPosition = new Vector3(side * 3f, 0f, -15.2f);
                 PitBox(leaf.transform, new Vector3(-side * 1.5f, 2.7f, 0f), new Vector3(3f, 5.4f, 0.22f), darkWood);
                 foreach (float y in new float[] { 0.7f, 2.7f, 4.7f })
-                    PitBox(leaf.transform, new Vector3(-side * 1.5f, y, -0.04f), new Vector3(FoeDepth, 0.22f, 0.3f), iron);
+                    PitBox(leaf.transform, new Vector3(-side * 1.5f, y, -0.04f), new Vector3(2.9f, 0.22f, 0.3f), iron);
                 // The iron straps sit 0.4, 1.1, 1.8 and 2.5 from the hinge, all within the 3-wide
                 // leaf.
                 for (int i = 0; i < 4; i++)

@@ -168,7 +168,7 @@ namespace DragonWars
             }
             // And the two at the way out.
             HallActor(root, "DoorGuardL", "WK_Spearman_A_blue", new Vector3(-2.9f, 0, -13.2f), 0, 1.90f);
-            HallActor(root, "DoorGuardR", "WK_Spearman_B_blue", new Vector3(FoeDepth, 0, -13.2f), 0, 1.90f);
+            HallActor(root, "DoorGuardR", "WK_Spearman_B_blue", new Vector3(2.9f, 0, -13.2f), 0, 1.90f);
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace DragonWars
             // Through the opening, down the hall...
             if (!arenaSkip) { yield return CineFor(3.6f, t => { float e = Ease(t); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.75f, -19.5f), new GLfloat3(0f, 1.6f, -4.5f), e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2.3f, 0f), new GLfloat3(0f, 2f, 15f), e); }); }
             // And a slow push in to the holding shot.
-            if (!arenaSkip) { yield return CineFor(BannerLife, t => { float e = Ease(t); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.6f, -4.5f), hallHoldPos, e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2f, 15f), hallHoldLook, e); cineFov = Mathf.Lerp(60f, 62f, e); }); }
+            if (!arenaSkip) { yield return CineFor(3.2f, t => { float e = Ease(t); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.6f, -4.5f), hallHoldPos, e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2f, 15f), hallHoldLook, e); cineFov = Mathf.Lerp(60f, 62f, e); }); }
             cineEnding = true;
             // The skip is cleared so that a skip pressed during the flythrough does not carry into
             // later scenes.
@@ -461,7 +461,7 @@ namespace DragonWars
                 // The boxed portrait depends only on kind 1 versus the rest, not on HallSpeaker.
                 Speaker sp; hallSpeakers.TryGetValue(hallKind == 1 ? "Myrilla" : "Jordan", out sp);
                 if (sp != null) { GUI.DrawTexture(new Rect(186, 518, 100, 100), sp.art, ScaleMode.ScaleAndCrop, true); }
-                var nt = new GUIStyle(title) { fontSize = FerryLandX, alignment = TextAnchor.UpperLeft }; nt.normal.textColor = new Color(0.95f, 0.78f, 0.35f);
+                var nt = new GUIStyle(title) { fontSize = 22, alignment = TextAnchor.UpperLeft }; nt.normal.textColor = new Color(0.95f, 0.78f, 0.35f);
                 GUI.Label(new Rect(306 + jx, 512 + jy, 780, 30), cineName, nt);
                 var dt = new GUIStyle(body) { fontSize = 26, wordWrap = true, fontStyle = FontStyle.Bold }; dt.normal.textColor = cineTextColor;
                 GUI.Label(new Rect(306 + jx, 548 + jy, 780, 80), cineText.Substring(0, n), dt);
@@ -493,7 +493,7 @@ namespace DragonWars
                     for (int i = 0; i < 4; i++) { now += U16(v.PartyMem, i * MemberSize + 20); }
                     // For a map 16 high, this is 10.
                     v.R[0] = (byte)(campMap.height - 1 - 5);
-                    v.R[1] = (byte)NewMin;
+                    v.R[1] = (byte)10;
                     v.R[3] = (byte)facing;
                     v.R[62] = (byte)(armed == 1 ? 2 : 0);
                     v.R[63] = 2;
@@ -538,7 +538,7 @@ namespace DragonWars
                     // splash only when its first four bytes match the pattern below.
                     int off = vm.SlotOffset(map.id, s + 1);
                     if (script != null && off >= 0 && off + 3 < script.Length
-                        && script[off] == FinalMapId && script[off + 1] == 8
+                        && script[off] == 88 && script[off + 1] == 8
                         && script[off + 2] == 3 && script[off + 3] == 0)
                     {
                         splashEvents.Add(s);
@@ -558,8 +558,8 @@ namespace DragonWars
         private void DrawHelp()
         {
             if (!helpOpen) { return; }
-            // The panel is 80 plus 34 per key row plus NewPool high. Ten keys give 420 + NewPool.
-            var panel = new Rect(390f, 110f, 500f, 80f + HelpKeys.Length * 34 + NewPool);
+            // The panel is 80 plus 34 per key row plus 50 high. Ten keys give 420 + 50.
+            var panel = new Rect(390f, 110f, 500f, 80f + HelpKeys.Length * 34 + 50);
             GUI.DrawTexture(new Rect(-2000, -10, 5300, 740), shadeTex);
             Box(panel);
             Box(panel);

@@ -211,8 +211,8 @@ namespace DragonWars
 
             // the battle tracks the picker chooses, and the boss's
             var fights = new List<string>();
-            // One entry per call over NewMin calls, then a single boss pick.
-            for (int i = 0; i < NewMin; i++) fights.Add(Music.PickFightTrack(false));
+            // One entry per call over 10 calls, then a single boss pick.
+            for (int i = 0; i < 10; i++) fights.Add(Music.PickFightTrack(false));
             File.AppendAllText(logPath, "BATTLE TRACKS: " + string.Join(", ", fights)
                 + "; boss: " + Music.PickFightTrack(true) + Environment.NewLine);
         }
@@ -286,11 +286,11 @@ namespace DragonWars
             // The event byte maps to the script slot one above it, so event 4 runs slot 5.
             int slot = ev + 1;
             StartScript(() => vm.RunSlot(slot));
-            yield return ByzAnswer(logPath, tag + " [" + sp[0] + "," + sp[1] + "]", _ => true, NewMin);
+            yield return ByzAnswer(logPath, tag + " [" + sp[0] + "," + sp[1] + "]", _ => true, 10);
             yield return new WaitForSecondsRealtime(2f);
             File.AppendAllText(logPath, tag + " [" + sp[0] + "," + sp[1] + "] landed: state " + state + " map " + map.id
                 + " at " + gx + "," + gy + Environment.NewLine);
-            if (map.id == DragonWarriorLife)
+            if (map.id == 99)
             {
                 List<int> direct = FindPath(gx, gy, 3, 6);
                 List<int> loop = FindPath(gx, gy, 2, 6);
@@ -334,7 +334,7 @@ namespace DragonWars
             {
                 // Flag 0x24, cleared above, is set again for the ridge only.
                 vm.SetFlag(0x24, 153, true);
-                int ri = Array.FindIndex(file.maps, m => m.id == DragonWarriorLife);
+                int ri = Array.FindIndex(file.maps, m => m.id == 99);
                 vm.LoadMap(29);
                 LoadMap(ri, 2, 6);
             }

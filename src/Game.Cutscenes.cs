@@ -197,8 +197,8 @@ public partial class Game
     {
         // False whenever no map is loaded.
         return map != null
-            && ((map.id == FinalBattleMapId && group >= 6 && group <= NewMin)
-                || map.id == DragonWarriorLife
+            && ((map.id == FinalBattleMapId && group >= 6 && group <= 10)
+                || map.id == 99
                 || (map.id == 105 && group == 2)
                 || (map.id == 71 && group == 2)
                 || (map.id == 84 && group == 14)
@@ -338,7 +338,7 @@ public partial class Game
             pl.transform.SetParent(finalePortal.transform, false);
             pl.transform.localPosition = new Vector3(0, 0, -0.6f);
             pl.type = LightType.Point;
-            pl.range = GemQueenH;
+            pl.range = 13f;
             pl.intensity = 2.4f;
             pl.color = new Color(0.75f, 0.4f, 1f);
             finalePortalLight = pl;
@@ -472,8 +472,8 @@ public partial class Game
         float fade = Mathf.Clamp01(t / 2f);
         var gold = new GUIStyle(title) { fontSize = 54, alignment = TextAnchor.MiddleCenter };
         var goldS = new GUIStyle(title) { fontSize = 34, alignment = TextAnchor.MiddleCenter };
-        var grey = new GUIStyle(body) { fontSize = FerryLandX, alignment = TextAnchor.MiddleCenter, wordWrap = false };
-        var greyS = new GUIStyle(grey) { fontSize = StairSteps };
+        var grey = new GUIStyle(body) { fontSize = 22, alignment = TextAnchor.MiddleCenter, wordWrap = false };
+        var greyS = new GUIStyle(grey) { fontSize = 18 };
         var goldH = new GUIStyle(title) { fontSize = 30, alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Italic };
         // Lines start at y 700, hold for one second, then scroll up at 38 px a second.
         float y = 700 - Mathf.Max(0, t - 1f) * 38f, bottom = 0;
@@ -514,13 +514,13 @@ public partial class Game
         var info = v.Data.GetMap(2);
         if (m == null || info == null) { return; }
         // Only the layout this split expects.
-        if (v.SlotOffset(72, FerryX) != 2470 || m.Length < 2496 || m[2470] != FinalMapId || m[2471] != 11 || m[2493] != FinalMapId || m[2494] != 9) { return; }
-        // The new memory is the old bytes, then a copy of the ItemSize bytes from 2470, then one
+        if (v.SlotOffset(72, 21) != 2470 || m.Length < 2496 || m[2470] != 88 || m[2471] != 11 || m[2493] != 88 || m[2494] != 9) { return; }
+        // The new memory is the old bytes, then a copy of the 23 bytes from 2470, then one
         // extra byte.
-        var w = new byte[m.Length + ItemSize + 1];
+        var w = new byte[m.Length + 23 + 1];
         Array.Copy(m, w, m.Length);
-        Array.Copy(m, 2470, w, m.Length, ItemSize);
-        w[m.Length + ItemSize] = DragonWarriorHealth;
+        Array.Copy(m, 2470, w, m.Length, 23);
+        w[m.Length + 23] = 90;
         // Point the event's entry at the copy.
         int dst = info.EventTableOffset + 42;
         // Little-endian 16-bit offset of the copy: a length of 2600 is written as 40 then 10.
@@ -541,7 +541,7 @@ public partial class Game
         // The swap is made only while the two cells still hold 20 and 0.
         if ((h.same || h.flip) && w[sn(7, 9, ref h)] == 20 && w[sn(8, 8, ref h)] == 0)
         {
-            w[sn(7, 9, ref h)] = FerryX; w[sn(8, 8, ref h)] = 20;
+            w[sn(7, 9, ref h)] = 21; w[sn(8, 8, ref h)] = 20;
         }
         v.ReplaceMem(72, w);
     }
@@ -563,7 +563,7 @@ public partial class Game
         if (map.Byte2(7, 9) == 20 && map.Byte2(8, 8) == 0)
         {
             // Writes the third byte of each cell, the same byte the swap in SplitTent72 changes.
-            map.cells[(9 * map.width + 7) * 3 + 2] = FerryX;
+            map.cells[(9 * map.width + 7) * 3 + 2] = 21;
             map.cells[(8 * map.width + 8) * 3 + 2] = 20;
         }
     }
@@ -615,7 +615,7 @@ public partial class Game
         // Namtar's retort, shown for a few seconds at the bottom.
         if (gemBeat == 3 && gemRetortT0 > 0 && Time.unscaledTime - gemRetortT0 < 4.4f)
         {
-            var ds = new GUIStyle(s) { fontSize = FerryLandX, fontStyle = FontStyle.Bold };
+            var ds = new GUIStyle(s) { fontSize = 22, fontStyle = FontStyle.Bold };
             string retort = "NAMTAR:  Back in your hole, worm-mother! I caged your brood once and I will cage it again. Burn me, then: I have died before, and it never lasts!";
             float dh = ds.CalcHeight(new GUIContent(retort), w - 30) + 22;
             var dr = new Rect(640 - w * .5f, 690 - dh, w, dh);

@@ -540,13 +540,13 @@ namespace DragonWars
         private List<Vector3> BoltPath(Vector3 top, Vector3 bot, float jag)
         {
             List<Vector3> points = new List<Vector3>();
-            for (int i = 0; i < StairSteps; i++)
+            for (int i = 0; i < 18; i++)
             {
-                float t = i / (StairSteps - 1f);
+                float t = i / (18 - 1f);
                 Vector3 p = Vector3.Lerp(top, bot, t);
                 // Jitter peaks midway and is 0 at the top. The last point is forced exact, since
                 // sin(PI) is not exactly 0 in floats; vertical jitter is cut to 0.3.
-                float spread = Mathf.Sin(t * Mathf.PI) * jag * (i == StairSteps - 1 ? 0f : 1f);
+                float spread = Mathf.Sin(t * Mathf.PI) * jag * (i == 18 - 1 ? 0f : 1f);
                 points.Add(p + new Vector3(UnityEngine.Random.Range(-spread, spread), UnityEngine.Random.Range(-spread, spread) * 0.3f, UnityEngine.Random.Range(-spread, spread)));
             }
             return points;

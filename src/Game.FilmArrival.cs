@@ -35,7 +35,7 @@ namespace DragonWars
             // returns early at the barge scene, so the fen needs them set as well.
             Vector3 p0, p1, l0, l1;
 
-            // Any id other than 81, 87 and DragonWarriorHealth falls through to the reef.
+            // Any id other than 81, 87 and 90 falls through to the reef.
             if (id == 81) {                               // the Bog of Mists · a fen
                 Color mist = new Color(.36f,.42f,.34f);
                 RenderSettings.fogColor = mist; RenderSettings.fogDensity = .02f;
@@ -70,8 +70,8 @@ namespace DragonWars
                     FilmPrim(PrimitiveType.Sphere, w, Vector3.one*.2f, FilmGlow(new Color(.35f,.9f,.4f),1.3f));
                     FilmLight(w, new Color(.5f,1,.5f), 7, 1.4f, true);
                 }
-                for (int i = 0; i < NewMin; i++) PitEmitter(FR, new Vector3(-40+i*9, .2f, 10+(i%3)*22), 4,5, new Vector2(5,9), new Vector2(7,11), .5f, PitGrad(new Color(.80f,.85f,.8f), new Color(.7f,.75f,.7f), new Color(.6f,.65f,.6f),.22f), 0, true);
-                p0 = new Vector3(-22,9,-18); l0 = new Vector3(0,3,26); p1 = new Vector3(-6,4,4); l1 = new Vector3(6,BannerLife,30);
+                for (int i = 0; i < 10; i++) PitEmitter(FR, new Vector3(-40+i*9, .2f, 10+(i%3)*22), 4,5, new Vector2(5,9), new Vector2(7,11), .5f, PitGrad(new Color(.80f,.85f,.8f), new Color(.7f,.75f,.7f), new Color(.6f,.65f,.6f),.22f), 0, true);
+                p0 = new Vector3(-22,9,-18); l0 = new Vector3(0,3,26); p1 = new Vector3(-6,4,4); l1 = new Vector3(6,3.2f,30);
             } else if (id == 87) {                        // Edain · one wharf, one light, peaked roofs
                 Material sea = new Material(Shader.Find("Standard")){mainTexture=ProceduralArt.Water(new Color(.05f,.20f,.40f),new Color(.55f,.78f,.95f),3)};
                 sea.mainTextureScale = new Vector2(120,120); sea.SetFloat("_Glossiness",.86f);
@@ -88,20 +88,20 @@ namespace DragonWars
                     Transform ship = new GameObject("Moored ship").transform; ship.SetParent(FR,false);
                     ship.localPosition = new Vector3(-30+i*19, 0, 20-(i%2)*4); ship.localRotation=Quaternion.Euler(0,90+(i%2)*8,0);
                     ship.gameObject.AddComponent<FerryBob>().baseY=0;
-                    FilmBox(new Vector3(0,.6f,0), new Vector3(BannerLife,2,11), tree, ship);
+                    FilmBox(new Vector3(0,.6f,0), new Vector3(3.2f,2,11), tree, ship);
                     FilmBox(new Vector3(0,1.62f,0), new Vector3(3.2f,.08f,10.8f), planks, ship);
                     foreach (float side in new[]{-1f,1f}) FilmBox(new Vector3(side*.9f,.6f,6.6f), new Vector3(.3f,2,4), tree, ship).transform.localRotation=Quaternion.Euler(0,-side*26,0);
                     FilmPrim(PrimitiveType.Cylinder, new Vector3(0,6.5f,.5f), new Vector3(.28f,5,.28f), tree, ship);
                     FilmBox(new Vector3(0,9.4f,.5f), new Vector3(7,.5f,.5f), FilmMat(new Color(.85f,.8f,.68f),.1f,0), ship);
-                    FilmBox(new Vector3(0,2.6f,-3.8f), new Vector3(BannerLife,2,2.6f), tree, ship);
+                    FilmBox(new Vector3(0,2.6f,-3.8f), new Vector3(3.2f,2,2.6f), tree, ship);
                 }
                 // Eight names for eight dock figures. The loop below indexes this array directly,
                 // so the two must stay the same length.
                 string[] dock = {"BRB_Worker_tan","WK_Worker_A_blue","BRB_Light_Infantry_A_brown","WK_Mage_A_red","Assassin_2","BRB_Worker_brown","WK_Worker_B_green","BRB_Archer_green"};
                 for (int i = 0; i < 8; i++) FilmActor("Dock"+i, dock[i], new Vector3(-24+i*6.5f,1.3f,30+(i%3)*2), 120+i*47, 1.8f);
-                for (int i = 0; i < NewMin; i++) { FilmPrim(PrimitiveType.Cylinder, new Vector3(-28+i*5.6f,1.9f,27),new Vector3(.9f,.6f,.9f),planks); if (i%3==0) FilmBox(new Vector3(-26+i*5.6f,1.9f,28.4f),new Vector3(1.3f,1.2f,1.3f),             planks); }
+                for (int i = 0; i < 10; i++) { FilmPrim(PrimitiveType.Cylinder, new Vector3(-28+i*5.6f,1.9f,27),new Vector3(.9f,.6f,.9f),planks); if (i%3==0) FilmBox(new Vector3(-26+i*5.6f,1.9f,28.4f),new Vector3(1.3f,1.2f,1.3f),             planks); }
                 p0 = new Vector3(30,14,-30); l0 = new Vector3(-6,3,30); p1 = new Vector3(8,4.5f,8); l1 = new Vector3(-10, 4, 34);
-            } else if (id == DragonWarriorHealth) {       // the capital · an outer wall, four towers, a keep
+            } else if (id == 90) {       // the capital · an outer wall, four towers, a keep
                 Material sq = new Material(Shader.Find("Standard")){mainTexture=ProceduralArt.Flagstones(new Color(.5f,.5f,.5f),6)};
                 sq.mainTextureScale=new Vector2(40,40);
                 PitObj("Ground", FR, FilmDisc(300,0,36,0), sq);
@@ -156,7 +156,7 @@ namespace DragonWars
                     float h = 6+(i%3)*2, z = 40+i*9;
                     FilmBox(new Vector3(side*7.2f,h*.5f,z), new Vector3(6,h,7.5f), i%2==0?stoneA:planks);
                     // Only even rows get torches.
-                    if (i%2==0) { HallFlame(FR, new Vector3(side*3.9f,3.2f,z), .5f); FilmLight(new Vector3(side*BannerLife,BannerLife,z), new Color(1,.72f,.4f), 10, 1.4f, true); }
+                    if (i%2==0) { HallFlame(FR, new Vector3(side*3.9f,3.2f,z), .5f); FilmLight(new Vector3(side*3.2f,3.2f,z), new Color(1,.72f,.4f), 10, 1.4f, true); }
                 }
                 FilmBox(new Vector3(0,9,100), new Vector3(16,18,8), stoneA);       // keep
                 PitObj("Keep roof", FR, PitCone(11,.3f,18,25,4,false,false,4), blue).transform.localPosition = new Vector3(0,0,100);
@@ -180,7 +180,7 @@ namespace DragonWars
                 foreach (float r in new[]{-1f,1f}) FilmBox(new Vector3(r*3.6f,7.4f,45), new Vector3(.5f,1.2f,122), stoneA);
                 // One pier every 13.5 units, from z -8 to 100.
                 for (int i = 0; i < 9; i++) {             // piers with torches
-                    PitObj("Pier", FR, PitCone(2.6f,2.2f,-1,6,NewMin,false,false,3), stoneA).transform.localPosition = new Vector3(0,0,-8+i*13.5f);
+                    PitObj("Pier", FR, PitCone(2.6f,2.2f,-1,6,10,false,false,3), stoneA).transform.localPosition = new Vector3(0,0,-8+i*13.5f);
                     // Even piers carry torches, but only piers 0, 4 and 8 also carry a light.
                     if (i%2==0) foreach (float r in new[]{-1f,1f}) { FilmBox(new Vector3(r*3.6f,9.4f,-8+i*13.5f), new Vector3(.3f,3,.3f), tree);
                         HallFlame(FR, new Vector3(r*3.6f,11,-8+i*13.5f), .7f);
@@ -189,12 +189,12 @@ namespace DragonWars
                 // gatehouses at both ends of the bridge
                 foreach (float z in new[]{-14f,104f}) {
                     foreach (float s in new[]{-1f,1f}) {
-                        PitObj("Gatehouse", FR, PitCone(4,3.6f,0,22,NewMin,false,false,5), stoneA).transform.localPosition = new Vector3(s*6.4f,0,z);
-                        PitObj("Gatehouse roof", FR, PitCone(4.6f,.2f,22,27,NewMin,false,false,4), thatch).transform.localPosition = new Vector3(s*6.4f,0,z); }
+                        PitObj("Gatehouse", FR, PitCone(4,3.6f,0,22,10,false,false,5), stoneA).transform.localPosition = new Vector3(s*6.4f,0,z);
+                        PitObj("Gatehouse roof", FR, PitCone(4.6f,.2f,22,27,10,false,false,4), thatch).transform.localPosition = new Vector3(s*6.4f,0,z); }
                     FilmBox(new Vector3(0,15,z), new Vector3(9,5,3), stoneA);
                 }
                 FilmBox(new Vector3(-22,5.2f,-24), new Vector3(22,6,9), stoneA);
-                GameObject bkRoof = PitObj("Barracks roof", FR, PitCone(GemQueenH,.4f,0,4.6f,4,false,false,4), thatch);
+                GameObject bkRoof = PitObj("Barracks roof", FR, PitCone(13f,.4f,0,4.6f,4,false,false,4), thatch);
                 bkRoof.transform.localPosition = new Vector3(-22,8.2f,-24); bkRoof.transform.localRotation=Quaternion.Euler(0,45,0); bkRoof.transform.localScale = new Vector3(1.25f,1,.55f);
                 FilmBox(new Vector3(0,4.28f,-25), new Vector3(7,.6f,19), stoneA).transform.localRotation=Quaternion.Euler(-14.4f,0,0);
                 // y 6.9 is the deck top (6.4 + 0.5). The reef party starts at the same height.
@@ -204,12 +204,12 @@ namespace DragonWars
             if (id == 81) {                               // the fen landing and the barge crossing
                 // The landing top is 1.0, level with the barge floor (about 1.01), so the party
                 // keeps y 1 when stepping off.
-                FilmBox(new Vector3(0,.9f,8), new Vector3(GemQueenH,.2f,7), planks);   // the landing
+                FilmBox(new Vector3(0,.9f,8), new Vector3(13f,.2f,7), planks);   // the landing
                 foreach (float s in new[]{-6.2f,0,6.2f}) foreach (float z in new[]{4.8f,11.2f}) FilmBox(new Vector3(s,.45f,z), new Vector3(.26f,.9f,.26f), tree);    // short stubs on the water
                 foreach (float ex in new[]{-6.2f,6.2f}) foreach (float ez in new[]{4.8f,11.2f}) { FilmBox(new Vector3(ex,2.1f,ez), new Vector3(.16f,2.2f,.16f), tree);
                     FilmBox(new Vector3(ex,3.1f,ez), new Vector3(.34f,.3f,.34f), tree);
                     HallFlame(FR, new Vector3(ex,3.35f,ez), .45f);
-                    FilmLight(new Vector3(ex*.9f,BannerLife,ez), new Color(1,.72f,.4f), 10, 1.5f, true); }
+                    FilmLight(new Vector3(ex*.9f,3.2f,ez), new Color(1,.72f,.4f), 10, 1.5f, true); }
                 FilmBox(new Vector3(0,1.86f,14.4f), new Vector3(2.4f,.14f,6.2f), planks).transform.localRotation=Quaternion.Euler(-16,0,0);   // the ramp
                 // Its top at 2.79 matches the height of Quag2, Quag3 and the walkway spots.
                 FilmBox(new Vector3(0,2.72f,17.8f), new Vector3(34f,.14f,1.5f), planks);                         // shore walk
@@ -265,7 +265,7 @@ namespace DragonWars
                     FilmWalk(crew, cfrom, new Vector3(0,0,z1-z0), a);
                     if (boatman != null) boatman.transform.localPosition = new Vector3(-1.75f,1,z-2.7f);
                     pole.transform.localRotation = Quaternion.Euler(Mathf.Sin(k*22f)*7, 0, 0) * poleRest;
-                    filmPos = Vector3.Lerp(new Vector3(-15,7.5f,-36), new Vector3(-9.5f,BannerLife,-7), a);
+                    filmPos = Vector3.Lerp(new Vector3(-15,7.5f,-36), new Vector3(-9.5f,3.2f,-7), a);
                     // The look-at follows the barge until k ≈ 0.29 (k*1.4 - .4 below 0). After
                     // that it eases toward the shore and arrives at k = 1.
                     filmLook = Vector3.Lerp(new Vector3(0,2,z+2), new Vector3(2,3,22), Ease(Mathf.Clamp01(k*1.4f-.4f)));
@@ -290,7 +290,7 @@ namespace DragonWars
                 FilmEnd(); yield break;
             }
             // Start spots differ by place. The reef's y of 6.9 puts the party on the bridge deck.
-            List<GameObject> heroes = FilmParty(id==87?new Vector3(4,1.3f,30):id==81?new Vector3(-4,2.8f,10):id==DragonWarriorHealth?new Vector3(0,0,8):new Vector3(0,6.9f,-5), 0, id==77?.8f:.9f);
+            List<GameObject> heroes = FilmParty(id==87?new Vector3(4,1.3f,30):id==81?new Vector3(-4,2.8f,10):id==90?new Vector3(0,0,8):new Vector3(0,6.9f,-5), 0, id==77?.8f:.9f);
             List<Vector3> afrom = FilmSpots(heroes);
             FilmSound("WIND_Storm_Blowing_Howling_03_loop_mono", .10f, .7f, true);                      // wind
             FilmNote(ArrivalLine(id));
@@ -298,7 +298,7 @@ namespace DragonWars
             yield return FilmRun(9, k => { float a = Ease(k);
                 filmPos = Vector3.Lerp(p0, p1, a);
                 filmLook = Vector3.Lerp(l0, l1, a);
-                if (id == 77) FilmWalk(heroes, afrom, new Vector3(0,0,GemQueenH), a, true);  // climb the causeway together
+                if (id == 77) FilmWalk(heroes, afrom, new Vector3(0,0,13f), a, true);  // climb the causeway together
                 if (filmNext && k > .25f) { filmNext = false; filmSkipAll = true; } });
             // Runs only for the capital, and only when the arrival was not skipped.
             if (drawHinge != null && !filmSkipAll) {

@@ -229,8 +229,8 @@ public partial class Game : MonoBehaviour
         var doorR = FilmBox(new Vector3(-2f, 5f, 25.6f), new Vector3(4f, 10f, 1.4f), cliff, null);
         var tunnelLight = FilmLight(new Vector3(-4f, 3f, 28f), new Color(1f, 0.65f, 0.3f), 22f, 0f);
 
-        // The crag layout repeats for a given GoldOff.
-        var rng = new System.Random(GoldOff);
+        // The crag layout repeats for a given seed.
+        var rng = new System.Random(85);
         for (int i = 0; i < 14; i++)
         {
             float x = -60f + i * 9f + (float)rng.NextDouble() * 4f;
@@ -264,7 +264,7 @@ public partial class Game : MonoBehaviour
         // step out is 0.5 shorter and sits 0.3 lower.
         for (int f = 0; f < 5; f++) FilmBox(new Vector3((f - 2) * 0.42f, 5.5f - Mathf.Abs(f - 2) * 0.3f, 1.25f), new Vector3(0.38f, 2.6f - Mathf.Abs(f - 2) * 0.5f, 0.4f), king, kt); // leaves
         // his staff, with a banner hanging down its far side
-        FilmBox(new Vector3(2.4f, BannerLife, 1.6f), new Vector3(0.3f, 6.4f, 0.3f), king, kt);
+        FilmBox(new Vector3(2.4f, 3.2f, 1.6f), new Vector3(0.3f, 6.4f, 0.3f), king, kt);
         FilmBox(new Vector3(2.4f, 6.2f, 1.9f), new Vector3(0.2f, 1.6f, 1.5f), king, kt);
         // the two empty sockets where the Jade Eyes will go
         var sockets = new Vector3[2];

@@ -192,11 +192,11 @@ namespace DragonWars {
             // The seed fixes the whole layout for a given value. Every draw below is taken in a
             // fixed order, so adding or removing a NextDouble call moves everything drawn after
             // it.
-            var rng = new System.Random(DragonWarriorLife);
+            var rng = new System.Random(99);
             for (int i = 0; i < 7; i++)
                 PitObj("Boulder", FR, PitCone(1.1F + (float)rng.NextDouble(), 0.5F, -0.5F, 1.2F + (float)rng.NextDouble() * 1.4F, 6, true, false, 2), far)
                     .transform.localPosition = new Vector3(-7 + i * 2.4F + (float)rng.NextDouble(), 14, -4.4F + (float)rng.NextDouble() * 0.8F);
-            for (int i = 0; i < StairSteps; i++) {
+            for (int i = 0; i < 18; i++) {
                 // Sweeps the ridges around an ellipse centred at z 60 with radii 260 in x and 240
                 // in z. For example, i = 0 gives x ≈ -259 and z ≈ 77.
                 var a = -1.5F + i * 0.18F;
@@ -221,7 +221,7 @@ namespace DragonWars {
                     // sequence used by later tents. With c = 4 or 5, gx stays inside ±7 (about
                     // -4.5 to 6.5), so rows 0 and 1 leave a lane for the command tent at z 36.
                     if (Mathf.Abs(gx) < 7 && r < 2) continue;
-                    var t = PitObj("Tent", FR, PitCone(2.3F, 0.08F, 0, FoeDepth, (r + c) % 3 == 0 ? 4 : 6, true, false, 2), (r + c) % 4 == 0 ? tan : tent);
+                    var t = PitObj("Tent", FR, PitCone(2.3F, 0.08F, 0, 2.9f, (r + c) % 3 == 0 ? 4 : 6, true, false, 2), (r + c) % 4 == 0 ? tan : tent);
                     t.transform.localPosition = new Vector3(gx, 0, gz);
                     t.transform.localRotation = Quaternion.Euler(0, (float)rng.NextDouble() * 90, 0);
                     if (c % 3 == 1) {

@@ -27,12 +27,12 @@ namespace DragonWars
             var ember = FilmGlow(new Color(0.8f, 0.25f, 0.1f), 0.7f);
 
             PitObj("Shaft", FR, PitCone(9f, 6f, 16f, 90f,
-                StairSteps, false, true, 6f), rock);
+                18, false, true, 6f), rock);
             PitObj("Cavern floor", FR, FilmDisc(70f, 0f, 30, 6f), floor);
-            PitObj("Cavern wall", FR, PitCone(62f, 30f, 0f, 26f, FerryLandX,
+            PitObj("Cavern wall", FR, PitCone(62f, 30f, 0f, 26f, 22,
                     false, true, 10f), rock);
             // Fixed seed, so the crystals are scattered the same way every time this plays.
-            var g = new System.Random(FinalBattleMapId);
+            var g = new System.Random(97);
             for (int i = 0; i < 40; i++)
             {
                 // Angle is 0 to 2π, distance is 6 to 56 and height is 0.8 to 4.2. Base width
@@ -92,7 +92,7 @@ namespace DragonWars
             var pieces = new FilmDebris { floor = -200f };
             // Each slab sits at y 89.9, just under the party at 90. Its yaw equals its angle, so
             // the 2.5-long side points outward from the center.
-            for (int i = 0; i < NewMin; i++)
+            for (int i = 0; i < 10; i++)
             {
                 float a = i / 10f * Mathf.PI * 2f;
                 var sh = FilmBox(new Vector3(Mathf.Sin(a) * 1.9f, 89.9f,
@@ -189,7 +189,7 @@ namespace DragonWars
                 }
                 // Camera height goes from 3.5 above lift down to 1 above lift as k reaches 1.
                 filmPos = new Vector3(
-                    BannerLife, lift + 3.5f - 2.5f * k, -3.4f);
+                    3.2f, lift + 3.5f - 2.5f * k, -3.4f);
                 filmLook = new Vector3(0f, lift + 0.6f, 0f);
                 // Raised for the fall and set back to 2.2 right after.
                 filmEase = 9f;
@@ -255,7 +255,7 @@ namespace DragonWars
             // The sea sits at −0.9, just under the isle top at 0.
             PitObj("Ash sea", FR, FilmDisc(420f, -0.9f, 40, 0f), sea);
             PitObj("Isle", FR, FilmDisc(11f, 0f, 30, 4f), rock);
-            PitObj("Isle side", FR, PitCone(GemQueenH, 11f, -1.2f, 0f, 30, false,
+            PitObj("Isle side", FR, PitCone(13f, 11f, -1.2f, 0f, 30, false,
                 false, 4f), rock);
             // Fixed seed, so the crags are placed the same way every time. Distance is 34 to 154.
             var g = new System.Random(106);
@@ -297,7 +297,7 @@ namespace DragonWars
                     iron, null);
                 FilmBox(fs + Vector3.up * 3.3f, new Vector3(0.7f, 0.2f, 0.7f),
                     steel, null);
-                var top = fs + new Vector3(0f, FoeDepth, -0.2f);
+                var top = fs + new Vector3(0f, 2.9f, -0.2f);
                 var bot = new Vector3(Mathf.Sign(side) * 0.45f, 1.55f, 4.9f);
                 for (int i = 0; i < 12; i++)
                 {

@@ -57,7 +57,7 @@ namespace DragonWars {
 		GameObject bellows = FilmBox(new Vector3(3.9f, 1f, 10.4f), new Vector3(1.6f, 1f, 2.2f), leather, null);
 		// The anvil and its rod of metal.
 		FilmBox(new Vector3(3.9f, 0.3f, 10.4f), new Vector3(1.8f, 0.6f, 2.4f), wood, null);
-		FilmBox(new Vector3(FoeDepth, 1f, 10.9f), new Vector3(1.4f, 0.16f, 0.16f), hotMetal, null);
+		FilmBox(new Vector3(2.9f, 1f, 10.9f), new Vector3(1.4f, 0.16f, 0.16f), hotMetal, null);
 		// Tools and tubs about the forge floor.
 		FilmBox(new Vector3(0f, 0.3f, 5f), new Vector3(0.9f, 0.6f, 0.6f), wood, null);
 		FilmBox(new Vector3(0f, 0.74f, 5f), new Vector3(1.5f, 0.3f, 0.5f), iron, null);

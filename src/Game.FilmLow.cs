@@ -107,7 +107,7 @@ namespace DragonWars
                 HallFlame(FR, new Vector3(0, 0.68f, 4.4f), 0.35f);
                 FilmLight(new Vector3(0, 1.4f, 3.6f), glow, 9f, 1.5f, true);
                 // The chalk circle on the floor.
-                PitObj("Chalk", FR, PitRing(FoeDepth, 3f, 0.02f, 56), PitSprite(Texture2D.whiteTexture, new Color(0.9f, 0.88f, 0.8f, 0.6f), 3010)).transform.localPosition = new Vector3(0f, 0f, -0.5f);
+                PitObj("Chalk", FR, PitRing(2.9f, 3f, 0.02f, 56), PitSprite(Texture2D.whiteTexture, new Color(0.9f, 0.88f, 0.8f, 0.6f), 3010)).transform.localPosition = new Vector3(0f, 0f, -0.5f);
             }
             else if (kind == 1)
             {
@@ -218,7 +218,7 @@ namespace DragonWars
                 : kind == 1 ? "The atrium of the Temple of the Sun, open to the noon sky. Mystalvision is himself again."
                 : kind == 3 ? "The ring of standing stones. The grove is still at last, and something old has come to stand in it."
                 : "The hidden house of Utnapishtim the Faraway. The hearth is cold. He has no need of it.");
-            if (kind == 0) yield return FilmDolly(5.5f, new Vector3(-4.2f, FoeDepth, -4.6f), new Vector3(0f, 1.1f, 2.6f), new Vector3(-2.6f, 1.6f, -2.8f), new Vector3(0.2f, 1.2f, 3.0f), 62f, 54f);
+            if (kind == 0) yield return FilmDolly(5.5f, new Vector3(-4.2f, 2.9f, -4.6f), new Vector3(0f, 1.1f, 2.6f), new Vector3(-2.6f, 1.6f, -2.8f), new Vector3(0.2f, 1.2f, 3.0f), 62f, 54f);
             else yield return FilmDolly(6f, new Vector3(-9f, 7f, -12f), new Vector3(0f, 2f, 4f), new Vector3(-4.6f, 2.4f, -6.2f), new Vector3(0.2f, 1.6f, 4.6f), 60f, 52f);
 
             FilmNote(null);

@@ -55,7 +55,7 @@ namespace DragonWars
             // the back-alley dead end: a wall closing the world, with a doorway in it
             FilmBox(new UnityEngine.Vector3(2.5f, 2.6f, 7.65f), new UnityEngine.Vector3(0.2f, 5.2f, 1.3f), render);
             FilmBox(new UnityEngine.Vector3(2.5f, 2.6f, 10.35f), new UnityEngine.Vector3(0.2f, 5.2f, 1.3f), render);
-            FilmBox(new UnityEngine.Vector3(2.5f, 3.75f, 9f), new UnityEngine.Vector3(0.2f, FoeDepth, 1.4f), render);
+            FilmBox(new UnityEngine.Vector3(2.5f, 3.75f, 9f), new UnityEngine.Vector3(0.2f, 2.9f, 1.4f), render);
             // ---- a back alley, not a dead-boxed room ----
             FilmBox(new UnityEngine.Vector3(4.7f, 2.6f, 7.05f), new UnityEngine.Vector3(4.2f, 5.2f, 0.1f), render); // north alley wall
             FilmBox(new UnityEngine.Vector3(4.7f, 2.6f, 10.95f), new UnityEngine.Vector3(4.2f, 5.2f, 0.1f), render); // south alley wall
@@ -111,7 +111,7 @@ namespace DragonWars
 
             // A hooded man steps out of the doorway with a light in his hand.
             GameObject mote = FilmPrim(PrimitiveType.Sphere, new UnityEngine.Vector3(2.0f, 1.3f, 8.6f), UnityEngine.Vector3.one * 0.12f, FilmGlow(new UnityEngine.Color(1f, 0.85f, 0.5f), 4f));
-            Light moteLight = FilmLight(UnityEngine.Vector3.zero, new UnityEngine.Color(1f, 0.8f, 0.45f), GemQueenH, 0f, false);
+            Light moteLight = FilmLight(UnityEngine.Vector3.zero, new UnityEngine.Color(1f, 0.8f, 0.45f), 13f, 0f, false);
             // With worldPositionStays false, the zero position becomes the mote's own center, so
             // the light rides with it. The particles are set up the same way.
             moteLight.transform.SetParent(mote.transform, false);

@@ -112,8 +112,8 @@ public partial class Game : MonoBehaviour {
 
         // 2) the god appears at the ring
         FilmNote("At the summit the Universal God waits, as it has always waited: without a face, and with open hands.");
-        FilmCam(new Vector3(-15f, 3f, -12f), new Vector3(0f, 6f, GemQueenH), 50f);
-        yield return FilmRun(7.5f, (k) => { float e = Ease(k); FilmWalk(heroes, from, new Vector3(0, 0, 11), k); filmPos = Vector3.Lerp(new Vector3(-15f, 3f, -12f), new Vector3(-9f, GemQueenH, -2f), e); filmLook = Vector3.Lerp(new Vector3(0f, 6f, GemQueenH), head, e); });
+        FilmCam(new Vector3(-15f, 3f, -12f), new Vector3(0f, 6f, 13f), 50f);
+        yield return FilmRun(7.5f, (k) => { float e = Ease(k); FilmWalk(heroes, from, new Vector3(0, 0, 11), k); filmPos = Vector3.Lerp(new Vector3(-15f, 3f, -12f), new Vector3(-9f, 13f, -2f), e); filmLook = Vector3.Lerp(new Vector3(0f, 6f, 13f), head, e); });
         FilmNote(null);
 
         // 3) the sword is drawn — a sword of light grows in the ritualist's hand while the god charges it
@@ -171,7 +171,7 @@ public partial class Game : MonoBehaviour {
             yield return FilmWait(0.16f);
         }
         FilmHeroesGlow(new Color(0.8f, 0.9f, 1f));
-        FilmCam(new Vector3(-3.8f, 0.9f, lp.z - BannerLife), new Vector3(0.5f, 4.5f, 6f), 60f);
+        FilmCam(new Vector3(-3.8f, 0.9f, lp.z - 3.2f), new Vector3(0.5f, 4.5f, 6f), 60f);
         yield return FilmRun(2.4f, (k) => { filmShake = Mathf.Lerp(0.12f, 0f, k); swordLight.intensity = Mathf.Lerp(30f, 6f, k); godLight.intensity = Mathf.Lerp(6f, 2.2f, k); sem.rateOverTime = Mathf.Lerp(500f, 60f, k); });
         Sfx.Play("levelup", 0.9f, 1f);
         yield return FilmSay(null, "The lightning does not burn. It fills you: every one of you is charged with a power that is not of this world.");

@@ -340,7 +340,7 @@ namespace DragonWars
             films["valley"] = () => FilmEyes(true);
             films["arrive81"] = () => FilmArrival(81);
             films["arrive87"] = () => FilmArrival(87);
-            films["arrive90"] = () => FilmArrival(DragonWarriorHealth);
+            films["arrive90"] = () => FilmArrival(90);
             films["arrive77"] = () => FilmArrival(77);
         }
 
@@ -530,7 +530,7 @@ namespace DragonWars
             small1.normal.textColor = new Color(0.72f, 0.66f, 0.5f, ct);
             GUIStyle big = new GUIStyle(bold); big.alignment = TextAnchor.MiddleCenter; big.fontSize = 46;
             big.normal.textColor = new Color(1f, 0.88f, 0.55f, ct);
-            GUIStyle l3 = new GUIStyle(small); l3.alignment = TextAnchor.MiddleCenter; l3.fontSize = FerryLandX;
+            GUIStyle l3 = new GUIStyle(small); l3.alignment = TextAnchor.MiddleCenter; l3.fontSize = 22;
             l3.normal.textColor = new Color(0.85f, 0.83f, 0.8f, ct);
             GUI.Label(new Rect(0, 250, 1280, 30), p[0], small1);
             if (p.Length > 1) GUI.Label(new Rect(0, 290, 1280, 70), p[1], big);
@@ -573,7 +573,7 @@ namespace DragonWars
                 reelZone = null;
                 if (!old && ReelZones.TryGetValue(id, out reelZone)) ZoneScore.Request(reelZone);
                 if (old && !(id == "namtar" && reelKeep)) ReelReload(); // the next set is already the journey's
-                while (Time.unscaledTime - t0 < BannerLife)
+                while (Time.unscaledTime - t0 < 3.2f)
                     yield return null;
                 if (!old) { reelCard = null; reelInT0 = Time.unscaledTime; }
                 if (old)
@@ -624,7 +624,7 @@ namespace DragonWars
             if (Fl(15)) beatsSeen.Add("film_forge");
             if (QuestStage("low") > 0) beatsSeen.Add("film_marrowmeet");
             if (PartyHolds("Dragon Gem") || Fl(137)) beatsSeen.Add("film_lansk");
-            foreach (int m in new int[] { 81, 87, DragonWarriorHealth })
+            foreach (int m in new int[] { 81, 87, 90 })
                 if (Seen(m)) beatsSeen.Add("film_arrive" + m);
             // Maps 73 and 77 share one arrival film.
             if (Seen(73) || Seen(77)) beatsSeen.Add("film_arrive77");
@@ -653,13 +653,13 @@ namespace DragonWars
             // again. At most one film starts per tick.
             if (map.id == 78 && !beatsSeen.Contains("film_boots") && PartyHolds("Golden Boots"))
             { beatsSeen.Add("film_boots"); PlayFilm("boots"); return; }
-            if (map.id == GoldOff && !beatsSeen.Contains("film_eyes") && Fl(13))
+            if (map.id == 85 && !beatsSeen.Contains("film_eyes") && Fl(13))
             { beatsSeen.Add("film_eyes"); PlayFilm("eyes"); return; }
             if (map.id == 86 && !beatsSeen.Contains("film_forge") && Fl(15))
             { beatsSeen.Add("film_forge"); PlayFilm("forge"); return; }
             if (map.id == 108 && !beatsSeen.Contains("film_lansk") && PartyHolds("Dragon Gem"))
             { beatsSeen.Add("film_lansk"); PlayFilm("lansk"); return; }
-            if ((map.id == 81 || map.id == 87 || map.id == DragonWarriorHealth) &&
+            if ((map.id == 81 || map.id == 87 || map.id == 90) &&
                 beatsSeen.Add("film_arrive" + map.id)) { PlayFilm("arrive" + map.id); return; }
             if ((map.id == 73 || map.id == 77) && beatsSeen.Add("film_arrive77"))
                 PlayFilm("arrive77");

@@ -198,7 +198,7 @@ namespace DragonWars
                 {
                     // The links hang below the straight line by a sine of the same fraction, up to
                     // 0.5.
-                    chain.t.Add(FilmPrim(PrimitiveType.Sphere, Vector3.Lerp(new Vector3(sx * 6, 0.8f, 6.5f), new Vector3(sx * 1.1f, 1.0f, 9), k / GemQueenH) + Vector3.down * Mathf.Sin(k / GemQueenH * Mathf.PI) * 0.5f, Vector3.one * 0.22f, gate).transform);
+                    chain.t.Add(FilmPrim(PrimitiveType.Sphere, Vector3.Lerp(new Vector3(sx * 6, 0.8f, 6.5f), new Vector3(sx * 1.1f, 1.0f, 9), k / 13f) + Vector3.down * Mathf.Sin(k / 13f * Mathf.PI) * 0.5f, Vector3.one * 0.22f, gate).transform);
                     // One velocity per link, kept in step with chain.t, because the snap indexes
                     // both lists together.
                     chain.v.Add(Vector3.zero);
@@ -229,7 +229,7 @@ namespace DragonWars
             FilmNote("It gets its feet under it. The chain goes first.");
             FilmSound("ANIMAL_Dragon_Growl_03_mono", 0.8f, 0.8f);
             FilmCam(new Vector3(-3.4f, 1.2f, 0), new Vector3(0, 2.2f, 9), 60, true); bool snapped = false;
-            yield return FilmRun(BannerLife, k =>
+            yield return FilmRun(3.2f, k =>
             {
                 float e = Ease(k);
                 // This plays the death clip backwards, from its last sampled frame to 0, so she
@@ -305,7 +305,7 @@ namespace DragonWars
                     // yStand+2.2, 9+1), exactly where the rise ended. The radius ramps in over the
                     // first quarter and then narrows to 45%. The angle makes 2.25 turns while she
                     // climbs 21 more units.
-                    float a = Mathf.PI + k * Mathf.PI * 2 * 2.25f, R = Mathf.Lerp(0f, BannerLife, Mathf.Clamp01(k * 4f)) * Mathf.Lerp(1f, 0.45f, k), rise = yStand + 2.2f + 21 * Mathf.Pow(k, 1.6f);
+                    float a = Mathf.PI + k * Mathf.PI * 2 * 2.25f, R = Mathf.Lerp(0f, 3.2f, Mathf.Clamp01(k * 4f)) * Mathf.Lerp(1f, 0.45f, k), rise = yStand + 2.2f + 21 * Mathf.Pow(k, 1.6f);
                     dragonGo.transform.localPosition = new Vector3(Mathf.Sin(a) * R, rise, 9 + Mathf.Cos(a) * R + (1 - Mathf.Clamp01(k * 4f)) * 1.0f);
                     // This yaw faces along the circle. The path's direction of travel is (cos a,
                     // -sin a), and Atan2(x, z) turns that into a heading.

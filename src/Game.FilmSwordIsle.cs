@@ -33,9 +33,9 @@ namespace DragonWars
             PitObj("Isle", FR, FilmDisc(11f, 0f, 30, 4f), dark);
             PitObj("Isle side", FR, PitCone(13f, 11f, -1.2f, 0f, 30, false, false, 4f), dark);
             // Reef of half-sunk crags ringing the isle.
-            var rng = new System.Random(FinalMapId);
-            // The rng is seeded with FinalMapId, so the reef and the far crags come out the same
-            // each time for a given id. Adding, removing or reordering any NextDouble call here or
+            var rng = new System.Random(88);
+            // The rng is seeded with 88, so the reef and the far crags come out the same
+            // each time for a given seed. Adding, removing or reordering any NextDouble call here or
             // in the next loop reshuffles every crag after it.
             for (int k = 0; k < 18; k++)
             {

@@ -112,7 +112,7 @@ namespace DragonWars
             {
                 // Each entry packs x = deck x, y = deck z, z = yaw in degrees. Height is always
                 // 1.46.
-                var deck = new Vector3[] { new Vector3(-0.45f, 5.2f, -8f), new Vector3(0.5f, 4.5f, 14f), new Vector3(-1.1f, 2.6f, -78f), new Vector3(1.1f, 1.7f, 74f), new Vector3(0.6f, -0.7f, 24f), new Vector3(-0.85f, -1.6f, -38f), new Vector3(0.15f, FoeDepth, 0f) };
+                var deck = new Vector3[] { new Vector3(-0.45f, 5.2f, -8f), new Vector3(0.5f, 4.5f, 14f), new Vector3(-1.1f, 2.6f, -78f), new Vector3(1.1f, 1.7f, 74f), new Vector3(0.6f, -0.7f, 24f), new Vector3(-0.85f, -1.6f, -38f), new Vector3(0.15f, 2.9f, 0f) };
                 // Crew beyond the table's seven entries keep the places FilmParty gave them.
                 for (int i = 0; i < crew.Count && i < deck.Length; i++)
                 {

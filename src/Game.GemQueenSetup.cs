@@ -85,7 +85,7 @@ namespace DragonWars
             gold.SetColor("_EmissionColor", new Color(2.2f, 1f, 0.3f));
             // The army: the front rows near the centre are animated soldier
             // models, the rest of the field plain capsules.
-            System.Random gemRng = new System.Random(FinalBattleMapId);
+            System.Random gemRng = new System.Random(97);
             int mortal = 0;
             string[] gemPlayers = new string[] { "orc_01", "orc_02", "goblin_01", "Goblin_5", "Goblin_6", "skeleton_01", "Goblin_2" };
             for (int r = 0; r < 40; r++)

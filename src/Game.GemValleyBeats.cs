@@ -44,9 +44,9 @@ namespace DragonWars
             {
                 gemFinish = false;
                 if (scriptFinishing) FinishScript();
-                if (map != null && map.id == FinalBattleMapId && gx == ItemSize && gy == 29 && state == State.Explore)
+                if (map != null && map.id == FinalBattleMapId && gx == 23 && gy == 29 && state == State.Explore)
                 {
-                    Pose(ItemSize, 28, 2);
+                    Pose(23, 28, 2);
                     Say("The plain lies empty and smoking, and where Namtar burned there is only a scorched ring: the husk is gone, drawn up into the dark. Is he dead? Ahead, to the south, the portal still burns. Go through it and be sure.");
                 }
                 return;
@@ -218,10 +218,10 @@ namespace DragonWars
                         {
                             gemMounted = true; gemQueenPos = new Vector3(0f, 78f, -70f); gemQueenYaw = 0f; gemQueenPitch = 0f;
                             if (gemPortal != null) gemPortal.SetActive(false);
-                            GemCut(gemQueenPos + new Vector3(0f, 9f, -15f), gemQueenPos + new Vector3(0f, -6f, 50f), BaseFov);
+                            GemCut(gemQueenPos + new Vector3(0f, 9f, -15f), gemQueenPos + new Vector3(0f, -6f, 50f), 60f);
                         }
                         GemFly(gemQueenPos + new Vector3(0f, 0f, 8f * dt), dt, 10f);
-                        hallHoldPos = gemQueenPos + new Vector3(0f, 9f, -15f); hallHoldLook = gemQueenPos + new Vector3(0f, -6f, 50f); cineFov = BaseFov;
+                        hallHoldPos = gemQueenPos + new Vector3(0f, 9f, -15f); hallHoldLook = gemQueenPos + new Vector3(0f, -6f, 50f); cineFov = 60f;
                         cineShake = 0.012f;
                     }
                     // This is a triangular fade that peaks at 1 at 8.2 s and is 0 at 7.7 s and 8.7
@@ -466,12 +466,12 @@ namespace DragonWars
                             // in.
                             if (gemPortal != null) { gemPortal.transform.localPosition = GemNamtarAt + new Vector3(0f, 62f, 0f); gemPortal.transform.localScale = Vector3.one * 9f; gemPortal.SetActive(false); }
                             gemNamtarLight.color = new Color(0.6f, 0.4f, 1f);
-                            GemCut(new Vector3(BannerLife, 1.2f, 70f), GemNamtarAt + new Vector3(0f, 0.8f, 0f), 50f);
+                            GemCut(new Vector3(3.2f, 1.2f, 70f), GemNamtarAt + new Vector3(0f, 0.8f, 0f), 50f);
                         }
                         // Only self-test and video runs start the close from this code.
                         if (selfTestRun || videoRun)
                         {
-                            if (age > (videoRun ? GemQueenH + ReadSecs(gemCapText, 8f, 24f) : 15f) && gemCloseT0 <= 0f) gemCloseT0 = at;
+                            if (age > (videoRun ? 13f + ReadSecs(gemCapText, 8f, 24f) : 15f) && gemCloseT0 <= 0f) gemCloseT0 = at;
                         }
                         // The scene fades in over 1.5 s. After the close starts it fades out over
                         // 1.5 s, and gemFinish waits 1.6 s, so the screen is black before play
@@ -531,7 +531,7 @@ namespace DragonWars
 
                         gemNamtarLight.transform.localPosition = queenAt + new Vector3(2f, 2f, -3f);
                         gemNamtarLight.intensity = gemStep < 3 ? 1.2f + 1.5f * stir : 0f;
-                        hallHoldPos = new Vector3(BannerLife, 1.2f, 70f); hallHoldLook = queenAt + new Vector3(0f, 0.8f, 0f);
+                        hallHoldPos = new Vector3(3.2f, 1.2f, 70f); hallHoldLook = queenAt + new Vector3(0f, 0.8f, 0f);
                         // Flashes stay capped at 0.5 until he is gone, then may reach 9.
                         gemLightning.intensity = Mathf.Min(gemLightning.intensity, gemStep >= 3 ? 9f : 0.5f);
                         if (gemCloseT0 > 0f && at - gemCloseT0 > 1.6f) gemFinish = true;

@@ -207,7 +207,7 @@ namespace DragonWars
             // dir must be 0..3: 0 N, 1 E, 2 S, 3 W.
             GUI.Label(new Rect(20f, 36f, 290f, 24f), "Facing " + "NESW".Substring(dir, 1) + "   cell " + gx + "," + gy + "   steps " + steps, small);
             Box(new Rect(10f, 70f, map.id == 70 ? 600f : 520f, 28f));
-            GUI.Label(new Rect(20f, BaseFov, 590f, 24f), "Gold " + gold + "    Space: visit   C: sheet   P: places   J: journal   F1: help" + (map.id == 70 ? "   T: chart" : ""), small);
+            GUI.Label(new Rect(20f, 60f, 590f, 24f), "Gold " + gold + "    Space: visit   C: sheet   P: places   J: journal   F1: help" + (map.id == 70 ? "   T: chart" : ""), small);
             if (Assisted && map.id != FinalMapId)
             {
                 DrawObjectiveLine();
@@ -221,8 +221,8 @@ namespace DragonWars
             // Minimap
             Rect m = new Rect(1064f, 14f, 200f, 200f);
             Box(new Rect(m.x - 6f, m.y - 6f, m.width + 12f, m.height + 12f));
-            int tdim = map.width + DungeonBuilder.StairSteps;
-            int tdimY = map.height + DungeonBuilder.StairSteps;
+            int tdim = map.width + 18;
+            int tdimY = map.height + 18;
             int radius = 7;
             int span = 2 * radius + 1;
             // The window is 15 cells centred on the party. V is flipped because texture
@@ -303,9 +303,9 @@ namespace DragonWars
             {
                 for (int x = 0; x < map.width; x++)
                 {
-                    // DragonWarriorLife marks a cell as not yet reached. The reads below treat it
+                    // 99 marks a cell as not yet reached. The reads below treat it
                     // as unreachable.
-                    ambushDist[x, y] = DragonWarriorLife;
+                    ambushDist[x, y] = 99;
                 }
             }
             var q = new Queue<Vector2Int>();
@@ -332,7 +332,7 @@ namespace DragonWars
                     // A cell is set only while it still holds the sentinel, so its first visit
                     // from the queue fixes its shortest step count. An edge of type 1 is never
                     // crossed.
-                    if (nx >= 0 && ny >= 0 && nx < map.width && ny < map.height && ambushDist[nx, ny] == DragonWarriorLife)
+                    if (nx >= 0 && ny >= 0 && nx < map.width && ny < map.height && ambushDist[nx, ny] == 99)
                     {
                         ambushDist[nx, ny] = ambushDist[c.x, c.y] + 1;
                         q.Enqueue(new Vector2Int(nx, ny));
@@ -357,10 +357,10 @@ namespace DragonWars
                 AmbushDistances();
             }
 
-            int dist = gx >= 0 && gy >= 0 && gx < map.width && gy < map.height ? ambushDist[gx, gy] : DragonWarriorLife;
+            int dist = gx >= 0 && gy >= 0 && gx < map.width && gy < map.height ? ambushDist[gx, gy] : 99;
             // Heat is 1 at distance 1 or less (0 gives 1.125, clamped), 0.5 at 5 and 0 from 9 on.
             // Unreached cells and a disarmed ambush give 0.
-            float heat = armed && dist < DragonWarriorLife ? Mathf.Clamp01(1f - (dist - 1) / 8f) : 0f;
+            float heat = armed && dist < 99 ? Mathf.Clamp01(1f - (dist - 1) / 8f) : 0f;
             if (ambushLight == null && heat > 0f)
             {
                 GameObject go = new GameObject("Ambush glow");
@@ -915,7 +915,7 @@ namespace DragonWars
             {
                 FirstRunPick(true);
             }
-            else if (Input.GetKeyDown((KeyCode)NewPool))
+            else if (Input.GetKeyDown((KeyCode)50))
             {
                 FirstRunPick(false);
             }

@@ -31,7 +31,7 @@ namespace DragonWars
             Vector3 eye = new Vector3(0, 1.6f, -6f);
             cineCamPos = eye;
             cineLookOverride = true;
-            cineLookAt = new Vector3(0, GemQueenH, 30f);
+            cineLookAt = new Vector3(0, 13f, 30f);
             Transform root = pitRoot.transform;
             AudioSource heart = null, wind = null, chant = null; GameObject vortex = null; Light vortexLight = null;
             Transform eyeT = root.Find("Eye of Namtar"), coreT = root.Find("Eye core");
@@ -60,7 +60,7 @@ namespace DragonWars
                 PitAudio("EXPLOSION_Long_Distant_Impact_Rumble_mono", 0.95f, 0.7f, false, false);
                 PitAudio("DESTRUCTION_Rocks_01_mono", 0.85f, 0.65f, false, true);
                 var glowM = PitSprite(Texture2D.whiteTexture, new Color(1f, 0.38f, 0.1f, 0.95f), 3002);
-                for (int i = 0; i < StairSteps; i++)
+                for (int i = 0; i < 18; i++)
                 {
                     // Fans the cracks over 160 degrees with ±4 degrees of jitter. The extra 180
                     // turns the fan toward -z, so i = 0 gives about 100 degrees.

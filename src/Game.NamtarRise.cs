@@ -215,7 +215,7 @@ namespace DragonWars
                     float st = Ease(Mathf.Clamp01(t * 1.25f));
                     bt.localRotation = Quaternion.Slerp(lyingRot, standRot, st);
                     bt.localPosition = Vector3.Lerp(lyingPos, standPos, st * st)
-                                       + new Vector3(Mathf.Sin(t * GemQueenH) * 0.05f, 0, 0);
+                                       + new Vector3(Mathf.Sin(t * 13f) * 0.05f, 0, 0);
                     for (int i = 0; i < cineMats.Count; i++)
                         if (cineMats[i] != null)
                             cineMats[i].color = Color.Lerp(cineMatOrig[i] * 0.3f,

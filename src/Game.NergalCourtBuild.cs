@@ -322,7 +322,7 @@ namespace DragonWars
             // The dais: two steps up and the skull-heaped throne.
             PitBox(root, new Vector3(0f, 0.15f, 21.2f), new Vector3(15f, 0.3f, 2f), stoneMat);
             PitBox(root, new Vector3(0f, 0.3f, 23.2f), new Vector3(14f, 0.6f, 2f), stoneMat);
-            PitBox(root, new Vector3(0f, 0.45f, 26.6f), new Vector3(GemQueenH, 0.9f, 7f), stoneMat);
+            PitBox(root, new Vector3(0f, 0.45f, 26.6f), new Vector3(13f, 0.9f, 7f), stoneMat);
             // A fixed seed gives the same heap on every build. The bench scatter below draws from
             // the same generator, so changing the number of draws here moves the bench bones too.
             var rng = new System.Random(84);
@@ -332,7 +332,7 @@ namespace DragonWars
                 float rr = 1.6f + (float)rng.NextDouble() * 4.2f;
                 // The height range narrows as the radius grows, so the heap slopes down from the
                 // middle. The 0.1 floor keeps the range positive at the outer edge.
-                Vector3 sp = new Vector3(Mathf.Cos(a) * rr * 1.3f, 0.9f + (float)rng.NextDouble() * Mathf.Max(0.1f, BannerLife - rr * 0.55f), 27.4f + Mathf.Sin(a) * rr * 0.45f + 0.8f);
+                Vector3 sp = new Vector3(Mathf.Cos(a) * rr * 1.3f, 0.9f + (float)rng.NextDouble() * Mathf.Max(0.1f, 3.2f - rr * 0.55f), 27.4f + Mathf.Sin(a) * rr * 0.45f + 0.8f);
                 // Keeps the front of the throne clear of skulls: nothing lands at z below 25.2
                 // within 2.6 of the centre line.
                 if (sp.z < 25.2f && Mathf.Abs(sp.x) < 2.6f) continue;
@@ -403,7 +403,7 @@ namespace DragonWars
                 PitSprite(PitGlowTex(), new Color(0.3f, 1f, 0.5f, 0.6f), 2600));
             nergalFlash = new GameObject("Snap flash").AddComponent<Light>();
             nergalFlash.transform.SetParent(root, false);
-            nergalFlash.transform.localPosition = new Vector3(0f, BannerLife, 18.5f);
+            nergalFlash.transform.localPosition = new Vector3(0f, 3.2f, 18.5f);
             nergalFlash.type = LightType.Point;
             nergalFlash.range = 16f;
             nergalFlash.intensity = 0f;

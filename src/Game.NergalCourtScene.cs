@@ -553,7 +553,7 @@ namespace DragonWars
             if (vol != null)
             {
                 if (vfm != null) vfm.SetWalking(true);
-                yield return NergalFor(BannerLife, delegate (float t)
+                yield return NergalFor(3.2f, delegate (float t)
                 {
                     vt.localPosition = Vector3.Lerp(spot, new Vector3(0f, 0f, 5f), t);
                     vt.localRotation = Quaternion.Euler(0f, 180f, 0f);

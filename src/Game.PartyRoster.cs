@@ -397,9 +397,9 @@ namespace DragonWars
                 GUI.Label(new Rect(r.x + 40f, y, 170f, 34f), "Health", bold);
                 if (GUI.Button(new Rect(r.x + 215f, y, 40f, 34f), "-", button) && newHealth > 0) newHealth--;
                 GUI.Label(new Rect(r.x + 262f, y, 50f, 34f), (NewMin + newHealth).ToString(), bold);
-                // The health bonus is capped at NewMin, so shown Health runs from NewMin to twice
-                // NewMin.
-                if (GUI.Button(new Rect(r.x + 315f, y, 40f, 34f), "+", button) && newHealth < NewMin && left >= 2) newHealth++;
+                // The health bonus is capped at 10, so shown Health runs from NewMin to NewMin +
+                // 10.
+                if (GUI.Button(new Rect(r.x + 315f, y, 40f, 34f), "+", button) && newHealth < 10 && left >= 2) newHealth++;
             }
 
             GUI.Label(new Rect(r.x + 40f, r.y + 430f, 400f, 80f), "Level 1. Leftover points are kept to spend later (press C).", small);

@@ -69,7 +69,7 @@ namespace DragonWars
             DrawBeat();
             GUIStyle pitc = new GUIStyle(small) { alignment = TextAnchor.MiddleCenter, fontSize = 17 };
             pitc.normal.textColor = new Color(1f, .93f, .75f);
-            GUIStyle pitbig = new GUIStyle(pitc) { fontSize = FerryLandX, fontStyle = FontStyle.Bold };
+            GUIStyle pitbig = new GUIStyle(pitc) { fontSize = 22, fontStyle = FontStyle.Bold };
             float age = Time.unscaledTime - pitStart;
             if (pitBars > 0.001f)
             {
@@ -110,7 +110,7 @@ namespace DragonWars
                     GUI.DrawTexture(new Rect(190, 520, 900, 2), white);
                     GUI.DrawTexture(new Rect(190, 628, 900, 2), white);
                     GUI.color = Color.white;
-                    GUIStyle nm = new GUIStyle(title) { fontSize = FerryLandX, alignment = TextAnchor.UpperLeft };
+                    GUIStyle nm = new GUIStyle(title) { fontSize = 22, alignment = TextAnchor.UpperLeft };
                     GUI.Label(new Rect(214, 526, 860, 30), pitTalkName, nm);
                     GUIStyle tx = new GUIStyle(body) { fontSize = 20, wordWrap = true };
                     tx.normal.textColor = new Color(0.95f, 0.92f, 0.84f);
@@ -455,7 +455,7 @@ namespace DragonWars
             if (pitRoot == null) yield break;
             float ang = -2.2f;
             // Starts 28 from the centre and 60 high, at angle -2.2 radians.
-            GameObject q = HallActor(pitRoot.transform, "PitQueen", "DragonQueen_1", new Vector3(Mathf.Sin(ang) * 28f, 60f, Mathf.Cos(ang) * 28f), 0f, GemQueenH);
+            GameObject q = HallActor(pitRoot.transform, "PitQueen", "DragonQueen_1", new Vector3(Mathf.Sin(ang) * 28f, 60f, Mathf.Cos(ang) * 28f), 0f, 13f);
             if (q == null) yield break;
             FoeModel qm;
             hallModels.TryGetValue("PitQueen", out qm);

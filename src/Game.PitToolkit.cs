@@ -63,7 +63,7 @@ namespace DragonWars
                 if (cur.Length > 0)
                 {
                     // A full paragraph, or a turn into or out of dialogue: flush.
-                    if (cur.Length >= 230 || (q != curIsQuote && cur.Length >= DragonWarriorHealth)) { lines.Add(cur.ToString()); cur.Length = 0; }
+                    if (cur.Length >= 230 || (q != curIsQuote && cur.Length >= 90)) { lines.Add(cur.ToString()); cur.Length = 0; }
                 }
                 // A new paragraph takes the quote state of its first sentence. Later sentences are
                 // joined with one space.
@@ -409,7 +409,7 @@ namespace DragonWars
             if (pitRockMat.HasProperty("_Glossiness")) pitRockMat.SetFloat("_Glossiness", 0.08f);
             pitFloorMat = new Material(Shader.Find("Standard")){ mainTexture = ProceduralArt.Flagstones(new Color(0.5f,0.45f,0.41f),11), color=new Color(0.52f,0.47f,0.45f) };
             if (pitFloorMat.HasProperty("_Glossiness")) pitFloorMat.SetFloat("_Glossiness", 0.12f);
-            pitStoneMat = new Material(Shader.Find("Standard")){ mainTexture = PitRockTex(FerryX), color = new Color(0.30f,0.26f,0.25f) };
+            pitStoneMat = new Material(Shader.Find("Standard")){ mainTexture = PitRockTex(21), color = new Color(0.30f,0.26f,0.25f) };
             if (pitStoneMat.HasProperty("_Glossiness")) pitStoneMat.SetFloat("_Glossiness", 0.2f);
 
             PitBuildTerrain(R);

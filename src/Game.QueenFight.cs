@@ -211,7 +211,7 @@ namespace DragonWars
                 cineCamLook = Vector3.Lerp(new Vector3(0f, 6f, 12f), new Vector3(0f, 9f, 27f), e);
                 cineFov = Mathf.Lerp(62f, 58f, e);
             });
-            if (!arenaSkip) yield return CineFor(BannerLife, t =>
+            if (!arenaSkip) yield return CineFor(3.2f, t =>
             {
                 float e = Ease(t);
                 cineCamPos = Vector3.Lerp(new Vector3(0f, 1.9f, 2f), hallHoldPos, e);
@@ -511,7 +511,7 @@ namespace DragonWars
             if (map.id == 71) PlaceFolk("marrow", 3, map.height - 1 - 11, Scenery.Role.Peasant);
             if (map.id == 93) PlaceFolk("hollin", 2, map.height - 1 - 2, Scenery.Role.Peasant);
             if (map.id == 101) PlaceFolk("utnapishtim", 6, map.height - 1 - 4, Scenery.Role.Priest);
-            if (map.id == StatusOff) PlaceFolk("berengaria", 8, map.height - 1 - 3, Scenery.Role.Priest);
+            if (map.id == 76) PlaceFolk("berengaria", 8, map.height - 1 - 3, Scenery.Role.Priest);
             EnkiduOnMap();
         }
 

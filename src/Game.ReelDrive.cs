@@ -61,7 +61,7 @@ namespace DragonWars
         // flag 36 is set but flags 33 and 34 are not
         private bool RidgeDue(int x, int y)
         {
-            return map != null && map.id == DragonWarriorLife && x == 3 && y == 6 && !arenaOn
+            return map != null && map.id == 99 && x == 3 && y == 6 && !arenaOn
                 && vm.GetFlag(36, 153) && !vm.GetFlag(33, 153) && !vm.GetFlag(34, 153);
         }
 
@@ -191,7 +191,7 @@ namespace DragonWars
         private System.Collections.IEnumerator ReelPit()
         {
             finaleAuto = true;
-            vm.LoadMap(StairSteps);
+            vm.LoadMap(18);
             LoadMap(ReelMap(FinalMapId), 20, 12);
             yield return ReelSettle(2f);
             Pose(20, 13, 2);

@@ -17,7 +17,7 @@ namespace DragonWars {
 			Transform root = hallRoot.transform;
 			Material stone = HallMat(ProceduralArt.Bricks(new Color(0.34f, 0.31f, 0.28f), 17), Color.white, 2f, 2f);
 			Material walls = HallMat(null, new Color(0.14f, 0.12f, 0.11f));
-			Material hide = HallMat(ProceduralArt.Foliage(new Color(0.33f, 0.27f, 0.16f), FerryX, true), Color.white, 1f, 1f, 0.04f);
+			Material hide = HallMat(ProceduralArt.Foliage(new Color(0.33f, 0.27f, 0.16f), 21, true), Color.white, 1f, 1f, 0.04f);
 			Material floor = HallMat(HallFloorTex(), new Color(0.6f, 0.56f, 0.5f), 4f, 3f, 0.1f);
 			pitStoneMat = stone;
 			PitBox(root, new Vector3(0f, -0.3f, -3.5f), new Vector3(30f, 0.6f, 23f), floor); // ledge
@@ -85,10 +85,10 @@ namespace DragonWars {
 			// Far hills fanned out behind, both sides.
 			for (int i = 0; i < 14; i++) {
 				// i = 0 gives angle -π/2, which puts the first hill at (-230, -14, 60).
-				float a = i / GemQueenH * 3.1415927f - 1.5707964f;
+				float a = i / 13f * 3.1415927f - 1.5707964f;
 				Vector3 far = new Vector3(Mathf.Sin(a) * 230f, -14f, 60f + Mathf.Cos(a) * 200f);
 				GameObject hill = PitObj("Far hill", root, PitCone(70f, 6f, 0f,
-					22f + (i % 3) * 8f, NewMin, true, false, 3f),
+					22f + (i % 3) * 8f, 10, true, false, 3f),
 					HallMat(null, Color.Lerp(new Color(0.18f, 0.2f, 0.2f), new Color(0.24f, 0.2f, 0.2f), i % 2), 1f, 1f, 0f));
 				hill.transform.localPosition = far;
 			}
@@ -108,8 +108,8 @@ namespace DragonWars {
 				}
 			}
 			int litL = 0;
-			// The fire count follows StairSteps, so changing the stair also changes the camp.
-			for (int i = 0; i < StairSteps; i++) {
+			// The camp has 18 cookfires.
+			for (int i = 0; i < 18; i++) {
 				float x = ((float)rng.NextDouble() - 0.5f) * 130f, z = 52f + (float)rng.NextDouble() * 70f;
 				Vector3 fp = new Vector3(x, RidgeH(x, z) + 0.1f, z);
 				HallFlame(root, fp, 4.5f);
@@ -191,13 +191,13 @@ namespace DragonWars {
 				tower.transform.localPosition = new Vector3(x, hy, z + 9f);
 				PitBox(root, new Vector3(x - 0.5f, hy + 11f, z + 9f), new Vector3(0.2f, 3f, 2f),
 					PitSprite(Texture2D.whiteTexture, new Color(0.9f, 0.7f, 0.2f, 1f), 2500));
-				HallQuad(root, new Vector3(x + 2.5f, hy + GemQueenH, z + 9f), new Vector3(0f, 90f, 0f),
+				HallQuad(root, new Vector3(x + 2.5f, hy + 13f, z + 9f), new Vector3(0f, 90f, 0f),
 					new Vector2(2.2f, 4.4f), HallMat(null, new Color(0.15f, 0.25f, 0.7f), 1f, 1f, 0f));
 			}
 			// Smoke and fires in front of the castle.
 			for (int i = 0; i < 5; i++) {
 				Vector3 sp = new Vector3(-118f + (float)rng.NextDouble() * 24f, hy, 66f + i * 20f);
-				PitEmitter(root, sp + Vector3.up * 4f, 4f, 14f, new Vector2(9f, 18f), new Vector2(9f, 14f), BannerLife,
+				PitEmitter(root, sp + Vector3.up * 4f, 4f, 14f, new Vector2(9f, 18f), new Vector2(9f, 14f), 3.2f,
 					PitGrad(new Color(0.3f, 0.26f, 0.24f), new Color(0.2f, 0.18f, 0.17f), new Color(0.1f, 0.1f, 0.1f), 0.55f), -0.02f, true);
 				HallFlame(root, sp, 7f);
 				Light l = new GameObject("Burning light").AddComponent<Light>();
@@ -245,12 +245,12 @@ namespace DragonWars {
 					// About one slot in four stays empty; rc counts only placed actors, so the
 					// names stay consecutive.
 					if (rng.Next(4) == 0) continue;
-					float x = k * BannerLife + ((float)rng.NextDouble() - 0.5f) * 1.2f, z = 56f + rank * 4.2f;
+					float x = k * 3.2f + ((float)rng.NextDouble() - 0.5f) * 1.2f, z = 56f + rank * 4.2f;
 					HallActor(root, "Rank" + rc++, redG[rng.Next(redG.Length)], new Vector3(x, RidgeH(x, z), z), 180f + (float)(rng.NextDouble() - 0.5) * 12f, 1.9f);
 				}
 			}
 			for (int i = 0; i < 5; i++) {
-				HallActor(root, "Engine" + i, "WK_Catapult_red", new Vector3(-34f + i * 17f, RidgeH(-34f + i * 17f, 66f), 66f), 180f, BannerLife);
+				HallActor(root, "Engine" + i, "WK_Catapult_red", new Vector3(-34f + i * 17f, RidgeH(-34f + i * 17f, 66f), 66f), 180f, 3.2f);
 			}
 			for (int i = 0; i < 7; i++) {
 				float x = -16f + i * 5.4f + ((float)rng.NextDouble() - 0.5f) * 2f, z = 14f + (i % 3) * 5f;
@@ -265,7 +265,7 @@ namespace DragonWars {
 			ridgeBeat = 0;
 			HallActor(root, "Buck", "WK_Heavy_Infantry_B_black", new Vector3(0f, 0f, 6.2f), 180f, 2.75f);
 			string[] cornerA = { "WK_Heavy_Infantry_A_red", "WK_Spearman_A_red", "WK_Heavy_Infantry_A_red", "WK_Spearman_B_red", "WK_Light_Infantry_A_red", "WK_Spearman_A_red" };
-			Vector3[] spots = { new Vector3(-3.4f, 0f, 5.2f), new Vector3(-1.9f, 0f, 7f), new Vector3(1.9f, 0f, 7f), new Vector3(BannerLife, 0f, 5.2f), new Vector3(-5.2f, 0f, 3.6f), new Vector3(5.2f, 0f, 3.6f) };
+			Vector3[] spots = { new Vector3(-3.4f, 0f, 5.2f), new Vector3(-1.9f, 0f, 7f), new Vector3(1.9f, 0f, 7f), new Vector3(3.2f, 0f, 5.2f), new Vector3(-5.2f, 0f, 3.6f), new Vector3(5.2f, 0f, 3.6f) };
 			for (int i = 0; i < cornerA.Length; i++) {
 				HallActor(root, "Esc" + i, cornerA[i], spots[i], 180f + (i % 2 == 0 ? 14f : -14f), 1.95f);
 			}
@@ -300,7 +300,7 @@ namespace DragonWars {
 			// Realtime wait, so the pause ignores timeScale.
 			yield return new WaitForSecondsRealtime(0.4f);
 			Sfx.Play("whoosh", 0.5f, 0.4f);
-			yield return CineFor(BannerLife, t => {
+			yield return CineFor(3.2f, t => {
 				float e = Ease(t);
 				cineCamPos = Vector3.Lerp(new Vector3(0f, 1.6f, -13.2f), new Vector3(0f, 1.7f, -2.5f), e);
 				cineCamLook = Vector3.Lerp(new Vector3(0f, 1.8f, 12f), new Vector3(0f, 1.2f, 20f), e);
@@ -395,7 +395,7 @@ namespace DragonWars {
 					// While hallCine is true the director returns early, so no later beat fires
 					// from this method until it is cleared.
 					hallCine = true; cineEnding = false;
-					hallHoldPos = new Vector3(-11f, BannerLife, 2.5f);
+					hallHoldPos = new Vector3(-11f, 3.2f, 2.5f);
 					hallHoldLook = new Vector3(1.5f, -3f, 22f);
 					cineFov = 66f;
 					StartCoroutine(RidgeArrival());

@@ -327,7 +327,7 @@ namespace DragonWars {
         private void BuildItemTemplates() {
             for (int i = 0; i < 40; i++) { // the item lists $1E..$45
                 var mem = vm.Mem(30 + i);
-                if (mem == null || mem.Length < NewMin) continue;
+                if (mem == null || mem.Length < 10) continue;
                 // A little-endian word at bytes 6..7 points to a table of up to 80 two-byte record
                 // offsets.
                 int rh = mem[6] | mem[7] << 8;
@@ -404,7 +404,7 @@ namespace DragonWars {
 
         private void WriteMember(int i, Hero h) {
             var m = vm.PartyMem; int b = i * MemberSize;
-            vm.R[NewMin + i] = (byte)(i * 2);
+            vm.R[10 + i] = (byte)(i * 2);
             for (int k = 0; k < 16; k++) m[b + k] = 0;
             for (int k = 0; k < h.name.Length && k < 14; k++) m[b + k] = (byte)(h.name[k] | 0x80);
             var sc = new[] { h.str, h.dex, h.intel, h.spr };
@@ -458,8 +458,8 @@ namespace DragonWars {
             h.level = Mathf.Max(1, GetU16(m, b + 79));
             h.xp = (int)Mathf.Min(2147483647f, GetU32(m, b + 81));
             // Fresh members derive their bonus from the max health at bytes 22..23, minus str +
-            // spr + NewMin.
-            if (fresh) h.healthBonus = GetU16(m, b + 22) - (h.str + h.spr + NewMin);
+            // spr + 10.
+            if (fresh) h.healthBonus = GetU16(m, b + 22) - (h.str + h.spr + 10);
             h.UpdateMaxima();
             if (fresh) { h.health = h.maxHealth; h.stun = h.maxStun; h.power = h.maxPower; }
             h.health = Mathf.Clamp(GetU16(m, b + 20), 0, h.maxHealth);

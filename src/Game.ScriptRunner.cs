@@ -354,14 +354,14 @@ namespace DragonWars
             arenaRiseSkip = false;
             string named = sh.LastText != null ? sh.LastText.Trim() : "";
             MonsterType type = named.Length > 0 ? Bestiary.ForText(named) : null;
-            if (map.id == FinalBattleMapId && (scriptFightGroup == NewMin || (scriptFightGroup >= 6 && scriptFightGroup <= 9))) EnterArena();
+            if (map.id == FinalBattleMapId && (scriptFightGroup == 10 || (scriptFightGroup >= 6 && scriptFightGroup <= 9))) EnterArena();
             state = State.Explore;
             forcedFoes = Bestiary.DragonFight(map.id, scriptFightGroup);
             // The first wave fights now and the rest stay queued. The fight is not named after the
             // last line of text.
-            if (map.id == DragonWarriorLife || (map.id == FinalBattleMapId && scriptFightGroup == NewMin))
+            if (map.id == 99 || (map.id == FinalBattleMapId && scriptFightGroup == 10))
             { // the whole muster stands up wave by wave
-                armyWaves = map.id == DragonWarriorLife ? Bestiary.KingshomeWaves() : Bestiary.ArmyWaves(map.id == FinalBattleMapId ? 1.6f : 1f);
+                armyWaves = map.id == 99 ? Bestiary.KingshomeWaves() : Bestiary.ArmyWaves(map.id == FinalBattleMapId ? 1.6f : 1f);
                 forcedFoes = armyWaves[0]; armyWaves.RemoveAt(0);
                 type = null; named = "";
             }
@@ -405,9 +405,9 @@ namespace DragonWars
             // the bottom, 1 the column, 3 the facing.
             int mapNo = map.id - 70, newMapNo = vm.R[2], ny = vm.R[0], nx = vm.R[1], nd = vm.R[3] & 3;
             // The portal here leads onto the battle plain instead of the stairs.
-            if (map.id == FinalBattleMapId && newMapNo == StairSteps && gx == 17 && gy == 15 && !namtarSlain && QuestStage("final") == 0 && !HasRemains())
+            if (map.id == FinalBattleMapId && newMapNo == 18 && gx == 17 && gy == 15 && !namtarSlain && QuestStage("final") == 0 && !HasRemains())
             {
-                vm.R[2] = (byte)mapNo; vm.R[0] = (byte)(map.height - 1 - 26); vm.R[1] = (byte)ItemSize; vm.R[3] = 2;
+                vm.R[2] = (byte)mapNo; vm.R[0] = (byte)(map.height - 1 - 26); vm.R[1] = (byte)23; vm.R[3] = 2;
                 // Facing 2 matches a yaw of 180 degrees, since each facing step is 90 degrees.
                 newMapNo = mapNo; ny = vm.R[0]; nx = vm.R[1]; nd = 2; dir = 2; targetYaw = yaw = 180f;
                 cam.transform.rotation = Quaternion.Euler(0, yaw, 0);
@@ -429,7 +429,7 @@ namespace DragonWars
                     cam.transform.rotation = Quaternion.Euler(0, yaw, 0);
                     cam.transform.position = targetPos;
                     if (!overLatch) Sfx.Play("whoosh", 0.4f, 0.6f);
-                    if (mapNo == 27 && newMapNo == StairSteps) NamtarRemainsFound();
+                    if (mapNo == 27 && newMapNo == 18) NamtarRemainsFound();
                     state = State.Explore;
                     Autosave();
                     // Sea voyages get their film.

@@ -80,7 +80,7 @@ namespace DragonWars
             {
                 AbortScript();
                 state = State.Explore;
-                int r = Array.FindIndex(file.maps, m => m.id == DragonWarriorLife);
+                int r = Array.FindIndex(file.maps, m => m.id == 99);
                 vm.LoadMap(29);
                 LoadMap(r, 7, 15);
                 yield return new WaitForSecondsRealtime(3f);
@@ -133,7 +133,7 @@ namespace DragonWars
                   ", rms " + rms.ToString("0.000") + ", nan " + bad + ", loop seam jump " + seam.ToString("0.000") +
                   ", rendered in " + (Time.realtimeSinceStartup - t0).ToString("0.0") + " s");
             }
-            int[] maps = { 70, 71, 72, 74, 84, GoldOff, 87, FinalMapId, 91, 93, FinalBattleMapId, 102, 75 };
+            int[] maps = { 70, 71, 72, 74, 84, 85, 87, FinalMapId, 91, 93, FinalBattleMapId, 102, 75 };
             foreach (int mi in maps)
                 L("map " + mi + " -> " + (ZoneScore.ZoneFor(mi) ?? "original theme"));
         }

@@ -32,7 +32,7 @@ namespace DragonWars
                 // ahead still finds this step done.
                 title = "Get out of Purgatory",
                 how = "Talk to everyone in the slums (P lists the places nearby; walk to a name and press Space). Marrow, the hedge-wizard, starts your magic. Every wall has a weak place: someone in the slums knows the way out. Doors marked as passages lead to the roads of Dilmun.",
-                done = g => g.Seen(74) || g.Seen(84) || g.Seen(87) || g.Seen(DragonWarriorHealth) || g.Seen(93) || g.Seen(80)
+                done = g => g.Seen(74) || g.Seen(84) || g.Seen(87) || g.Seen(90) || g.Seen(93) || g.Seen(80)
             },
             new GuideStep
             {
@@ -158,30 +158,30 @@ namespace DragonWars
                 g => !g.Fl(106)),
             H(FinalMapId, 5, 14, "Hint: Irkalla wants the Silver Key. USE it here.",
                 g => !g.Fl(106)),
-            H(GoldOff, 4, 3, "Hint: the statue has no eyes. USE the Jade Eyes on it.",
+            H(85, 4, 3, "Hint: the statue has no eyes. USE the Jade Eyes on it.",
                 g => !g.Seen(86)),
             H(86, 5, 7, "Hint: the smith needs the Skull of Roba. Wake the dwarves first (Soften Stone in the vaults).",
                 g => !g.PartyHolds("Freedom Sword")),
-            H(DragonWarriorHealth, 6, 4, "Hint: face the official and USE the Bureaucracy skill from your character sheet."),
+            H(90, 6, 4, "Hint: face the official and USE the Bureaucracy skill from your character sheet."),
             H(108, 7, 7, "Hint: cast a healing spell on the dragon to win the Dragon Gem.",
                 g => !g.PartyHolds("Dragon Gem")),
             H(74, 5, 8, "Hint: face the rock at the end of this dead end, open the sheet (C), click Mountain Lore, then Climb. A hero needs a point in each: buy it with +.",
                 g => true),
             H(74, 8, 12, "Hint: face EAST and USE the Golden Boots to leap the chasm. Beyond it, go through the door and walk to the glowing middle of the room: the floor gives way.",
                 g => true),
-            H(74, NewMin, 12, "Hint: through the door ahead, walk east to the red glow in the middle of the room (13,12): the floor gives way into Namtar's mountain."),
+            H(74, 10, 12, "Hint: through the door ahead, walk east to the red glow in the middle of the room (13,12): the floor gives way into Namtar's mountain."),
             H(74, 11, 12, "Hint: keep walking east to the red glow in the middle of the room (13,12). The floor gives way there."),
             H(74, 12, 12, "Hint: one more step east: the glowing middle of the room (13,12) is the way down."),
             H(74, 13, 4, "Hint: USE the Sword of Freedom at the shrine."),
             H(75, 2, 15, "Hint: beating the guard here fills the chest at 1,16 (Air Summon scrolls)."),
-            H(75, 14, NewMin, "Hint: beating the guard here fills the chest at 15,9."),
+            H(75, 14, 10, "Hint: beating the guard here fills the chest at 15,9."),
             H(FinalBattleMapId, 15, 14, "Hint: you are sealed in. Walk north to 15,9, face north, then open the sheet (C) and click Lockpick (it needs a point). The wall becomes a door."),
-            H(FinalBattleMapId, 15, NewMin, "Hint: one more step north (15,9): face north, then Lockpick from the sheet (C)."),
+            H(FinalBattleMapId, 15, 10, "Hint: one more step north (15,9): face north, then Lockpick from the sheet (C)."),
             H(FinalBattleMapId, 15, 9, "Hint: face NORTH and use Lockpick from the sheet (C): it picks the lock in this wall. It needs a point in Lockpick; buy one with +.",
                 g => true),
             H(FinalBattleMapId, 24, 19, "Hint: cast Air Summon at the abyss edge to be carried across."),
             H(FinalBattleMapId, 27, 19, "Hint: cast Air Summon at the abyss edge to be carried across."),
-            H(FinalBattleMapId, ItemSize, 26, "Hint: USE the Dragon Gem here to call the Dragon Queen.")
+            H(FinalBattleMapId, 23, 26, "Hint: USE the Dragon Gem here to call the Dragon Queen.")
         };
 
         static readonly string[] NamtarLines =
@@ -222,13 +222,13 @@ namespace DragonWars
             C("slums", "Woke in the slums of Purgatory with nothing but wits and fists, and went looking for work, friends, something to wear and something to swing.", g => g.Seen(71)),
             C("out", "Found the weak place in Purgatory's wall and got out into the wider world of Dilmun.", g => g.Seen(72) || g.Seen(70)),
             C("marrow", "Met Marrow, the hedge-wizard of the slums, who offered a road into Low Magic.", g => g.Stage("low", 1)),
-            C("phoebus", "Reached Phoebus, a city where soldiers watch the taverns and nobody asks who has the Strosstrupen's ear.", g => g.Seen(StatusOff)),
+            C("phoebus", "Reached Phoebus, a city where soldiers watch the taverns and nobody asks who has the Strosstrupen's ear.", g => g.Seen(76)),
             C("temple", "Went down into the lower sanctum of Phoebus' temple and drove out the cultists; Berengaria and Mystalvision woke from their dream.", g => g.Stage("sun", 2)),
             C("sunroad", "Mystalvision taught the road of Sun Magic and sent the party off with two scrolls.", g => g.Stage("sun", 3)),
             C("highroad", "Utnapishtim taught the road of High Magic and gave two scrolls.", g => g.Stage("high", 3)),
             C("lowroad", "Marrow taught the road of Low Magic.", g => g.Stage("low", 3)),
             C("quag", "Came to Quag, a stinking town of misfits, and was greeted at the Official Visitors Information Bureau.", g => g.Seen(81)),
-            C("lansk", "Reached Lansk, where officials and soldiers keep a tight hold and a bribe goes a long way.", g => g.Seen(DragonWarriorHealth)),
+            C("lansk", "Reached Lansk, where officials and soldiers keep a tight hold and a bribe goes a long way.", g => g.Seen(90)),
             C("bridge", "Crossed the bridges of Lansk, past the sleepers in the barracks and the armory by the official's desk.", g => g.Seen(77) || g.Seen(73)),
             C("cove", "Found Smuggler's Cove, a hidden dock house full of pirates and the boats beyond it.", g => g.Seen(80)),
             C("necro", "Sailed to the Necropolis, the City of the Dead, and found the way to its heart through a secret wall.", g => g.Seen(84)),
@@ -241,7 +241,7 @@ namespace DragonWars
             C("potion", "Irkalla's gift: a vial of potion that lets the party breathe the waters of the surface realm.", g => g.Stage("irkpotion", 1)),
             C("sunken", "Drank Irkalla's potion and went down into the sunken ruins in the Eastern Isles.", g => g.Seen(92)),
             C("clam", "Found the giant clam in the sunken grotto and took it, hoping the skull of Roba was inside.", g => g.Stage("clamtaken", 1)),
-            C("valley", "Reached the Dwarf Valley, where a statue without eyes guards the way under the mountain.", g => g.Seen(GoldOff)),
+            C("valley", "Reached the Dwarf Valley, where a statue without eyes guards the way under the mountain.", g => g.Seen(85)),
             C("eyes", "Gave the statue its Jade Eyes. The wall of the tunnel slid open.", g => g.Fl(13)),
             C("clanhall", "Came up out of the tunnel into the Dwarf Clanhall, where the dwarves stand frozen as stone.", g => g.Seen(86)),
             C("dwarves", "Softened the vault walls and woke the dwarves of the Clanhall.", g => g.Fl(14)),
@@ -249,7 +249,7 @@ namespace DragonWars
             C("sword", "Took the Sword of Freedom from its chest on the Island of Woe.", g => g.PartyHolds("Freedom Sword") || g.PartyHolds("Sword of Freedom")),
             C("freeport", "Landed at Freeport, a lawless harbour of smiths, wizards and thieves.", g => g.Seen(87)),
             C("byzanople", "Came to Byzanople, a city under siege, and watched its wall hold.", g => g.Seen(79)),
-            C("siege", "Fought on the ridge above the Kingshomer army and saved the city.", g => g.Seen(DragonWarriorLife)),
+            C("siege", "Fought on the ridge above the Kingshomer army and saved the city.", g => g.Seen(99)),
             C("kingshome", "Reached Kingshome, the island camp where the war is run from.", g => g.Seen(95) || g.Seen(96)),
             C("queen", "Entered Dragon Valley and bent the Dragon Brood Queen to the party's side.", g => g.Seen(102) && g.QueenBeatenOrGem()),
             C("gem", "Won the Dragon Gem by healing the dragon beneath Lansk.", g => g.PartyHolds("Dragon Gem") || g.Fl(137)),
@@ -401,11 +401,11 @@ namespace DragonWars
         /// </summary>
         static readonly FinalStation[] FinalStations =
         {
-            new FinalStation { id = "dead", x0 = 7, y0 = NewMin, x1 = 9, y1 = 12 },
+            new FinalStation { id = "dead", x0 = 7, y0 = 10, x1 = 9, y1 = 12 },
             new FinalStation { id = "wardens", x0 = 15, y0 = 6, x1 = 16, y1 = 6 },
-            new FinalStation { id = "cairn", x0 = StairSteps, y0 = 6, x1 = 19, y1 = 6 },
+            new FinalStation { id = "cairn", x0 = 18, y0 = 6, x1 = 19, y1 = 6 },
             new FinalStation { id = "hounds", x0 = 20, y0 = 7, x1 = 20, y1 = 7 },
-            new FinalStation { id = "brood", x0 = 20, y0 = NewMin, x1 = 20, y1 = NewMin }
+            new FinalStation { id = "brood", x0 = 20, y0 = 10, x1 = 20, y1 = 10 }
         };
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace DragonWars
             new Vector3(-30f, 5f, 36f),
             new Vector3(10f, 2.2f, 86f),
             new Vector3(4.6f, 1.4f, 79f),
-            new Vector3(BannerLife, 1.2f, 70f),
+            new Vector3(3.2f, 1.2f, 70f),
             new Vector3(1.7f, 1.5f, 69.6f),
             new Vector3(1.2f, 1.7f, 18f),
             new Vector3(1.2f, 1.7f, 25f)
@@ -585,7 +585,7 @@ namespace DragonWars
                 lore = "Taught by bush wizards and holy men, and the gate to every other school: no one may learn the rest without it.",
                 rumour = "Someone in the slums still teaches the low arts, though Namtar has outlawed the rest.",
                 found = "In a back alley of Purgatory a mad old gnome keeps a magic shop. Beside it a hedge-wizard named Marrow wants his cellar cleared of vermin before he will teach." },
-            new MagicRoad { school = Skill.SunMagic, name = "Sun Magic", map = StatusOff,
+            new MagicRoad { school = Skill.SunMagic, name = "Sun Magic", map = 76,
                 lore = "Public and legal, the healing and shining school. Its master is Mystalvision, High Priest of the Temple of the Sun.",
                 rumour = "The Temple of the Sun in Phoebus still teaches, but its acolytes whisper that Mystalvision is not himself.",
                 found = "Phoebus, the Temple of the Sun. Mystalvision teaches there, but Namtar's cultists have whispered him mad. The acolyte Berengaria will help anyone who already knows the low arts." },
@@ -737,12 +737,12 @@ namespace DragonWars
             { 70, "the roads of Dilmun" }, { 71, "Purgatory" }, { 72, "the Slave Camp" },
             { 74, "Nisir" }, { 75, "the ancient ruins" }, { 78, "the Yellow Mud Toad" },
             { 79, "Byzanople" }, { 80, "Smuggler's Cove" }, { 84, "the Necropolis" },
-            { GoldOff, "the Dwarf Valley" }, { 86, "the Dwarf Clanhall" }, { 87, "Freeport" },
-            { FinalMapId, "Magan" }, { 89, "the slave market" }, { DragonWarriorHealth, "Lansk" }, { 91, "the sunken ruins" },
+            { 85, "the Dwarf Valley" }, { 86, "the Dwarf Clanhall" }, { 87, "Freeport" },
+            { FinalMapId, "Magan" }, { 89, "the slave market" }, { 90, "Lansk" }, { 91, "the sunken ruins" },
             { 93, "the Mystic Woods" }, { 94, "the decaying city" },
             { 95, "Kingshome" }, { 96, "Pilgrim's Dock" }, { FinalBattleMapId, "Namtar's mountain" },
-            { 98, "the Old Dock" }, { DragonWarriorLife, "the Kingshome camp" }, { 102, "Dragon Valley" },
-            { StatusOff, "the city streets" }, { 103, "the hunchback's cellars" },
+            { 98, "the Old Dock" }, { 99, "the Kingshome camp" }, { 102, "Dragon Valley" },
+            { 76, "the city streets" }, { 103, "the hunchback's cellars" },
             { 104, "the cellars of the Yellow Mud Toad" },
             { 108, "the vaults beneath Lansk" }, { 109, "the depths of the ancient ruins" },
             { 105, "Jordan's rooms" }, { 106, "the Byzanople tunnels" },
@@ -809,7 +809,7 @@ namespace DragonWars
 
         static readonly int[][] ClanSpots =
         {
-            new[] { 8, 1, 1 }, new[] { NewMin, 1, 3 }, new[] { 9, 3, 0 }, new[] { 8, 3, 1 }, new[] { NewMin, 3, 3 },
+            new[] { 8, 1, 1 }, new[] { 10, 1, 3 }, new[] { 9, 3, 0 }, new[] { 8, 3, 1 }, new[] { 10, 3, 3 },
             new[] { 4, 6, 0 }, new[] { 6, 6, 1 }, new[] { 4, 8, 2 }, new[] { 6, 8, 3 }, new[] { 5, 5, 0 }
         };
 
@@ -843,9 +843,9 @@ namespace DragonWars
             new Beat { id = "byzplan79", map = 79, title = "Waiting for Nightfall",
                 text = "The garrison is slipping away to the citadel and the defenders watch the walls in silence. Explore, rest, shop and spend what you have: nothing is lost by waiting. The stairs to the Kingshome camp, in the heart of the city, are the way to the attack; the hidden passage to the east leads to the same place.",
                 when = g => g.map.id == 79 && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153) },
-            new Beat { id = "byzcamp99", map = DragonWarriorLife, title = "Behind Enemy Lines",
+            new Beat { id = "byzcamp99", map = 99, title = "Behind Enemy Lines",
                 text = "Mountain rock, the smell of a thousand cook fires, and Buck Ironhead shouting at his new recruits somewhere ahead. The crack in the rock a few steps from here is where the attack begins. Heal, buy and prepare first: stepping into it begins the battle.",
-                when = g => g.map.id == DragonWarriorLife && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153) },
+                when = g => g.map.id == 99 && g.vm.GetFlag(36, 153) && !g.vm.GetFlag(33, 153) && !g.vm.GetFlag(34, 153) },
             new Beat { id = "ban", title = "The Ban on Magic",
                 text = "The people here lower their voices when they speak of spells. King Drake of Kingshome, a puppet on Namtar's string, forbade the craft, and the Stosstrupen hunted the great sorcerers down one by one. Only Low Magic still hides in plain sight, taught by hedge wizards and holy men. If the old knowledge survives, it survives in out-of-the-way places.",
                 when = g => g.map.id != 71 && DungeonBuilder.LookFor(g.map.id) == DungeonBuilder.Look.Town },
@@ -876,9 +876,9 @@ namespace DragonWars
             new Beat { id = "sunken", map = 92, title = "The Sunken Ruins",
                 text = "Green light, slow water and the weight of a drowned city over your head. A hero who has the breath for it will find old bones here, and one skull in particular that a smith has been waiting for.",
                 when = g => g.map.id == 92 },
-            new Beat { id = "dwarfvalley", map = GoldOff, title = "The Dwarf Valley",
+            new Beat { id = "dwarfvalley", map = 85, title = "The Dwarf Valley",
                 text = "A valley the war forgot, and the dwarves stopped being forgotten when they stopped moving. Statues crowd the clearing, and one of them has lost its eyes. Someone has them, or knows who does.",
-                when = g => g.map.id == GoldOff },
+                when = g => g.map.id == 85 },
             new Beat { id = "clanhall", map = 86, title = "The Clanhall",
                 text = "Cold forges, still anvils and a great hall where the clan stands exactly as it did the day the spell took it. Under the stone are vaults. Where the stone is hardest, something is kept.",
                 when = g => g.map.id == 86 },
@@ -918,7 +918,7 @@ namespace DragonWars
             new[] { 72, 6, 9 },
             new[] { 77, 1, 5 },
             new[] { 78, 4, 3 },   // priest and the flowing mud
-            new[] { GoldOff, 1, 1 },
+            new[] { 85, 1, 1 },
             new[] { 86, 0, 0 },
             new[] { 87, 14, 9 },
             new[] { 87, 3, 0 },
@@ -926,11 +926,11 @@ namespace DragonWars
             new[] { 92, 7, 0 },
             new[] { 93, 13, 1 },
             new[] { 93, 2, 0 },
-            new[] { DragonWarriorLife, NewMin, 11 },
+            new[] { 99, 10, 11 },
             new[] { 100, 11, 14 },
             new[] { 102, 8, 12 },
             new[] { 103, 3, 1 },
-            new[] { 107, NewMin, 4 },
+            new[] { 107, 10, 4 },
             new[] { 107, 3, 8 },
             new[] { 107, 5, 12 },
             new[] { 109, 7, 2 },
@@ -946,24 +946,24 @@ namespace DragonWars
             new object[] { "purgatory", 71, -1, -1, "Purgatory: the opening slum, the first thing a new player sees" },
             new object[] { "dilmun", 70, -1, -1, "Beyond the Walls: first open sky, the wilds" },
             new object[] { "byzanople", 79, -1, -1, "Byzanople under siege" },
-            new object[] { "byzcamp", DragonWarriorLife, -1, -1, "Behind enemy lines: the Kingshome camp" },
+            new object[] { "byzcamp", 99, -1, -1, "Behind enemy lines: the Kingshome camp" },
             new object[] { "nisir", 74, -1, -1, "The Mountain of Nisir: approach" },
             new object[] { "nisir_sanctum", 74, 4, 7, "Nisir: the sanctum at the secret door" },
             new object[] { "woods", 93, -1, -1, "The Mystic Woods" },
-            new object[] { "woods_nexus", 93, 7, NewMin, "Mystic Wood teleport nexus" },
+            new object[] { "woods_nexus", 93, 7, 10, "Mystic Wood teleport nexus" },
             new object[] { "necropolis", 84, -1, -1, "The Necropolis" },
             new object[] { "nergal", 84, 5, 9, "Nergal's court" },
             new object[] { "valley", 102, -1, -1, "Dragon Valley" },
             new object[] { "magan", FinalMapId, -1, -1, "Magan, beneath the world" },
             new object[] { "isle", FinalMapId, 5, 14, "The Isle of Woe" },
             new object[] { "sunken", 92, 3, 3, "The Sunken Ruins" },
-            new object[] { "dwarfvalley", GoldOff, 4, 4, "The Dwarf Valley" },
+            new object[] { "dwarfvalley", 85, 4, 4, "The Dwarf Valley" },
             new object[] { "clanhall", 86, -1, -1, "The Clanhall" },
             new object[] { "ruins75", 75, -1, -1, "The Ancient Ruins" },
             new object[] { "mountain", FinalBattleMapId, -1, -1, "The Mountain of Salvation: the cavern" },
             new object[] { "mountain_portal", FinalBattleMapId, 16, 15, "Mountain of Salvation: the portal door" },
             new object[] { "mountain_lockpick", FinalBattleMapId, 15, 9, "Mountain of Salvation: the Lockpick exit" },
-            new object[] { "battleplain", FinalBattleMapId, ItemSize, 26, "The battle plain before Namtar" },
+            new object[] { "battleplain", FinalBattleMapId, 23, 26, "The battle plain before Namtar" },
             new object[] { "lansk", 108, 7, 8, "The dragon at Lansk" },
             new object[] { "estate", 107, -1, -1, "The estate" },
             new object[] { "bridge", 77, -1, -1, "The bridge" },
@@ -1002,12 +1002,12 @@ namespace DragonWars
         static readonly Dictionary<string, int> spellActionIds = new Dictionary<string, int>
         {
             {"mage fire",0},{"disarm",1},{"charm",2},{"luck",3},{"lesser heal",4},{"mage light",5},{"fire light",6},{"elvar's fire",7},
-            {"poog's vortex",8},{"ice chill",9},{"big chill",NewMin},{"dazzle",11},{"mystic might",12},{"reveal glamour",13},{"sala's swift",14},
-            {"vorn's guard",15},{"cowardice",16},{"heal",17},{"group heal",StairSteps},{"cloak arcane",19},{"sense traps",20},{"air summon",FerryX},
-            {"earth summon",FerryLandX},{"water summon",ItemSize},{"fire summon",24},{"death curse",25},{"fire blast",26},{"insect plague",27},{"whirlwind",28},
+            {"poog's vortex",8},{"ice chill",9},{"big chill",10},{"dazzle",11},{"mystic might",12},{"reveal glamour",13},{"sala's swift",14},
+            {"vorn's guard",15},{"cowardice",16},{"heal",17},{"group heal",18},{"cloak arcane",19},{"sense traps",20},{"air summon",21},
+            {"earth summon",22},{"water summon",23},{"fire summon",24},{"death curse",25},{"fire blast",26},{"insect plague",27},{"whirlwind",28},
             {"scare",29},{"brambles",30},{"greater healing",31},{"cure all",32},{"create wall",33},{"soften stone",34},{"invoke spirit",35},
             {"beast call",36},{"wood spirit",37},{"sun stroke",38},{"exorcism",39},{"rage of mithras",40},{"fire storm",42},{"inferno",43},
-            {"holy aim",44},{"battle power",45},{"fire column",46},{"armor of light",49},{"sun light",NewPool},{"major heal",52},{"disarm trap",53},
+            {"holy aim",44},{"battle power",45},{"fire column",46},{"armor of light",49},{"sun light",50},{"major heal",52},{"disarm trap",53},
             {"guidance",54},{"radiance",55},{"summon salamander",56},{"charger",57},{"zak's speed",58},{"kill ray",59}
         };
     }

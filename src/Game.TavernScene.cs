@@ -115,7 +115,7 @@ namespace DragonWars
             // and three more strikes around the party, close
             for (int i = 0; i < 3; i++)
             {
-                var p = cam.transform.position + cam.transform.forward * UnityEngine.Random.Range(7f, GemQueenH)
+                var p = cam.transform.position + cam.transform.forward * UnityEngine.Random.Range(7f, 13f)
                         + cam.transform.right * UnityEngine.Random.Range(-9f, 9f);
                 // Flattened to y = 0 so these strikes hit the ground rather than the camera's
                 // height.
@@ -320,7 +320,7 @@ namespace DragonWars
                 // i / 2 pairs houses across the street at z -26, -35, -44 and -53, alternating
                 // sides; every third one is stone.
                 float z = -26f - (i / 2) * 9f;
-                FilmBox(new Vector3(side * (GemQueenH + (float)rng.NextDouble() * 3f), 4f, z), new Vector3(8f, 8f + (float)rng.NextDouble() * 4f, 8f), i % 3 == 0 ? stone : woodL, null);
+                FilmBox(new Vector3(side * (13f + (float)rng.NextDouble() * 3f), 4f, z), new Vector3(8f, 8f + (float)rng.NextDouble() * 4f, 8f), i % 3 == 0 ? stone : woodL, null);
             }
             for (int i = 0; i < 40; i++)
                 FilmHalo(new Vector3(-70f + (float)rng.NextDouble() * 140f, 16f + (float)rng.NextDouble() * 50f, 30f),

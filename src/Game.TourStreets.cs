@@ -26,10 +26,10 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(1.2f);
             var visited = new List<Vector2Int>();
             int shot = 0;
-            // Sample centres are placed every 5 cells from cell 3. The walk stops after StairSteps
+            // Sample centres are placed every 5 cells from cell 3. The walk stops after 18
             // shots.
-            for (int sy = 3; sy < map.height - 2 && shot < StairSteps; sy += 5)
-                for (int sx = 3; sx < map.width - 2 && shot < StairSteps; sx += 5)
+            for (int sy = 3; sy < map.height - 2 && shot < 18; sy += 5)
+                for (int sx = 3; sx < map.width - 2 && shot < 18; sx += 5)
                 {
                     int bx = -1, by = -1, bestVal = -1;
                     // Searches the 5x5 window around each centre.

@@ -20,7 +20,7 @@ namespace DragonWars
                 File.AppendAllText(logPath, text + "\n");
             }
 
-            var mapNo = Array.FindIndex(file.maps, m => m.id == StatusOff);
+            var mapNo = Array.FindIndex(file.maps, m => m.id == 76);
             state = State.Explore;
             SetPaused(false);
             sheetOpen = false;

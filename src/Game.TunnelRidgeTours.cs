@@ -206,7 +206,7 @@ namespace DragonWars
             {
                 // A padded one-digit row such as "byzpath 03 " is eleven characters, the same as
                 // the "byzpath    " prefix below, so the two lines of a row line up.
-                var row = new StringBuilder("byzpath " + (y < NewMin ? "0" : "") + y + " ");
+                var row = new StringBuilder("byzpath " + (y < 10 ? "0" : "") + y + " ");
                 for (int x = 0; x < md.width; x++)
                 {
                     int n = DungeonBuilder.EdgeType(md, x, y, 0);
@@ -320,12 +320,12 @@ namespace DragonWars
             vm.SetFlag(34, 153, false);
             int m = Array.FindIndex(file.maps, m2 => m2.id == 105);
             vm.LoadMap(35);
-            LoadMap(m, NewMin, 6);
+            LoadMap(m, 10, 6);
             yield return new WaitForSecondsRealtime(3f);
             AbortScript();
             state = State.Explore;
             tourHideHud = false;
-            Pose(NewMin, 6, 2);
+            Pose(10, 6, 2);
             yield return new WaitForSecondsRealtime(1f);
             int[] dirs = { 2, 3, 2, 3, 3, 3, 0, 0 };
             for (int s = 0; s < dirs.Length; s++)

@@ -447,7 +447,7 @@ namespace DragonWars
             allyName = "dragon warrior";
             allyMax = 20;
             allyFx = "Prefabs/Combat/Explosions/MagicSoftExplosion/MagicSoftExplosionFire";
-            Hero w2 = Hero.Make("Dragon Warrior", new Color(0.85f, 0.30f, 0.20f), 14, NewMin, 4, 4);
+            Hero w2 = Hero.Make("Dragon Warrior", new Color(0.85f, 0.30f, 0.20f), 14, 10, 4, 4);
             w2.summoned = true;
             w2.companion = true;
             w2.life = DragonWarriorLife;
@@ -535,7 +535,7 @@ namespace DragonWars
             // Hidden rather than destroyed; RemoveDruidFigures destroys it when he leaves.
             if (old != null) old.gameObject.SetActive(false);
             GameObject man = Scenery.Person(dungeon.transform, feet, Mathf.Atan2(-face.x, -face.z) * Mathf.Rad2Deg,
-                ItemSize, Scenery.Role.Priest, "wizard");
+                23, Scenery.Role.Priest, "wizard");
             if (man == null) return;
             man.name = "Enkidu";
             man.transform.localScale *= 1.28f;
