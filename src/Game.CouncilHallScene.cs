@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using GLfloat3 = UnityEngine.Vector3;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using DragonWars.Vm;
@@ -275,23 +274,23 @@ namespace DragonWars
             hallHoldPos = new Vector3(0f, 3.0f, 6f);
             hallHoldLook = new Vector3(0f, 0f, 11.9f);
             HallDoorAngle(0f);
-            cineCamPos = new GLfloat3(0f, 1.7f, -24f); cineCamLook = new GLfloat3(0f, 2.5f, -15f);
+            cineCamPos = new Vector3(0f, 1.7f, -24f); cineCamLook = new Vector3(0f, 2.5f, -15f);
             cam.transform.position = pitOrigin + cineCamPos; cam.transform.rotation = Quaternion.LookRotation(cineCamLook - cineCamPos);
             cineRot = cam.transform.rotation; cineRotInit = true; cineFovNow = 60f;
             targetPos = pitOrigin + cineCamPos;
             yield return new WaitForSecondsRealtime(0.3f);
             // Each stage starts where the previous one ends: -24 + 1.2 s of drift at 0.8 gives
             // -23.2, the start of the next stage.
-            yield return CineFor(1.2f, t => { cineCamPos = new GLfloat3(0f, 1.7f, -24f + t * 0.8f); });
+            yield return CineFor(1.2f, t => { cineCamPos = new Vector3(0f, 1.7f, -24f + t * 0.8f); });
             // The look uses e*e, so it stays on the doors while they open and only late turns down
             // the hall.
-            if (!arenaSkip) { Sfx.Play("whoosh", 0.7f, 0.45f); yield return CineFor(3.2f, t => { float e = Ease(t); HallDoorAngle(e); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.7f, -23.2f), new GLfloat3(0f, 1.75f, -19.5f), e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2.5f, -15f), new GLfloat3(0f, 2.3f, 0f), e * e); }); }
+            if (!arenaSkip) { Sfx.Play("whoosh", 0.7f, 0.45f); yield return CineFor(3.2f, t => { float e = Ease(t); HallDoorAngle(e); cineCamPos = Vector3.Lerp(new Vector3(0f, 1.7f, -23.2f), new Vector3(0f, 1.75f, -19.5f), e); cineCamLook = Vector3.Lerp(new Vector3(0f, 2.5f, -15f), new Vector3(0f, 2.3f, 0f), e * e); }); }
             // The doors end fully open even when the flythrough is skipped.
             HallDoorAngle(1.0f);
             // Through the opening, down the hall...
-            if (!arenaSkip) { yield return CineFor(3.6f, t => { float e = Ease(t); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.75f, -19.5f), new GLfloat3(0f, 1.6f, -4.5f), e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2.3f, 0f), new GLfloat3(0f, 2f, 15f), e); }); }
+            if (!arenaSkip) { yield return CineFor(3.6f, t => { float e = Ease(t); cineCamPos = Vector3.Lerp(new Vector3(0f, 1.75f, -19.5f), new Vector3(0f, 1.6f, -4.5f), e); cineCamLook = Vector3.Lerp(new Vector3(0f, 2.3f, 0f), new Vector3(0f, 2f, 15f), e); }); }
             // And a slow push in to the holding shot.
-            if (!arenaSkip) { yield return CineFor(3.2f, t => { float e = Ease(t); cineCamPos = GLfloat3.Lerp(new GLfloat3(0f, 1.6f, -4.5f), hallHoldPos, e); cineCamLook = GLfloat3.Lerp(new GLfloat3(0f, 2f, 15f), hallHoldLook, e); cineFov = Mathf.Lerp(60f, 62f, e); }); }
+            if (!arenaSkip) { yield return CineFor(3.2f, t => { float e = Ease(t); cineCamPos = Vector3.Lerp(new Vector3(0f, 1.6f, -4.5f), hallHoldPos, e); cineCamLook = Vector3.Lerp(new Vector3(0f, 2f, 15f), hallHoldLook, e); cineFov = Mathf.Lerp(60f, 62f, e); }); }
             cineEnding = true;
             // The skip is cleared so that a skip pressed during the flythrough does not carry into
             // later scenes.
