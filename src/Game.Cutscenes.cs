@@ -526,7 +526,7 @@ public partial class Game
         // Little-endian 16-bit offset of the copy: a length of 2600 is written as 40 then 10.
         // Lengths over 65535 don't fit.
         w[dst] = (byte)(m.Length & 255); w[dst + 1] = (byte)(m.Length >> 8);
-        var h = new hc();
+        var h = new GridMatch();
         h.W = info.Width; h.H = info.Height; h.g = info.GridOffset;
         int[] c2 = mapForFix.cells;
         h.same = true; h.flip = true;
@@ -539,9 +539,9 @@ public partial class Game
             if (w[h.g + (h.H - 1 - row) * h.W * 3 + col3] != c2[p]) h.flip = false;
         }
         // The swap is made only while the two cells still hold 20 and 0.
-        if ((h.same || h.flip) && w[sn(7, 9, ref h)] == 20 && w[sn(8, 8, ref h)] == 0)
+        if ((h.same || h.flip) && w[CellByte(7, 9, ref h)] == 20 && w[CellByte(8, 8, ref h)] == 0)
         {
-            w[sn(7, 9, ref h)] = 21; w[sn(8, 8, ref h)] = 20;
+            w[CellByte(7, 9, ref h)] = 21; w[CellByte(8, 8, ref h)] = 20;
         }
         v.ReplaceMem(72, w);
     }

@@ -474,7 +474,7 @@ namespace DragonWars
             {
                 // Equipped items first: true sorts after false, so b is compared with a.
                 int c = IsEquipped(h, b).CompareTo(IsEquipped(h, a));
-                if (c == 0) { c = ri(a).CompareTo(ri(b)); }
+                if (c == 0) { c = ItemRank(a).CompareTo(ItemRank(b)); }
                 if (c == 0 && a.isArmor && b.isArmor) { c = a.ArmorSlot.CompareTo(b.ArmorSlot); }
                 if (c == 0) { c = string.Compare(a.Title, b.Title, System.StringComparison.OrdinalIgnoreCase); }
                 if (c == 0) { c = order[a].CompareTo(order[b]); }

@@ -14,7 +14,7 @@ namespace DragonWars
     public partial class Game : MonoBehaviour
     {
 
-        internal static int ri(Item it)
+        internal static int ItemRank(Item it)
         {
             // The checks run in order, so an item flagged as both weapon and armor ranks 0. Ranks
             // are weapon 0, armor 1, scroll 2, dragonstone 3 and anything else 4.
@@ -37,13 +37,13 @@ namespace DragonWars
             s.GetComponent<Renderer>().sharedMaterial = m; bridges.Add(s); bridgeMats.Add(m); bridgeA.Add(col.a);
         }
 
-        struct hc { public int W, H, g; public bool same, flip; }
+        struct GridMatch { public int W, H, g; public bool same, flip; }
         struct dk { public string logPath; }
         struct dl { public string logPath; }
         struct dm { public string logPath; }
         struct dn { public string logPath; }
 
-        private static int sn(int x, int y, ref hc a)
+        private static int CellByte(int x, int y, ref GridMatch a)
         {
             // Each cell takes three bytes, and the result points at the third byte of the cell.
             // Rows are mirrored only when flip is set and same is not. For example, with W=10,
