@@ -226,16 +226,16 @@ namespace DragonWars
             if (cineVigTex != null) return cineVigTex;
             var t = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear;
-            Texture2D tex = t; cineVigTex = t;
+            cineVigTex = t;
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
             {
                 float d = Vector2.Distance(new Vector2(x, y), new Vector2(32, 32)) / 32f;
                 // Alpha is 0 within 0.35 of the half-width from the centre and reaches full only
                 // past 1.15, so edge midpoints are partly tinted and corners are nearly solid.
                 float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1.15f, d));
-                tex.SetPixel(x, y, new Color(0.22f, 0f, 0.04f, a));
+                t.SetPixel(x, y, new Color(0.22f, 0f, 0.04f, a));
             }
-            tex.Apply(); return tex;
+            t.Apply(); return t;
         }
 
         // The billboard's immediate-mode layer: captions, letter bars, the dark curtain,

@@ -27,14 +27,12 @@ namespace Ixvavo
             string name = parts[0];
             float value = (float) Convert.ToDouble(parts[1], CultureInfo.InvariantCulture);
             Debug.Log(name + " " + value);
-            Animator[] list = this.animators;
             int index = 0;
-            while (index < list.Length)
+            while (index < animators.Length)
             {
-                Animator animator = list[index];
                 // Every animator gets the same parameter. Animators that lack the parameter do not
                 // stop the loop.
-                animator.SetFloat(name, value);
+                animators[index].SetFloat(name, value);
                 index++;
             }
         }
@@ -46,12 +44,10 @@ namespace Ixvavo
             string name = parts[0];
             int value = Convert.ToInt32(parts[1]);
             Debug.Log(name + " " + value);
-            Animator[] list = this.animators;
             int index = 0;
-            while (index < list.Length)
+            while (index < animators.Length)
             {
-                Animator animator = list[index];
-                animator.SetInteger(name, value);
+                animators[index].SetInteger(name, value);
                 index++;
             }
         }
@@ -65,12 +61,10 @@ namespace Ixvavo
             // FormatException.
             bool value = Convert.ToBoolean(parts[1]);
             Debug.Log(name + " " + value);
-            Animator[] list = this.animators;
             int index = 0;
-            while (index < list.Length)
+            while (index < animators.Length)
             {
-                Animator animator = list[index];
-                animator.SetBool(name, value);
+                animators[index].SetBool(name, value);
                 index++;
             }
         }
@@ -83,11 +77,10 @@ namespace Ixvavo
             string[] parts = parameter.Split(separators);
             string name = parts[0];
             Debug.Log(name);
-            Animator[] list = this.animators;
             int index = 0;
-            while (index < list.Length)
+            while (index < animators.Length)
             {
-                list[index].SetTrigger(name);
+                animators[index].SetTrigger(name);
                 index++;
             }
         }
