@@ -915,7 +915,7 @@ namespace DragonWars
             {
                 FirstRunPick(true);
             }
-            else if (Input.GetKeyDown((KeyCode)50))
+            else if (Input.GetKeyDown(KeyCode.Alpha2))
             {
                 FirstRunPick(false);
             }

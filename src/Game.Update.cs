@@ -113,7 +113,7 @@ namespace DragonWars
                     if (QuestInput()) break;
                     Glide();
                     InteractTick();
-                    if (Input.GetKeyDown((KeyCode)99) || Input.GetKeyDown(KeyCode.Tab)) sheetOpen = !sheetOpen;
+                    if (Input.GetKeyDown(KeyCode.C) || Input.GetKeyDown(KeyCode.Tab)) sheetOpen = !sheetOpen;
                     if (Input.GetKeyDown(KeyCode.P)) placesOpen = !placesOpen;
                     ChartInput();
                     JournalInput();
