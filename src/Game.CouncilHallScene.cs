@@ -492,7 +492,7 @@ namespace DragonWars
                     for (int i = 0; i < 4; i++) { now += U16(v.PartyMem, i * MemberSize + 20); }
                     // For a map 16 high, this is 10.
                     v.R[0] = (byte)(campMap.height - 1 - 5);
-                    v.R[1] = (byte)10;
+                    v.R[1] = 10;
                     v.R[3] = (byte)facing;
                     v.R[62] = (byte)(armed == 1 ? 2 : 0);
                     v.R[63] = 2;

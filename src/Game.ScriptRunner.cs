@@ -407,7 +407,7 @@ namespace DragonWars
             // The portal here leads onto the battle plain instead of the stairs.
             if (map.id == FinalBattleMapId && newMapNo == 18 && gx == 17 && gy == 15 && !namtarSlain && QuestStage("final") == 0 && !HasRemains())
             {
-                vm.R[2] = (byte)mapNo; vm.R[0] = (byte)(map.height - 1 - 26); vm.R[1] = (byte)23; vm.R[3] = 2;
+                vm.R[2] = (byte)mapNo; vm.R[0] = (byte)(map.height - 1 - 26); vm.R[1] = 23; vm.R[3] = 2;
                 // Facing 2 matches a yaw of 180 degrees, since each facing step is 90 degrees.
                 newMapNo = mapNo; ny = vm.R[0]; nx = vm.R[1]; nd = 2; dir = 2; targetYaw = yaw = 180f;
                 cam.transform.rotation = Quaternion.Euler(0, yaw, 0);
